@@ -1,0 +1,160 @@
+using System.Drawing.Drawing2D;
+using System.Text.Json;
+using DalteRix.Core;
+using DalteRix.Mail;
+using MailKit;
+using Timer = System.Windows.Forms.Timer;
+using WinFormsClipboard = System.Windows.Forms.Clipboard;
+
+namespace DalteRix.UI;
+
+public interface IMessageNavigator
+{
+    MessageRef? Neighbor(MessageRef current, int direction);
+    void Select(MessageRef r);
+}
+
+/// <summary>Сообщение в контексте: учётная запись, папка, само письмо.</summary>
+public sealed record MessageRef(AccountState State, FolderInfo Folder, MessageInfo Message);
+
+public sealed class SmartNavigator(MainForm main) : IMessageNavigator
+{
+    public MessageRef? Neighbor(MessageRef current, int direction) =>
+        main.SmartNeighbor(current, direction);
+
+    public void Select(MessageRef r) => main.SelectSmart(r);
+}
+
+public sealed partial class MainForm : BaseForm, IMessageNavigator
+{
+    private sealed partial class cp
+    {
+        private async Task RunAsync()
+        {
+            string fullName = await aob.Mail.CreateFolderAsync(st.Account, name);
+            await aob.RefreshAccountCoreAsync(st);
+            TreeNode? rs = aob.FindAccountNode(st);
+            rs?.Expand();
+            TreeNode? n = rs?.Nodes.Find("f:" + fullName, false).FirstOrDefault();
+            if (n != null) aob.tree.SelectedNode = n;
+            aob.Say("Папка «" + name + "» создана");
+        }
+    }
+
+    private sealed class UidSelection
+    {
+        public HashSet<uint> uids;
+
+        internal bool CoversNode(TreeNode n)
+        {
+            if (n.Tag is MessageTag m) return uids.Contains(m.R.Message.Uid);
+            if (n.Tag is PartTag p) return uids.Contains(p.R.Message.Uid);
+            if (n.Tag is ThreadTag ts) return ts.Messages.All(m => uids.Contains(m.Uid));
+            return false;
+        }
+
+        internal bool IsUnreadSelected(MessageInfo m) => uids.Contains(m.Uid) && !m.Seen;
+
+        internal bool IsSelected(MessageInfo m) => uids.Contains(m.Uid);
+    }
+
+    private async Task<bool> SendOutgoingAsync(OutgoingMessage m, Account acc, IWin32Window owner)
+    {
+        AccountState? s = StateFor(acc);
+        try
+        {
+            await Mail.SendAsync(acc, m, s?.Folder(FolderKind.Sent)?.FullName);
+        }
+        catch (FormatException ex)
+        {
+            Ui.Error(owner, ex.Message);
+            return false;
+        }
+        catch (Exception ex)
+        {
+            Log.Error("Отправка письма", ex);
+            m.AccountId = acc.Id;
+            m.LastError = MailManager.FriendlyError(ex);
+            Outbox.Save(m);
+            if (s != null)
+            {
+                RefreshOutboxModel(s);
+                FolderInfo? failedOutbox = s.Folder(FolderKind.Outbox);
+                if (failedOutbox != null) UpdateFolderView(s, failedOutbox);
+            }
+            Ui.Error(owner, "Не удалось отправить письмо. " + m.LastError
+                + "\r\n\r\nПисьмо сохранено в папке «Исходящие» и будет отправлено при следующей проверке почты.");
+            return true;
+        }
+
+        Sounds.Play(SoundEvent.Send, false);
+        Say("Письмо отправлено");
+        if (AppSettings.Current.CollectAddresses)
+            AddressBook.AddFromList(string.Join(", ", new[] { m.To, m.Cc, m.Bcc }.Where(x => x.Length > 0)));
+        if (Outbox.Get(acc.Id, m.Id) != null) Outbox.Delete(acc.Id, m.Id);
+        if (s == null) return true;
+
+        FolderInfo? outbox = s.Folder(FolderKind.Outbox);
+        RefreshOutboxModel(s);
+        if (outbox != null) UpdateFolderView(s, outbox);
+
+        FolderInfo? sent = s.Folder(FolderKind.Sent);
+        if (sent != null)
+        {
+            sent.Dirty = true;
+            sent.Total++;
+            RefreshFolderTexts(s, sent);
+        }
+
+        FolderInfo? drafts = s.Folder(FolderKind.Drafts);
+        if (m.DraftUid.HasValue && drafts != null)
+        {
+            try
+            {
+                await Mail.DeletePermanentlyAsync(acc, drafts.FullName, new[] { m.DraftUid.Value }, false);
+                drafts.Messages.RemoveAll(x => x.Uid == m.DraftUid.Value);
+                drafts.Total = Math.Max(0, drafts.Total - 1);
+                MessageCache.SaveMessages(acc.Id, drafts);
+                UpdateFolderView(s, drafts);
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Удаление черновика после отправки", ex);
+            }
+        }
+
+        if (m.ReplyUid.HasValue && m.ReplyFolder != null)
+        {
+            FolderInfo? folder = s.Folders.FirstOrDefault(x => x.FullName == m.ReplyFolder);
+            MessageInfo? original = folder?.Messages.FirstOrDefault(x => x.Uid == m.ReplyUid.Value);
+            if (folder != null && original != null)
+            {
+                try
+                {
+                    await SetFlagAsync(new[] { new MessageRef(s, folder, original) }, MailFlag.Answered, true, true);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Отметка «отвечено»", ex);
+                }
+            }
+        }
+
+        return true;
+    }
+
+    private sealed class ActivationTimer
+    {
+        public Timer t;
+        public MainForm form;
+
+        internal void OnTick(object a, EventArgs b)
+        {
+            t.Stop();
+            t.Dispose();
+            if (GetForegroundWindow() != form.Handle) form.ForceForeground();
+            if (form.Visible && form.WindowState != FormWindowState.Minimized) form.tray.Visible = false;
+            form.tree.Focus();
+        }
+    }
+}
