@@ -193,3 +193,6 @@ public static class Hotkeys
 		return sb.ToString();
 	}
 }
+
+/// <summary>Действие с сочетанием клавиш: код, окно, название и сочетание по умолчанию.</summary>
+public sealed record HotkeyDef(string Id, HotkeyScope Scope, string Title, Keys Default);

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using DalteRix.Core;
 using DalteRix.Mail;
-using DalteRix.Updates;
 
 namespace DalteRix.UI;
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using DalteRix.Core;
 using DalteRix.Mail;
 using MailKit;
-using Timer = System.Windows.Forms.Timer;
 using WinFormsClipboard = System.Windows.Forms.Clipboard;
 
 namespace DalteRix.UI;

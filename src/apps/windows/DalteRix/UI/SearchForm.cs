@@ -121,5 +121,11 @@ public sealed class SearchForm : BaseForm, IMessageNavigator
 		return found[index];
 	}
 
+	public void Select(MessageRef r)
+	{
+		var index = found.FindIndex(x => (object)x.Message == r.Message);
+		if (!IsDisposed && index >= 0 && index < results.Items.Count) results.SelectedIndex = index;
+	}
+
 	public static void Open(MainForm main, AccountState? state, FolderInfo? folder) => new SearchForm(main, state, folder).Show(main);
 }

@@ -174,7 +174,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         return new MessageRef(current.State, current.Folder, list[j]);
     }
 
-    public void SelectMessage(MessageRef r)
+    public void Select(MessageRef r)
     {
         var fn = FindFolderNode(r.State, r.Folder);
         if (fn is null || fn.Tag is not FolderTag { Populated: true }) return;
