@@ -481,8 +481,8 @@ public sealed class SettingsModel
         {
             var modes = SmartFolderSettings.Modes;
             var pick = ChoiceDialog.Choose(Owner, "Какие письма показывать", "Письма",
-                modes.Select(m => m.Title).ToList(), Math.Max(0, Array.FindIndex(modes, m => m.Mode == SF.Mode)));
-            if (pick is not null) SF.Mode = modes[pick.Value].Mode;
+                modes.Select(m => m.Title).ToList(), Math.Max(0, Array.FindIndex(modes, m => m.Id == SF.Mode)));
+            if (pick is not null) SF.Mode = modes[pick.Value].Id;
         });
         Choice(smart, "За какой срок", () => SF.PeriodTitle.ToLowerInvariant(), () =>
         {
@@ -669,7 +669,7 @@ public sealed class SettingsModel
         var current = Sounds.FileFor(ev);
         var index = files.FindIndex(f => f.Equals(current, StringComparison.OrdinalIgnoreCase)) + 1;
         var pick = ChoiceDialog.Choose(Owner, "Звук: " + title, "Звук", items, index,
-            i => { if (i > 0) Sounds.PlayFile(Path.Combine(AppPaths.Sounds, files[i - 1]), S.SoundVolume, loop: false); }, true);
+            i => { if (i > 0) Sounds.PlayFile(Path.Combine(AppPaths.Sounds, files[i - 1]), S.SoundVolume); }, true);
         if (pick is null) return;
         S.Sounds[ev.ToString()] = pick.Value == 0 ? "" : files[pick.Value - 1];
     }
@@ -695,7 +695,7 @@ public sealed class SettingsModel
         var pick = ChoiceDialog.Choose(Owner, title, "Звук", items, index, i =>
         {
             if (i == 0) PreviewSound(common, S.SoundVolume);
-            else if (i >= 2) Sounds.PlayFile(Path.Combine(AppPaths.Sounds, files[i - 2]), S.SoundVolume, loop: false);
+            else if (i >= 2) Sounds.PlayFile(Path.Combine(AppPaths.Sounds, files[i - 2]), S.SoundVolume);
         }, true);
         if (pick is null) return;
         apply(pick.Value switch { 0 => "", 1 => "-", _ => files[pick.Value - 2] });
@@ -711,7 +711,7 @@ public sealed class SettingsModel
 
     private void ExportTransfer()
     {
-        var keys = SectionsDialog.Choose(Owner, "Что сохранить", Transfer.Sections, initiallyChecked: true);
+        var keys = SectionsDialog.Choose(Owner, "Что сохранить", Transfer.Sections, checkAll: true);
         if (keys is null) return;
         using var dialog = new SaveFileDialog
         {
@@ -756,7 +756,7 @@ public sealed class SettingsModel
             Ui.Info(Owner, "В файле нет данных для загрузки.");
             return;
         }
-        var keys = SectionsDialog.Choose(Owner, "Что загрузить", sections, initiallyChecked: true);
+        var keys = SectionsDialog.Choose(Owner, "Что загрузить", sections, checkAll: true);
         if (keys is null) return;
         var report = Transfer.Import(payload, keys);
         if (keys.Contains("accounts"))

@@ -25,7 +25,8 @@ public enum SoundEvent
     Exit,
     ListMove,
     RssNew,
-    FolderMove
+    FolderMove,
+    FolderCreated
 }
 
 public enum HotkeyScope { Main, Message, Compose }

@@ -62,8 +62,8 @@ public static class Secret
         {
             Marshal.Copy(input, 0, inBlob.pbData, input.Length);
             bool ok = protect
-                ? CryptProtectData(ref inBlob, "DalteRix", nint.Zero, nint.Zero, nint.Zero, UiForbidden, ref outBlob)
-                : CryptUnprotectData(ref inBlob, nint.Zero, nint.Zero, nint.Zero, nint.Zero, UiForbidden, ref outBlob);
+                ? CryptProtectData(ref inBlob, "DalteRix", IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, UiForbidden, ref outBlob)
+                : CryptUnprotectData(ref inBlob, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, UiForbidden, ref outBlob);
             if (!ok) return null;
 
             var result = new byte[outBlob.cbData];
@@ -73,7 +73,7 @@ public static class Secret
         finally
         {
             Marshal.FreeHGlobal(inBlob.pbData);
-            if (outBlob.pbData != nint.Zero) LocalFree(outBlob.pbData);
+            if (outBlob.pbData != IntPtr.Zero) LocalFree(outBlob.pbData);
         }
     }
 }

@@ -188,7 +188,8 @@ public static class Updater
         }
 
         string extract = Path.Combine(dir, "files");
-        ZipFile.ExtractToDirectory(zip, extract, true);
+        if (Directory.Exists(extract)) Directory.Delete(extract, true);
+        ZipFile.ExtractToDirectory(zip, extract);
         // Архивы бывают разные: то есть, то нет замыкающей папки внутри. Ищу папку, в
         // которой сразу лежит сама программа, спускаясь по единственной подпапке.
         string source = extract;

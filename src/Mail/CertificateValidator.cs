@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using DalteRix.Core;
 
 namespace DalteRix.Mail;
@@ -37,7 +38,8 @@ public static class CertificateValidator
                                 byte[] data = File.ReadAllBytes(f);
                                 // Формат определяется по содержимому, а не по расширению
                                 if(Encoding.ASCII.GetString(data).Contains("-----BEGIN CERTIFICATE-----"))
-                                    extra.ImportFromPemFile(f);
+                                    foreach(Match m in Regex.Matches(Encoding.ASCII.GetString(data), "-----BEGIN CERTIFICATE-----(.*?)-----END CERTIFICATE-----", RegexOptions.Singleline))
+                                        extra.Add(new X509Certificate2(Convert.FromBase64String(m.Groups[1].Value)));
                                 else
                                     extra.Add(new X509Certificate2(data));
                             }
@@ -83,18 +85,20 @@ public static class CertificateValidator
         {
             using var ch = new X509Chain();
             // Самоподписанные корни — доверием, прочие (промежуточные) — только как хранилище
-            ch.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            var trusted = new X509Certificate2Collection();
+            ch.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
             ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             foreach(X509Certificate2 c in roots)
                 if(c.SubjectName.RawData.AsSpan().SequenceEqual(c.IssuerName.RawData))
-                    ch.ChainPolicy.CustomTrustStore.Add(c);      // самоподписанный корень
+                    { trusted.Add(c); ch.ChainPolicy.ExtraStore.Add(c); }      // самоподписанный корень
                 else
                     ch.ChainPolicy.ExtraStore.Add(c);
             if(chain != null)
                 foreach(X509ChainElement el in chain.ChainElements)
                     ch.ChainPolicy.ExtraStore.Add(el.Certificate);
             using var cert = new X509Certificate2(certificate);
-            return ch.Build(cert);
+            return ch.Build(cert) && trusted.Find(X509FindType.FindByThumbprint,
+                ch.ChainElements[ch.ChainElements.Count - 1].Certificate.Thumbprint, false).Count > 0;
         }
         catch(Exception ex)
         {

@@ -93,3 +93,18 @@ public static class Announcer
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     private delegate int TestIfRunning();
 }
+
+/// <summary>Загрузка библиотеки и поиск функции в ней (на net48 нет System.Runtime.InteropServices.NativeLibrary).</summary>
+static class NativeLibrary
+{
+    public static IntPtr Load(string path) =>
+        LoadLibraryW(path) is var h && h != IntPtr.Zero ? h : throw new DllNotFoundException(path);
+
+    public static IntPtr GetExport(IntPtr handle, string name) =>
+        GetProcAddress(handle, name) is var p && p != IntPtr.Zero ? p : throw new EntryPointNotFoundException(name);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern IntPtr LoadLibraryW(string path);
+    [DllImport("kernel32.dll", CharSet = CharSet.Ansi, SetLastError = true)]
+    private static extern IntPtr GetProcAddress(IntPtr module, string name);
+}

@@ -96,7 +96,7 @@ public sealed class TextDialog : BaseForm
         var g = new FieldGrid();
         var box = Ui.MultilineBox(readOnly: true);
         box.Text = Format.WindowsText(text);
-        g.Add("Текст", box, multi: true);
+        g.Add("Текст", box, fill: true);
         var close = Ui.Button(acceptText is null ? "Закрыть" : "Позже", (_, _) => Close());
         if (acceptText is not null)
             g.AddWide(Ui.ButtonRow(Ui.Button(acceptText, (_, _) => DialogResult = DialogResult.OK), close), false);

@@ -213,9 +213,9 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     private void NoteArrived(AccountState st, IEnumerable<MessageInfo> messages)
     {
         foreach (var m in messages)
-            if (!arrived.Any(x => x.acc == st.Account
-                && ((m.MessageId != null && x.m.MessageId == m.MessageId)
-                    || (x.m.FromAddress == m.FromAddress && x.m.Subject == m.Subject && x.m.Date == m.Date))))
+            if (!arrived.Any(x => x.account == st.Account
+                && ((m.MessageId != null && x.message.MessageId == m.MessageId)
+                    || (x.message.FromAddress == m.FromAddress && x.message.Subject == m.Subject && x.message.Date == m.Date))))
                 arrived.Add((st.Account, m));
     }
 
@@ -224,7 +224,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     {
         var items = arrived.ToList();
         if (items.Count == 0) return "Новых писем: " + count;
-        bool multi = items.Select(x => x.acc).Distinct().Count() > 1 || AccountStore.Accounts.Count > 1;
+        bool multi = items.Select(x => x.account).Distinct().Count() > 1 || AccountStore.Accounts.Count > 1;
         if (count == 1 || items.Count == 1)
         {
             var (acc, m) = items[^1];
@@ -232,7 +232,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             if (multi) text += ". Ящик " + acc;
             return count > 1 ? $"Новых писем: {count}. {text}" : text;
         }
-        var senders = items.Select(x => x.m.Sender).Where(x => x.Length > 0).Distinct(StringComparer.CurrentCultureIgnoreCase).ToList();
+        var senders = items.Select(x => x.message.Sender).Where(x => x.Length > 0).Distinct(StringComparer.CurrentCultureIgnoreCase).ToList();
         string who = string.Join(", ", senders.Take(3)) + (senders.Count > 3 ? " и другие" : "");
         return $"Новых писем: {count}. От: {who}";
     }
@@ -294,10 +294,8 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
 
         Ui.Run(this, async () =>
         {
-            string? created = await Mail.CreateFolderAsync(st.Account, name);
-            await RefreshAccountCoreAsync(st);
+            await new cp(this, st, name).RunAsync();
             Sounds.Play(SoundEvent.FolderCreated);
-            Say("Папка создана");
         });
     }
 

@@ -66,7 +66,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
       }
       var trash = st.Folder(FolderKind.Trash);
       bool permanent = !f.IsLocal && (trash == null           // уже в корзине — тогда только насовсем
-         || f.Kind is FolderKind.Trash or FolderKind.Spam);
+         || f.Kind is FolderKind.Trash or FolderKind.Junk);
 
       string text = $"Удалить все сообщения в папке «{f.DisplayName}» ({Format.Letters(count)})?\r\n\r\n" +
          (f.IsLocal ? "Неотправленные письма будут удалены, отправить их уже не получится."
@@ -202,10 +202,10 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
       string cc = "";
       if (all)
       {
-         var known = new HashSet<string>(AddressBook.Parse(to).Select(x => x.net), StringComparer.OrdinalIgnoreCase) { acc.Email };
+         var known = new HashSet<string>(AddressBook.Parse(to).Select(x => x.Email), StringComparer.OrdinalIgnoreCase) { acc.Email };
          cc = string.Join(", ", AddressBook.Parse(c.To + ", " + c.Cc)
-            .Where(x => known.Add(x.net))
-            .Select(x => string.IsNullOrWhiteSpace(x.name) ? x.net : x.name + " <" + x.net + ">"));
+            .Where(x => known.Add(x.Email))
+            .Select(x => string.IsNullOrWhiteSpace(x.Name) ? x.Email : x.Name + " <" + x.Email + ">"));
          }
 
       string sig = SignatureBlock(acc);

@@ -83,9 +83,9 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         TabDropDownMenu.TabRequested = GoToTab;
 
         var layout = new FieldGrid { Padding = new Padding(6) };
-        layout.Add("Почтовые ящики", tree, resize: true);
+        layout.Add("Почтовые ящики", tree, fill: true);
         tree.AccessibleName = "Почтовые ящики";
-        layout.Add("Текст письма", preview, minHeight: 200);
+        layout.Add("Текст письма", preview, height: 200);
         status.Items.Add(statusLabel);
 
         Controls.Add(layout);
@@ -276,16 +276,16 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         {
             // Вкладки строки меню — Файл, Настройки, О программе и Помощь.
             var file = bar.AddTab("Файл");
-            file.Item("Написать новое письмо", Hotkeys.For("main.new"), () => NewMessage());
-            file.Item("Обновить сообщения во всех ящиках", Hotkeys.For("main.refreshAll"), () => RefreshAllAsync(true));
-            file.Item("Обновить текущую папку", Hotkeys.For("main.refreshFolder"), RefreshCurrentFolder);
+            file.Item("Написать новое письмо", Hotkeys.ShortcutText("main.new"), () => NewMessage());
+            file.Item("Обновить сообщения во всех ящиках", Hotkeys.ShortcutText("main.refreshAll"), () => RefreshAllAsync(true));
+            file.Item("Обновить текущую папку", Hotkeys.ShortcutText("main.refreshFolder"), RefreshCurrentFolder);
             file.Separator();
-            file.Item("Поиск писем…", Hotkeys.For("main.search"), OpenSearch);
-            file.Item("Адресная книга…", Hotkeys.For("main.addressBook"), () => AddressBookForm.Show(this, this, null));
+            file.Item("Поиск писем…", Hotkeys.ShortcutText("main.search"), OpenSearch);
+            file.Item("Адресная книга…", Hotkeys.ShortcutText("main.addressBook"), () => AddressBookForm.Show(this, this, null));
             file.Item("Импорт адресной книги из других почтовых программ…", "", ImportAddresses);
             file.Item("Экспорт адресной книги в файл…", "", ExportAddresses);
-            file.Item("Сводка по непрочитанным письмам", Hotkeys.For("main.summary"), SaySummary);
-            file.Item("Отметить все письма в папке прочитанными", Hotkeys.For("main.markFolderRead"), MarkFolderRead);
+            file.Item("Сводка по непрочитанным письмам", Hotkeys.ShortcutText("main.summary"), SaySummary);
+            file.Item("Отметить все письма в папке прочитанными", Hotkeys.ShortcutText("main.markFolderRead"), MarkFolderRead);
             file.Separator();
             file.Item("Выход", "", ExitApp);
 

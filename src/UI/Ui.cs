@@ -90,7 +90,7 @@ public static class Ui
             MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes;
 
     /// <summary>Многострочное поле с вертикальной прокруткой.</summary>
-    public static TextBox MultilineBox(bool readOnly)
+    public static TextBox MultilineBox(bool readOnly = false)
     {
         var box = new TextBox
         {

@@ -169,7 +169,7 @@ public static class RssReader
         var c = new HttpClient(new HttpClientHandler
         {
             UseProxy = useProxy,
-            AutomaticDecompression = DecompressionMethods.All,
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
         })
         {
             Timeout = TimeSpan.FromSeconds(40),

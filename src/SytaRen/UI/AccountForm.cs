@@ -210,10 +210,10 @@ public sealed class AccountForm : BaseForm {
         }
 
         // сервис не выбран (или неизвестный): даем выбрать адрес из списка сайтов, где выпускается пароль приложения
-        var entries = ProviderPresets.PasswordPages.Select(p => p.Name).ToList();
+        var entries = ProviderPresets.PasswordPages.Select(p => p.Title).ToList();
         var picked = ChoiceDialog.Choose(this, "Страница получения пароля", "Почтовый сервис", entries);
         if (picked != null) {
-            MessageView.OpenInBrowser(ProviderPresets.PasswordPages[picked.Value].Address);
+            MessageView.OpenInBrowser(ProviderPresets.PasswordPages[picked.Value].Url);
         }
     }
 

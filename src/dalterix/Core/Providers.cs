@@ -6,4 +6,4 @@ public sealed record ProviderPreset(
     string[] Domains,
     string ImapHost, int ImapPort, SecurityMode ImapSecurity,
     string SmtpHost, int SmtpPort, SecurityMode SmtpSecurity,
-    bool SaveSentCopy);
+    bool SaveSentCopy = false);

@@ -110,7 +110,7 @@ namespace DalteRix.UI
             {
                 int id = bar.nextId++;
                 bar.commands[id] = action;
-                AppendMenuW(popup, MF_STRING, id,
+                AppendMenuW(popup, MF_STRING, (IntPtr)id,
                     string.IsNullOrEmpty(shortcut) ? text : text + "\t" + shortcut);
             }
 
@@ -132,7 +132,7 @@ namespace DalteRix.UI
         {
             var p = CreatePopupMenu();
             popups.Add(p);
-            AppendMenuW(p, MF_STRING, nextId++, title);
+            AppendMenuW(p, MF_STRING, (IntPtr)nextId++, title);
             AppendMenuW(bar, MF_POPUP, p, title);
             openInstead[p] = open;
             titles.Add(title);

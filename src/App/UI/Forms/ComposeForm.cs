@@ -37,7 +37,7 @@ public sealed class ComposeForm : BaseForm
         ("❤️", "Сердце"), ("🔥", "Огонь"), ("🎉", "Праздничная хлопушка"), ("🌹", "Роза")
     };
 
-    public ComposeForm(MainForm main, OutgoingMessage message, bool focusBody)
+    public ComposeForm(MainForm main, OutgoingMessage message, bool focusBody = false)
     {
         this.main = main;
         msg = message;
@@ -376,7 +376,7 @@ public sealed class ComposeForm : BaseForm
         Say("Отправка письма");
         try
         {
-            if (await main.SendMessageAsync(account, msg, this)) { done = true; Close(); }
+            if (await main.SendOutgoingAsync(msg, account, this)) { done = true; Close(); }
         }
         finally
         {

@@ -26,9 +26,9 @@ public sealed class SmartNavigator(MainForm main) : IMessageNavigator
 
 public sealed partial class MainForm : BaseForm, IMessageNavigator
 {
-    private sealed partial class cp
+    private sealed partial class cp(MainForm aob, AccountState st, string name)
     {
-        private async Task RunAsync()
+        internal async Task RunAsync()
         {
             string fullName = await aob.Mail.CreateFolderAsync(st.Account, name);
             await aob.RefreshAccountCoreAsync(st);
@@ -57,7 +57,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         internal bool IsSelected(MessageInfo m) => uids.Contains(m.Uid);
     }
 
-    private async Task<bool> SendOutgoingAsync(OutgoingMessage m, Account acc, IWin32Window owner)
+    internal async Task<bool> SendOutgoingAsync(OutgoingMessage m, Account acc, IWin32Window owner)
     {
         AccountState? s = StateFor(acc);
         try

@@ -37,7 +37,7 @@ public sealed class SearchForm : BaseForm, IMessageNavigator
 		grid.AddWide(server);
 		find = Ui.Button("Найти (&N)", (_, _) => Find());
 		grid.AddWide(Ui.ButtonRow(find));
-		grid.Add("Результаты (&R)", results, grow: true);
+		grid.Add("Результаты (&R)", results, fill: true);
 		var open = Ui.Button("Открыть письмо (&O)", (_, _) => OpenSelected());
 		var close = Ui.Button("Закрыть", (_, _) => Close());
 		grid.AddWide(Ui.ButtonRow(open, close));
@@ -64,7 +64,7 @@ public sealed class SearchForm : BaseForm, IMessageNavigator
 		find.Enabled = false;
 		try
 		{
-			var scopeFolders = scope.SelectedIndex switch
+			IEnumerable<(AccountState State, FolderInfo Folder)> scopeFolders = scope.SelectedIndex switch
 			{
 				0 when context is not null => (IEnumerable<(AccountState State, FolderInfo Folder)>)[(context.State, context.Folder)],
 				1 when context is not null => context.State.Folders.Select(f => (context.State, f)),
@@ -78,7 +78,7 @@ public sealed class SearchForm : BaseForm, IMessageNavigator
 			if (server.Checked && scope.SelectedIndex == 0 && context is not null && !context.Folder.IsLocal)
 			{
 				Say("Поиск на сервере");
-				foreach (var msg in await main.Mail.SearchAsync(context.State.Account, context.Folder.FullName, text))
+				foreach (var msg in await main.Mail.SearchAsync(context.State.Account, context.Folder.FullName, text, 200))
 					if (!local.Any(r => r.Message.Uid == msg.Uid && r.Folder == context.Folder))
 						local.Add(new MessageRef(context.State, context.Folder, context.Folder.Messages.FirstOrDefault(x => x.Uid == msg.Uid) ?? msg));
 			}

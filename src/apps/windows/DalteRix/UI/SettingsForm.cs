@@ -18,7 +18,7 @@ public sealed class SettingsForm : BaseForm
 		MinimizeBox = false;
 
 		var grid = new FieldGrid();
-		grid.Add("Разделы настроек", tree, grow: true);
+		grid.Add("Разделы настроек", tree, fill: true);
 		var close = Ui.Button("Закрыть", (_, _) => Close());
 		grid.AddWide(Ui.ButtonRow(close));
 		Controls.Add(grid);
@@ -137,7 +137,7 @@ public sealed class SettingsForm : BaseForm
 		return true;
 	}
 
-	public static void Open(MainForm main, SettingsSection? section)
+	public static void Open(MainForm main, SettingsSection? section = null)
 	{
 		using var form = new SettingsForm(main, section);
 		form.ShowDialog(main);
