@@ -94,7 +94,7 @@ public static class HtmlToText
 			Match m = null;
 			for (Match candidate = Hidden.Match(html, pos); candidate.Success; candidate = candidate.NextMatch())
 			{
-				if (IsHiddenStyle(candidate.Groups[2].Value))
+				if (IsHiddenStyle(candidate.Groups[2].Value.Trim('"', '\'')))
 				{
 					m = candidate;
 					break;
