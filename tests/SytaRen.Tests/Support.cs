@@ -1,0 +1,160 @@
+using DalteRix.Core;
+using DalteRix.UI;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Net.Smtp;
+using MailKit.Search;
+using MailKit.Security;
+using MimeKit;
+
+namespace DalteRix.Tests;
+
+[CollectionDefinition("serial", DisableParallelization = true)]
+public sealed class SerialCollection;
+
+/// <summary>
+/// Shared test support: the account of the local mail servers (scripts/mailservers.sh), fresh stores,
+/// delivery of a message, and one UI thread with a WinForms message loop for windows.
+/// </summary>
+public static class TestEnv
+{
+    public const string Email = "user@example.test";
+    public const string Password = "secret";
+
+    /// <summary>The machine of the local servers: a setting, not an address in the code.</summary>
+    public static string Host => Environment.GetEnvironmentVariable("SYTAREN_MAIL_HOST") is { Length: > 0 } h ? h : "localhost";
+
+    /// <summary>An account for the local servers, added to the store and saved.</summary>
+    public static Account NewAccount()
+    {
+        var a = new Account
+        {
+            Email = Email, DisplayName = "Тест", Password = Password,
+            ImapHost = Host, ImapPort = 1143, ImapSecurity = SecurityMode.None,
+            SmtpHost = Host, SmtpPort = 1587, SmtpSecurity = SecurityMode.None,
+        };
+        AccountStore.Accounts.Add(a);
+        AccountStore.Save();
+        return a;
+    }
+
+    /// <summary>Empties the data folder's stores and loads them again, as on a first run.</summary>
+    public static void ResetStores()
+    {
+        AppPaths.EnsureFolders();
+        foreach (var file in new[] { AppPaths.SettingsFile, AppPaths.AccountsFile, AppPaths.AddressBookFile,
+                     Path.Combine(AppPaths.Data, "rss.json"), Path.Combine(AppPaths.Data, "senderfolders.json") })
+            if (File.Exists(file)) File.Delete(file);
+        foreach (var dir in new[] { AppPaths.Cache, AppPaths.Outbox, AppPaths.Attachments })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        AppPaths.EnsureFolders();
+        BundledFiles.Install();
+        AppSettings.Load();
+        Sounds.AssignDefaults(AppSettings.Current);
+        AppSettings.Current.CheckIntervalMinutes = 0;
+        AppSettings.Current.AutoCheckUpdates = false;
+        AppSettings.Current.Save();
+        AccountStore.Load();
+        AddressBook.Load();
+        RssStore.Load();
+        SenderFolders.Load();
+    }
+
+    /// <summary>Sends a message to the test account through the local submission server and waits until INBOX holds it.</summary>
+    public static void Deliver(string subject, string body = "text", string? from = null, Action<BodyBuilder>? build = null)
+    {
+        var msg = new MimeMessage();
+        msg.From.Add(MailboxAddress.Parse(from ?? Email));
+        msg.To.Add(MailboxAddress.Parse(Email));
+        msg.Subject = subject;
+        var b = new BodyBuilder { TextBody = body };
+        build?.Invoke(b);
+        msg.Body = b.ToMessageBody();
+        using (var smtp = new SmtpClient())
+        {
+            smtp.Connect(Host, 1587, SecureSocketOptions.None);
+            smtp.Authenticate(Email, Password);
+            smtp.Send(msg);
+            smtp.Disconnect(true);
+        }
+        using var imap = new ImapClient();
+        imap.Connect(Host, 1143, SecureSocketOptions.None);
+        imap.Authenticate(Email, Password);
+        imap.Inbox.Open(FolderAccess.ReadOnly);
+        for (var i = 0; i < 100 && imap.Inbox.Search(SearchQuery.SubjectContains(subject)).Count == 0; i++)
+        {
+            Thread.Sleep(100);
+            imap.Inbox.Check();
+        }
+        imap.Disconnect(true);
+    }
+
+    private static readonly Lazy<SynchronizationContext> UiContext = new(() =>
+    {
+        SynchronizationContext? ctx = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            ctx = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(ctx);
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return ctx!;
+    });
+
+    /// <summary>Runs body on the one UI thread (await continues there); closes the windows it left open; rethrows failures.</summary>
+    public static void RunUi(Func<Task> body, int seconds = 120)
+    {
+        var done = new TaskCompletionSource<bool>();
+        UiContext.Value.Post(async _ =>
+        {
+            Exception? error = null;
+            try { await body(); }
+            catch (Exception ex) { error = ex; }
+            foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+                try { f.Dispose(); } catch { }
+            if (error is null) done.SetResult(true); else done.SetException(error);
+        }, null);
+        if (!done.Task.Wait(TimeSpan.FromSeconds(seconds)) && !done.Task.IsFaulted)
+            throw new TimeoutException($"UI body did not finish in {seconds} s");
+        done.Task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Waits (letting the UI thread run) until cond holds; false on timeout.</summary>
+    public static async Task<bool> Until(Func<bool> cond, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!cond())
+        {
+            if (DateTime.UtcNow > end) return false;
+            await Task.Delay(100);
+        }
+        return true;
+    }
+
+    /// <summary>The main window as Program.Main builds it, on the stores as they are in memory; call inside RunUi.</summary>
+    public static MainForm NewMainForm()
+    {
+        BundledFiles.Install();
+        Sounds.AssignDefaults(AppSettings.Current);
+        var form = new MainForm(false);
+        _ = form.Handle;
+        return form;
+    }
+
+    private static IEnumerable<string> SpeechLogs =>
+        new[] { AppPaths.Data, AppPaths.Base }.Select(d => Path.Combine(d, "speech.log"));
+
+    /// <summary>What the stand-in screen reader was given to speak, a line per text.</summary>
+    public static List<string> Spoken() =>
+        SpeechLogs.Where(File.Exists).SelectMany(File.ReadAllLines).ToList();
+
+    public static void ClearSpoken()
+    {
+        foreach (var f in SpeechLogs.Where(File.Exists)) File.Delete(f);
+    }
+}
