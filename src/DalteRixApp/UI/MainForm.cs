@@ -7,7 +7,7 @@ namespace DalteRix.UI;
 public sealed partial class MainForm : BaseForm, IMessageNavigator
 {
     /// <summary>В корзинах включённых ящиков, где очистка при выходе включена, помечает письма к удалению (сервер и кэш). В папки не перемещаем.</summary>
-    void EmptyTrashesOnExit()
+    public void EmptyTrashesOnExit()
     {
         bool protect = AppSettings.Current.ProtectFlagged;
 
