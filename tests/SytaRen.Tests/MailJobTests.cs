@@ -49,7 +49,7 @@ public sealed class MailJobTests : IDisposable
 
     /// <summary>A field or button of a window by the name the screen reader hears.</summary>
     private static T Field<T>(Control root, string name) where T : Control =>
-        All(root).OfType<T>().First(c => c.AccessibleName == name || c.Text == name);
+        All(root).OfType<T>().First(c => c.AccessibleName == name);
 
     private static TreeView TreeOf(MainForm main) => All(main).OfType<TreeView>().Single();
 
@@ -133,7 +133,7 @@ public sealed class MailJobTests : IDisposable
     /// <summary>
     /// Answers the modal windows a job opens, as the user would: «Да» to a question and OK to a message
     /// (their texts kept in Shown), the named row of a choice, a text typed into an input, a key pressed
-    /// into the hotkey capture.
+    /// into the hotkey capture. Under Mono a message box is a Form too; its text is in its field msgbox_text.
     /// </summary>
     private sealed class Dialogs : IDisposable
     {
