@@ -1,0 +1,103 @@
+using System.Reflection;
+using System.Text;
+using DalteRix.Core;
+using DalteRix.UI;
+
+namespace DalteRix.Tests;
+
+/// <summary>Окно письма над письмами локальных серверов.</summary>
+[Collection("serial")]
+public sealed class MessageWindowTests
+{
+    [Fact]
+    public void OpensMessageWithHeadersTextAndAttachment()
+    {
+        TestEnv.ResetStores();
+        TestEnv.NewAccount();
+        var subject = "Окно письма " + Guid.NewGuid();
+        TestEnv.Deliver(subject, "Первая строка письма\nвторая строка",
+            build: b => b.Attachments.Add("заметка.txt", Encoding.UTF8.GetBytes("вложение")));
+
+        TestEnv.RunUi(async () =>
+        {
+            var main = TestEnv.NewMainForm();
+            var r = await InboxRef(main, subject);
+            Assert.False(r.Message.Seen);
+
+            main.OpenMessage(r, main);
+            var form = Application.OpenForms.OfType<MessageForm>().Single();
+            var info = Field<ListBox>(form, "Сведения о письме");
+            Assert.True(await TestEnv.Until(() => info.Items.Count > 0));
+
+            Assert.Equal(subject + " — Почта alvemex", form.Text);
+            var lines = info.Items.Cast<string>().ToList();
+            Assert.Equal("От: " + TestEnv.Email, lines[0]);
+            Assert.Equal("Кому: " + TestEnv.Email, lines[1]);
+            Assert.Equal("Тема: " + subject, lines[2]);
+            Assert.StartsWith("Дата: ", lines[3]);
+            Assert.Contains("Первая строка письма", Field<MessageView>(form, "Текст письма").Text);
+            Assert.StartsWith("заметка.txt, ", (string)Field<ListBox>(form, "Вложения").Items[0]);
+            // при MarkReadOnOpen письмо отмечается прочитанным
+            Assert.True(await TestEnv.Until(() => r.Message.Seen));
+        });
+    }
+
+    [Fact]
+    public void NextAndPreviousStopAtTheEndsOfTheFolder()
+    {
+        TestEnv.ResetStores();
+        TestEnv.NewAccount();
+        var id = Guid.NewGuid();
+        TestEnv.Deliver("Соседнее письмо 1 " + id);
+        TestEnv.Deliver("Соседнее письмо 2 " + id);
+
+        TestEnv.RunUi(async () =>
+        {
+            var main = TestEnv.NewMainForm();
+            var first = await InboxRef(main, "Соседнее письмо 2 " + id);
+            while (main.Neighbor(first, -1) is { } p) first = p;
+            var second = main.Neighbor(first, 1)!;
+
+            TestEnv.ClearSpoken();
+            main.OpenMessage(first, main);
+            var form = Application.OpenForms.OfType<MessageForm>().Single();
+            Press(form, "msg.prev");
+            Assert.Contains("Это первое письмо", TestEnv.Spoken());
+            Assert.Equal(first.Message.SubjectText + " — Почта alvemex", form.Text);
+            Press(form, "msg.next");
+            Assert.Equal(second.Message.SubjectText + " — Почта alvemex", form.Text);
+            Press(form, "msg.prev");
+            Assert.Equal(first.Message.SubjectText + " — Почта alvemex", form.Text);
+            form.Close();
+
+            var last = second;
+            while (main.Neighbor(last, 1) is { } n) last = n;
+            main.OpenMessage(last, main);
+            form = Application.OpenForms.OfType<MessageForm>().Single();
+            Press(form, "msg.next");
+            Assert.Contains("Это последнее письмо", TestEnv.Spoken());
+            Assert.Equal(last.Message.SubjectText + " — Почта alvemex", form.Text);
+        });
+    }
+
+    /// <summary>Письмо из INBOX после проверки почты главным окном.</summary>
+    private static async Task<MessageRef> InboxRef(MainForm main, string subject)
+    {
+        await main.RefreshAllAsync(false);
+        var st = main.States.Single();
+        var inbox = st.Folder(FolderKind.Inbox)!;
+        return new MessageRef(st, inbox, inbox.Messages.Single(m => m.Subject == subject));
+    }
+
+    /// <summary>Клавиша действия окна, как её нажимает пользователь.</summary>
+    private static void Press(Form form, string action) =>
+        typeof(Form).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(form, new object[] { new Message(), Hotkeys.Get(action) });
+
+    /// <summary>Поле окна по его имени для доступности (подписи в FieldGrid).</summary>
+    private static T Field<T>(Control root, string name) where T : Control =>
+        All(root).OfType<T>().Single(c => c.AccessibleName == name);
+
+    private static IEnumerable<Control> All(Control c) =>
+        c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+}
