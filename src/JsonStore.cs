@@ -6,7 +6,7 @@ namespace DalteRix.Core;
 /// <summary>Чтение и запись настроек в файлы JSON.</summary>
 public static class JsonStore
 {
-	private static readonly JsonSerializerOptions Options = new()
+	internal static readonly JsonSerializerOptions Options = new()
 	{
 		WriteIndented = true,
 		// кириллица пишется как есть, без экранирования в \uXXXX.

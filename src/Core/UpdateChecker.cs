@@ -101,7 +101,7 @@ public static class Updater
     /// Разбор заметок к обновлению: в файле может быть Windows-1251 или UTF-8 с меткой BOM.
     /// Сначала строгий UTF-8, дальше Windows-1251 с учетом кодовых страниц.
     /// </summary>
-    private static string DecodeText(byte[] bytes)
+    internal static string DecodeText(byte[] bytes)
     {
         try
         {
