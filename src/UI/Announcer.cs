@@ -49,14 +49,17 @@ public static class Announcer
             if (form is null || form.IsDisposed || !form.IsHandleCreated) return;
             // Уведомление поднимаем от скрытой подписи формы, если она есть, иначе — от самой формы.
             var label = form.Controls.ContainsKey(LabelName) ? form.Controls[LabelName] as Label : null;
-            (label?.IsHandleCreated == true ? (Control)label : form)
-                .AccessibilityObject.RaiseAutomationNotification(
-                    AutomationNotificationKind.Other,
-                    AutomationNotificationProcessing.ImportantMostRecent,
-                    text);
+            Notify(label?.IsHandleCreated == true ? (Control)label : form, text);
         }
         catch (Exception ex) { Log.Error("Озвучивание", ex); }
     }
+
+    // Отдельным методом: в Windows Forms под Mono этого члена нет, а вызов разрешается при первом запуске метода.
+    static void Notify(Control control, string text) =>
+        control.AccessibilityObject.RaiseAutomationNotification(
+            AutomationNotificationKind.Other,
+            AutomationNotificationProcessing.ImportantMostRecent,
+            text);
 
     /// <summary>
     /// Озвучивает только через NVDA Controller, независимо от активного окна;
