@@ -1,7 +1,8 @@
 // Stand-in for the WinRT sound device (Windows.Media.Playback.MediaPlayer and
 // Windows.Media.Core.MediaSource), which net48 under Mono cannot load. Only the members
 // Sounds.cs calls: a .wav file is played through System.Media.SoundPlayer, then MediaEnded
-// is raised; anything else raises MediaFailed with the reason.
+// is raised; anything else (another format, no sound device under Mono) raises MediaFailed
+// with the reason.
 using System.Media;
 
 namespace Windows.Media.Core
@@ -49,6 +50,9 @@ namespace Windows.Media.Playback
                 {
                     if (!path.EndsWith(".wav", StringComparison.OrdinalIgnoreCase))
                         throw new NotSupportedException("формат не поддерживается: " + Path.GetExtension(path));
+                    // Без звуковой карты SoundPlayer под Mono не возвращается из PlaySync.
+                    if (Environment.OSVersion.Platform == PlatformID.Unix && !Directory.Exists("/dev/snd"))
+                        throw new PlatformNotSupportedException("нет звукового устройства");
                     using var player = new SoundPlayer(path);
                     player.PlaySync();
                 }
