@@ -110,6 +110,9 @@ public sealed partial class MainForm
     private static string MessageNodeText(AccountState st, FolderInfo f, MessageInfo m)
     {
         var s = AppSettings.Current;
+        // Строка хранит письмо, с которым её создали, а синхронизация заменяет письма папки
+        // новыми с теми же UID: текст строится по тому, что в папке сейчас.
+        m = Resolve(new MessageRef(st, f, m));
         string who = ShowsRecipient(f) ? m.To : m.Sender;
         if (who.Length == 0) who = ShowsRecipient(f) ? "(без получателя)" : "(без отправителя)";
         var parts = new List<string>();
@@ -130,6 +133,7 @@ public sealed partial class MainForm
     private string ThreadNodeText(AccountState st, FolderInfo f, List<MessageInfo> messages)
     {
         var s = AppSettings.Current;
+        messages = messages.Select(m => Resolve(new MessageRef(st, f, m))).ToList();
         var last = messages[^1];
         string who = string.Join(", ", messages.Select(m => ShowsRecipient(f) ? m.To : m.Sender)
             .Where(x => x.Length > 0).Distinct(StringComparer.CurrentCultureIgnoreCase).Take(3));

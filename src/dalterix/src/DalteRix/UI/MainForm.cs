@@ -184,7 +184,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         tree.SelectedNode = node;
     }
 
-    private MessageInfo Resolve(MessageRef r) =>
+    private static MessageInfo Resolve(MessageRef r) =>
         r.Folder.Messages.FirstOrDefault(m => m.Uid == r.Message.Uid && m.OutboxId == r.Message.OutboxId)
         ?? r.Message;
 
