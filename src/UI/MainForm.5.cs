@@ -223,9 +223,9 @@ public sealed partial class MainForm
         tree.SelectedNode = restore;
     }
 
-    /// <summary>От чего зависят строки папки: набор писем и их отметки; пока папка не загружена — и это.</summary>
-    private string Signature(FolderInfo f) => f.HasBaseline + "|" + string.Join(",", f.Messages.Select(m =>
-        KeyOf(m) + m.OutboxId + (m.Seen ? "s" : "") + (m.Flagged ? "f" : "") + (m.Answered ? "a" : "")));
+    /// <summary>От чего зависят строки папки: набор писем (отметки меняют лишь тексты строк)
+    /// и то, загружена ли папка.</summary>
+    private string Signature(FolderInfo f) => f.HasBaseline + "|" + string.Join(",", f.Messages.Select(m => KeyOf(m) + m.OutboxId));
 
     /// <summary>Имя строки письма в папке; U возвращает из него UID.</summary>
     private static string KeyOf(MessageInfo m) => "m:" + m.Uid;
