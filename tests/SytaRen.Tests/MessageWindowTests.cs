@@ -15,8 +15,8 @@ public sealed class MessageWindowTests
         TestEnv.ResetStores();
         TestEnv.NewAccount();
         var subject = "Окно письма " + Guid.NewGuid();
-        TestEnv.Deliver(subject, "Первая строка письма\nвторая строка",
-            build: b => b.Attachments.Add("заметка.txt", Encoding.UTF8.GetBytes("вложение")));
+        TestEnv.Deliver(subject, "Первая строка письма\nвторая строка", "Отправитель <sender@example.test>",
+            build: b => b.Attachments.Add("данные.bin", Encoding.UTF8.GetBytes("вложение")));
 
         TestEnv.RunUi(async () =>
         {
@@ -31,12 +31,12 @@ public sealed class MessageWindowTests
 
             Assert.Equal(subject + " — Почта alvemex", form.Text);
             var lines = info.Items.Cast<string>().ToList();
-            Assert.Equal("От: " + TestEnv.Email, lines[0]);
+            Assert.Equal("От: Отправитель <sender@example.test>", lines[0]);
             Assert.Equal("Кому: " + TestEnv.Email, lines[1]);
             Assert.Equal("Тема: " + subject, lines[2]);
             Assert.StartsWith("Дата: ", lines[3]);
             Assert.Contains("Первая строка письма", Field<MessageView>(form, "Текст письма").Text);
-            Assert.StartsWith("заметка.txt, ", (string)Field<ListBox>(form, "Вложения").Items[0]);
+            Assert.StartsWith("данные.bin, ", (string)Field<ListBox>(form, "Вложения").Items[0]);
             // при MarkReadOnOpen письмо отмечается прочитанным
             Assert.True(await TestEnv.Until(() => r.Message.Seen));
         });
@@ -47,6 +47,7 @@ public sealed class MessageWindowTests
     {
         TestEnv.ResetStores();
         TestEnv.NewAccount();
+        AppSettings.Current.AutoMaxSizeMb = 0;   // вложения чужих писем не качаются в фоне после теста
         var id = Guid.NewGuid();
         TestEnv.Deliver("Соседнее письмо 1 " + id);
         TestEnv.Deliver("Соседнее письмо 2 " + id);
@@ -61,22 +62,24 @@ public sealed class MessageWindowTests
             TestEnv.ClearSpoken();
             main.OpenMessage(first, main);
             var form = Application.OpenForms.OfType<MessageForm>().Single();
+            Assert.True(await Shows(form, first));
             Press(form, "msg.prev");
             Assert.Contains("Это первое письмо", TestEnv.Spoken());
-            Assert.Equal(first.Message.SubjectText + " — Почта alvemex", form.Text);
+            Assert.True(await Shows(form, first));
             Press(form, "msg.next");
-            Assert.Equal(second.Message.SubjectText + " — Почта alvemex", form.Text);
+            Assert.True(await Shows(form, second));
             Press(form, "msg.prev");
-            Assert.Equal(first.Message.SubjectText + " — Почта alvemex", form.Text);
+            Assert.True(await Shows(form, first));
             form.Close();
 
             var last = second;
             while (main.Neighbor(last, 1) is { } n) last = n;
             main.OpenMessage(last, main);
             form = Application.OpenForms.OfType<MessageForm>().Single();
+            Assert.True(await Shows(form, last));
             Press(form, "msg.next");
             Assert.Contains("Это последнее письмо", TestEnv.Spoken());
-            Assert.Equal(last.Message.SubjectText + " — Почта alvemex", form.Text);
+            Assert.True(await Shows(form, last));
         });
     }
 
@@ -88,6 +91,11 @@ public sealed class MessageWindowTests
         var inbox = st.Folder(FolderKind.Inbox)!;
         return new MessageRef(st, inbox, inbox.Messages.Single(m => m.Subject == subject));
     }
+
+    /// <summary>Окно показывает это письмо: его тема в заголовке окна и в сведениях.</summary>
+    private static Task<bool> Shows(MessageForm form, MessageRef r) =>
+        TestEnv.Until(() => form.Text == r.Message.SubjectText + " — Почта alvemex"
+            && Field<ListBox>(form, "Сведения о письме").Items.Contains("Тема: " + r.Message.SubjectText));
 
     /// <summary>Клавиша действия окна, как её нажимает пользователь.</summary>
     private static void Press(Form form, string action) =>
