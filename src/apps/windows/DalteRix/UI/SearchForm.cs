@@ -78,7 +78,7 @@ public sealed class SearchForm : BaseForm, IMessageNavigator
 			if (server.Checked && scope.SelectedIndex == 0 && context is not null && !context.Folder.IsLocal)
 			{
 				Say("Поиск на сервере");
-				foreach (var msg in await main.Mail.SearchAsync(context.State.Account, context.Folder.FullName, text, 200))
+				foreach (var msg in await main.Mail.SearchAsync(context.State.Account, context.Folder.FullName, text, AppSettings.Current.MessagesPerFolder))
 					if (!local.Any(r => r.Message.Uid == msg.Uid && r.Folder == context.Folder))
 						local.Add(new MessageRef(context.State, context.Folder, context.Folder.Messages.FirstOrDefault(x => x.Uid == msg.Uid) ?? msg));
 			}
