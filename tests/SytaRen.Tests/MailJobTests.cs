@@ -236,7 +236,7 @@ public sealed class MailJobTests : IDisposable
     {
         var a = NewAccount();
         string subject = Unique("Вопрос");
-        var original = Letter(subject, text: "Строка 1\nСтрока 2");
+        var original = Letter(subject);
         original.To.Add(MailboxAddress.Parse("Коллега <colleague@example.test>"));
         original.Cc.Add(MailboxAddress.Parse("third@example.test"));
         original.References.Add("earlier@example.test");
