@@ -37,6 +37,7 @@ listen = 127.0.0.1
 ssl = no
 disable_plaintext_auth = no
 auth_mechanisms = plain login
+auth_failure_delay = 0
 mail_location = maildir:$DIR/mail/%u
 mail_uid = mail
 mail_gid = mail
@@ -52,6 +53,9 @@ passdb {
 userdb {
   driver = static
   args = uid=mail gid=mail home=$DIR/mail/%u
+}
+protocol imap {
+  mail_max_userip_connections = 100
 }
 service imap-login {
   inet_listener imap {

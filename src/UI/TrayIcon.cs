@@ -186,7 +186,8 @@ public sealed class TrayIcon : IDisposable
     {
         Remove();
         visible = false;
-        window.DestroyHandle();
+        try { window.DestroyHandle(); }
+        catch (InvalidCastException) { /* Mono: X11-драйвер не умеет уничтожать окно без элемента управления */ }
     }
 
     sealed class Window : NativeWindow

@@ -116,7 +116,7 @@ public static class TestEnv
             try { await body(); }
             catch (Exception ex) { error = ex; }
             foreach (var f in Application.OpenForms.Cast<Form>().ToList())
-                try { f.Dispose(); } catch { }
+                try { f.Dispose(); if (f is MainForm m) m.Mail.Dispose(); } catch { }
             if (error is null) done.SetResult(true); else done.SetException(error);
         }, null);
         if (!done.Task.Wait(TimeSpan.FromSeconds(seconds)) && !done.Task.IsFaulted)
