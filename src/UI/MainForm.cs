@@ -92,16 +92,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         Controls.Add(status);
         Ui.AutoTabOrder(layout);
 
-        preview.OpenLink = url =>
-        {
-            // Внутренняя ссылка mailto: открывает готовое окно письма.
-            if (url.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase))
-            {
-                NewMessage(url[7..].Split('?')[0], SelectedSingle()?.State.Account);
-                return;
-            }
-            MessageView.OpenInBrowser(url);
-        };
+        preview.OpenLink = url => OpenLink(url, SelectedSingle()?.State.Account);
         tree.AfterSelect += (_, _) =>
         {
             // Если выбрано другое письмо, показанный текст прошлого письма сбрасывается.
@@ -152,6 +143,18 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         BuildTree();
         SetStatus("Готово");
         Shown += MainForm_Shown;
+    }
+
+    /// <summary>Ссылка из текста письма: mailto: открывает окно нового письма от этого ящика, прочие — браузер.</summary>
+    internal void OpenLink(string url, Account? account)
+    {
+        // Внутренняя ссылка mailto: открывает готовое окно письма.
+        if (url.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase))
+        {
+            NewMessage(url[7..].Split('?')[0], account);
+            return;
+        }
+        MessageView.OpenInBrowser(url);
     }
 
     private async void MainForm_Shown(object? sender, EventArgs e)

@@ -60,7 +60,7 @@ public sealed class MessageForm : BaseForm
         menu.Items.Add("Удалить адрес из адресной книги", null, (_, _) => RemoveAddress());
         text.ContextMenuStrip = menu;
         Menus.FocusFirstOnOpen(menu);
-        text.OpenLink = OpenLink;
+        text.OpenLink = url => main.OpenLink(url, this.r.State.Account);
 
         // Enter или двойной щелчок на вложении открывает его.
         attachments.KeyDown += (_, e) =>
@@ -175,14 +175,6 @@ public sealed class MessageForm : BaseForm
         if (content is { } c) Ui.Run(this, () => main.ForwardAsync(r, c, this));
     }
 
-    private void OpenLink(string url)
-    {
-        // Ссылка mailto: открывает окно нового письма, как и в главном окне.
-        if (url.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase))
-            main.NewMessage(url[7..].Split('?')[0], r.State.Account);
-        else MessageView.OpenInBrowser(url);
-    }
-
     private void ShowLinks()
     {
         if (content == null) return;
@@ -190,7 +182,7 @@ public sealed class MessageForm : BaseForm
         var links = content.Links;
         var pick = ChoiceDialog.Choose(this, "Ссылки в письме", "Ссылки",
             links.Select(l => l.Text.Length > 0 && l.Text != l.Url ? l.Text + " — " + l.Url : l.Url).ToList());
-        if (pick != null) OpenLink(links[pick.Value].Url);
+        if (pick != null) main.OpenLink(links[pick.Value].Url, r.State.Account);
     }
 
     private void Find()
