@@ -9,6 +9,7 @@
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include "../utf16.h"
 
 typedef struct { int cbData; unsigned char *pbData; } DataBlob;
 
@@ -52,20 +53,7 @@ intptr_t GetModuleHandle(const uint16_t *name) { return 0; }
 
 void *LoadLibraryW(const uint16_t *path)
 {
-    /* UTF-16 path to UTF-8 for dlopen. */
-    size_t n = 0;
-    while (path[n]) n++;
-    char *utf8 = malloc(n * 4 + 1), *o = utf8;
-    for (size_t i = 0; i < n; i++)
-    {
-        uint32_t c = path[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n) c = 0x10000 + ((c - 0xD800) << 10) + (path[++i] - 0xDC00);
-        if (c < 0x80) *o++ = c;
-        else if (c < 0x800) { *o++ = 0xC0 | c >> 6; *o++ = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { *o++ = 0xE0 | c >> 12; *o++ = 0x80 | (c >> 6 & 0x3F); *o++ = 0x80 | (c & 0x3F); }
-        else { *o++ = 0xF0 | c >> 18; *o++ = 0x80 | (c >> 12 & 0x3F); *o++ = 0x80 | (c >> 6 & 0x3F); *o++ = 0x80 | (c & 0x3F); }
-    }
-    *o = 0;
+    char *utf8 = utf16_to_utf8(path, 0, NULL);
     void *h = dlopen(utf8, RTLD_NOW);
     free(utf8);
     return h;
