@@ -6,28 +6,14 @@ using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Security;
 using MimeKit;
+using static DalteRix.Tests.TestEnv;
 
 namespace DalteRix.Tests;
 
 /// <summary>One short test per mail job, through MainForm and its windows, on the local servers' account.</summary>
 [Collection("serial")]
-public sealed class MailJobTests : IDisposable
+public sealed class MailJobTests
 {
-    private readonly List<MainForm> windows = [];
-
-    // The server allows a user 10 connections: each test's main window gives its own back.
-    public void Dispose()
-    {
-        foreach (var main in windows) main.Mail.Dispose();
-    }
-
-    private MainForm NewMainForm()
-    {
-        var main = TestEnv.NewMainForm();
-        windows.Add(main);
-        return main;
-    }
-
     private static string Unique(string what) => what + " " + Guid.NewGuid().ToString("N")[..8];
 
     private static Account NewAccount()
@@ -43,15 +29,6 @@ public sealed class MailJobTests : IDisposable
         await main.RefreshAllAsync(false);
         return main;
     }
-
-    private static IEnumerable<Control> All(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
-    /// <summary>A field or button of a window by the name the screen reader hears.</summary>
-    private static T Field<T>(Control root, string name) where T : Control =>
-        All(root).OfType<T>().First(c => c.AccessibleName == name);
-
-    private static TreeView TreeOf(MainForm main) => All(main).OfType<TreeView>().Single();
 
     private static IEnumerable<TreeNode> Rows(TreeNode node) =>
         node.Nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Rows(n)));

@@ -1,14 +1,12 @@
 using DalteRix.Core;
 using DalteRix.UI;
+using static DalteRix.Tests.TestEnv;
 
 namespace DalteRix.Tests;
 
 [Collection("serial")]
 public sealed class MainWindowTests
 {
-    static TreeView TreeOf(Control root) =>
-        root.Controls.Cast<Control>().Select(c => c as TreeView ?? (c.HasChildren ? TreeOf(c) : null)).FirstOrDefault(t => t != null)!;
-
     static TreeNode Child(TreeNodeCollection nodes, string name) => nodes.Find(name, false).Single();
 
     static List<string> Texts(TreeNode node) => node.Nodes.Cast<TreeNode>().Select(n => n.Text).ToList();

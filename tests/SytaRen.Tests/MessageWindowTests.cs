@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Text;
 using DalteRix.Core;
 using DalteRix.UI;
+using static DalteRix.Tests.TestEnv;
 
 namespace DalteRix.Tests;
 
@@ -101,11 +102,4 @@ public sealed class MessageWindowTests
     private static void Press(Form form, string action) =>
         typeof(Form).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(form, new object[] { new Message(), Hotkeys.Get(action) });
-
-    /// <summary>Поле окна по его имени для доступности (подписи в FieldGrid).</summary>
-    private static T Field<T>(Control root, string name) where T : Control =>
-        All(root).OfType<T>().Single(c => c.AccessibleName == name);
-
-    private static IEnumerable<Control> All(Control c) =>
-        c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 }

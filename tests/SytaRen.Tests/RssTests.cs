@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using DalteRix.Core;
 using DalteRix.UI;
+using static DalteRix.Tests.TestEnv;
 
 namespace DalteRix.Tests;
 
@@ -71,7 +72,6 @@ public sealed class RssTests
     private static object? Call(MainForm form, string name, params object[] args) =>
         typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
 
-    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
     /// <summary>«Добавить ленту» отвечает на окно адреса так, как ответил бы пользователь.</summary>
     private static Task<bool> AddFeed(MainForm form, string url)

@@ -1,5 +1,6 @@
 using DalteRix.Core;
 using DalteRix.UI;
+using static DalteRix.Tests.TestEnv;
 
 namespace DalteRix.Tests;
 
@@ -24,6 +25,4 @@ public class StartTests
             return Task.CompletedTask;
         });
     }
-
-    static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 }

@@ -115,8 +115,9 @@ public static class TestEnv
             Exception? error = null;
             try { await body(); }
             catch (Exception ex) { error = ex; }
-            foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+            foreach (var f in Application.OpenForms.Cast<Form>().Concat(mainForms).Distinct().ToList())
                 try { f.Dispose(); if (f is MainForm m) m.Mail.Dispose(); } catch { }
+            mainForms.Clear();
             if (error is null) done.SetResult(true); else done.SetException(error);
         }, null);
         if (!done.Task.Wait(TimeSpan.FromSeconds(seconds)) && !done.Task.IsFaulted)
@@ -136,15 +137,29 @@ public static class TestEnv
         return true;
     }
 
-    /// <summary>The main window as Program.Main builds it, on the stores as they are in memory; call inside RunUi.</summary>
+    private static readonly List<MainForm> mainForms = [];
+
+    /// <summary>The main window as Program.Main builds it, on the stores as they are in memory; call inside RunUi,
+    /// which closes it and its mail connections at the end.</summary>
     public static MainForm NewMainForm()
     {
         BundledFiles.Install();
         Sounds.AssignDefaults(AppSettings.Current);
         var form = new MainForm(false);
         _ = form.Handle;
+        mainForms.Add(form);
         return form;
     }
+
+    /// <summary>A window's controls, nested ones included.</summary>
+    public static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+
+    /// <summary>A field or button of a window by the name the screen reader hears.</summary>
+    public static T Field<T>(Control root, string name) where T : Control =>
+        All(root).OfType<T>().Single(c => c.AccessibleName == name);
+
+    public static TreeView TreeOf(Control root) => All(root).OfType<TreeView>().Single();
 
     private static IEnumerable<string> SpeechLogs =>
         new[] { AppPaths.Data, AppPaths.Base }.Select(d => Path.Combine(d, "speech.log"));
