@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using DalteRix.Core;
+using DalteRix.Mail;
 using HotkeyScope = DalteRix.Core.HotkeyScope;
 
 namespace DalteRix.UI;
@@ -200,7 +201,11 @@ public sealed class SettingsModel
 
         Toggle(system, "Сворачивать в трей при нажатии Alt+F4", () => S.TrayOnClose, v => S.TrayOnClose = v);
         Toggle(system, "Запускать вместе с Windows", () => S.RunAtStartup, v => S.RunAtStartup = v);
-        Command(system, "Открыть папку с сертификатами", () => OpenFolder(AppPaths.Certificates));
+        Command(system, "Открыть папку с сертификатами", () =>
+        {
+            CertificateValidator.Reload();
+            OpenFolder(AppPaths.Certificates);
+        });
         Command(system, "Сделать почтовой программой по умолчанию", () =>
         {
             try

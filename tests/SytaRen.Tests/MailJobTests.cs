@@ -49,7 +49,7 @@ public sealed class MailJobTests
     }
 
     /// <summary>Picks an item of the tree's context menu on a row, as the menu key does.</summary>
-    private static void Menu(MainForm main, TreeNode row, string item)
+    private static void Menu(MainForm main, TreeNode row, string item, string? sub = null)
     {
         var tree = TreeOf(main);
         tree.SelectedNode = row;
@@ -57,6 +57,7 @@ public sealed class MailJobTests
         menu.Show(tree, Point.Empty);
         var pick = menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == item);
         menu.Close();
+        if (sub != null) pick = pick.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == sub);
         pick.PerformClick();
     }
 
@@ -444,7 +445,8 @@ public sealed class MailJobTests
             var main = NewMainForm();
             var smart = TreeOf(main).Nodes["smart"];
             var sf = AppSettings.Current.SmartFolder;
-            // An open smart folder keeps what it shows: the user reopens it after a change.
+            List<string> Names() => smart.Nodes.Cast<TreeNode>().Select(n => n.Name).ToList();
+            // Each change as the settings window makes it, the folder opened afresh.
             List<string> Shown(Action<SmartFolderSettings> change)
             {
                 smart.Collapse();
@@ -452,7 +454,7 @@ public sealed class MailJobTests
                 change(sf);
                 main.OnSettingsChanged(old);
                 smart.Expand();
-                return smart.Nodes.Cast<TreeNode>().Select(n => n.Name).ToList();
+                return Names();
             }
             string Key(string folder, int uid) => $"s:{a.Id}|{folder}|{uid}";
 
@@ -472,6 +474,17 @@ public sealed class MailJobTests
             Assert.Equal(1u, main.SmartNeighbor(At(2), -1)!.Message.Uid);
             Assert.Null(main.SmartNeighbor(At(1), -1));
             Assert.Null(main.SmartNeighbor(At(3), 1));
+
+            // While open, a change of criteria from its menu shows the new set and count at once…
+            Menu(main, smart, "Какие письма: все письма", "Только помеченные");
+            Assert.Equal([Key("INBOX", 2)], Names());
+            Assert.Equal("Умная папка", smart.Text);
+            // …and a message read under the same criteria keeps its row.
+            Menu(main, smart, "Какие письма: только помеченные", "Только непрочитанные");
+            Assert.Equal([Key("INBOX", 1), Key("Junk", 5)], Names());
+            _ = main.SetSeenAsync([At(1)], true, true);   // the rows follow at once; the server's answer is not waited for
+            Assert.Equal([Key("INBOX", 1), Key("Junk", 5)], Names());
+            Assert.Equal("Умная папка, новых: 1", smart.Text);
             return Task.CompletedTask;
         });
     }

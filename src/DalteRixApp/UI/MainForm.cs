@@ -162,7 +162,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         var since = sf.Days > 0 ? DateTime.Today.AddDays(1 - sf.Days) : DateTime.MinValue;
         var book = sf.FromAddressBookOnly
             ? AddressBook.Contacts.Select(c => c.Email.Trim().ToLowerInvariant()).ToHashSet() : null;
-        bool open = SmartNode?.IsExpanded == true && smartSticky.Count > 0;
+        bool open = SmartNode?.IsExpanded == true && smartSticky.Count > 0 && SmartConfig() == smartConfig;
         foreach (var st in states)
         {
             // Одно письмо может лежать в нескольких папках ящика — повторы с тем же Message-ID отбрасываем.
