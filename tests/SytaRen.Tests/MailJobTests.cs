@@ -1,4 +1,3 @@
-using System.Reflection;
 using DalteRix.Core;
 using DalteRix.Mail;
 using DalteRix.UI;
@@ -107,44 +106,6 @@ public sealed class MailJobTests
     }
 
     private static ComposeForm Compose() => Application.OpenForms.OfType<ComposeForm>().Last();
-
-    /// <summary>
-    /// Answers the modal windows a job opens, as the user would: «Да» to a question and OK to a message
-    /// (their texts kept in Shown), the named row of a choice, a text typed into an input, a key pressed
-    /// into the hotkey capture. Under Mono a message box is a Form too; its text is in its field msgbox_text.
-    /// </summary>
-    private sealed class Dialogs : IDisposable
-    {
-        public readonly List<string> Shown = [];
-        public string Answer = "";
-        public Keys Key;
-        private readonly Timer timer = new() { Interval = 100 };
-
-        public Dialogs()
-        {
-            timer.Tick += (_, _) =>
-            {
-                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.DialogResult == DialogResult.None).ToList())
-                {
-                    var text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f);
-                    Shown.Add(text as string ?? f.Text);
-                    if (f is ChoiceDialog)
-                    {
-                        var list = All(f).OfType<ListBox>().Single();
-                        list.SelectedIndex = list.Items.IndexOf(Answer);
-                    }
-                    if (f is InputDialog) All(f).OfType<TextBox>().First().Text = Answer;
-                    if (f is HotkeyCaptureDialog)
-                        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!
-                            .Invoke(All(f).OfType<TextBox>().Single(), [new KeyEventArgs(Key)]);
-                    f.DialogResult = f is ChoiceDialog or InputDialog or HotkeyCaptureDialog ? DialogResult.OK : DialogResult.Yes;
-                }
-            };
-            timer.Start();
-        }
-
-        public void Dispose() => timer.Dispose();
-    }
 
     [Fact]
     public async Task AccountSetup_TestAcceptsThePasswordAndNamesWhatIsWrong()

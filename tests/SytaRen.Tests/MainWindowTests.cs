@@ -1,5 +1,7 @@
+using System.Reflection;
 using DalteRix.Core;
 using DalteRix.UI;
+using Microsoft.Win32;
 using static DalteRix.Tests.TestEnv;
 
 namespace DalteRix.Tests;
@@ -96,6 +98,74 @@ public sealed class MainWindowTests
             await form.RefreshAllAsync(false);
             Assert.StartsWith("Тест (user@example.test), ошибка: Не удалось войти в ящик", account.Text);
             Assert.Equal(5, account.Nodes.Count);
+        });
+    }
+
+    [Fact]
+    public void HelpWindows_ShowTheAssignedKeysAndTheVersion()
+    {
+        TestEnv.ResetStores();
+        AppSettings.Current.Hotkeys["main.refreshAll"] = (int)Keys.F9;
+        TestEnv.RunUi(async () =>
+        {
+            using var dialogs = new Dialogs { Answer = "Как проверить почту?" };
+            var form = TestEnv.NewMainForm();
+            const BindingFlags inside = BindingFlags.NonPublic | BindingFlags.Instance;
+            var bar = typeof(MainForm).GetField("menuBar", inside)!.GetValue(form)!;
+            var ids = ((Dictionary<int, Action>)bar.GetType().GetField("commands", inside)!.GetValue(bar)!).Keys.OrderBy(k => k).ToList();
+            // The bar registers its items' commands in menu order: the ten of «Файл», then «О программе».
+            async Task<string> Pick(int item, int windows)
+            {
+                int from = dialogs.Shown.Count;
+                typeof(MainForm).GetMethod("WndProc", inside)!.Invoke(form, [Message.Create(form.Handle, 0x0111, (IntPtr)ids[10 + item], IntPtr.Zero)]);
+                Assert.True(await TestEnv.Until(() => dialogs.Shown.Count == from + windows));
+                return string.Join("\n", dialogs.Shown.Skip(from));
+            }
+
+            Assert.StartsWith("Что нового: Почта alvemex, версия " + Updater.CurrentText + ".", await Pick(1, 1));
+            var keys = await Pick(2, 1);
+            Assert.StartsWith("Горячие клавиши: ", keys);
+            Assert.Contains("Обновить сообщения во всех ящиках — F9", keys);
+            Assert.Contains("Как проверить почту?: F9 — проверить все ящики", await Pick(4, 2));
+        });
+    }
+
+    [Fact]
+    public void SystemSettings_AutostartDefaultMailAndTray()
+    {
+        TestEnv.ResetStores();
+        TestEnv.NewAccount();
+        AppSettings.Current.CheckOnStartup = false;
+        static object? RunValue()
+        {
+            using var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            return run?.GetValue("SytaRen");
+        }
+        TestEnv.RunUi(async () =>
+        {
+            using var dialogs = new Dialogs();
+            var form = TestEnv.NewMainForm();
+            var model = new SettingsModel(form, () => form, _ => { });
+            IEnumerable<SettingsNode> Flat(IEnumerable<SettingsNode> nodes) => nodes.SelectMany(n => new[] { n }.Concat(Flat(n.Children ?? [])));
+            var settings = Flat(model.Build()).ToList();
+            string? Run(string title) => model.Run(settings.Single(n => n.Title == title));
+
+            Assert.Equal("включено", Run("Запускать вместе с Windows"));
+            Assert.EndsWith(" --autostart", RunValue() as string);
+            Run("Запускать вместе с Windows");
+            Assert.Null(RunValue());
+
+            Run("Сделать почтовой программой по умолчанию");
+            Assert.True(DefaultMail.IsRegistered);
+            Run("Отменить регистрацию почтовой программы");
+            Assert.False(DefaultMail.IsRegistered);
+
+            form.Show();
+            Assert.True(await TestEnv.Until(() => dialogs.Shown.Any(t => t.StartsWith("Добро пожаловать"))));
+            Run("Сворачивать в трей при нажатии Alt+F4");
+            form.Close();
+            Assert.False(form.Visible);
+            Assert.False(form.IsDisposed);
         });
     }
 }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using DalteRix.Core;
 using DalteRix.UI;
 using MailKit;
@@ -6,6 +7,7 @@ using MailKit.Net.Smtp;
 using MailKit.Search;
 using MailKit.Security;
 using MimeKit;
+using static DalteRix.Tests.TestEnv;
 
 namespace DalteRix.Tests;
 
@@ -172,4 +174,47 @@ public static class TestEnv
     {
         foreach (var f in SpeechLogs.Where(File.Exists)) File.Delete(f);
     }
+}
+
+/// <summary>
+/// Answers the modal windows a job opens, as the user would: «Да» to a question and OK to a message
+/// (their texts kept in Shown), the named row of a choice, a text typed into an input, a key pressed
+/// into the hotkey capture, the named question's answer opened (a text window's text kept too). Under Mono
+/// a message box is a Form too; its text is in its field msgbox_text.
+/// </summary>
+internal sealed class Dialogs : IDisposable
+{
+    public readonly List<string> Shown = [];
+    public string Answer = "";
+    public Keys Key;
+    private readonly Timer timer = new() { Interval = 100 };
+    private readonly HashSet<Form> answered = [];
+
+    public Dialogs()
+    {
+        timer.Tick += (_, _) =>
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.DialogResult == DialogResult.None && answered.Add(f)).ToList())
+            {
+                var text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f);
+                Shown.Add(text as string ?? (f is TextDialog ? f.Text + ": " + All(f).OfType<TextBox>().Single().Text : f.Text));
+                if (f is ChoiceDialog or FaqForm)
+                {
+                    var list = All(f).OfType<ListBox>().Single();
+                    list.SelectedIndex = list.Items.IndexOf(Answer);
+                }
+                if (f is InputDialog) All(f).OfType<TextBox>().First().Text = Answer;
+                if (f is HotkeyCaptureDialog)
+                    typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+                        .Invoke(All(f).OfType<TextBox>().Single(), [new KeyEventArgs(Key)]);
+                // The answer opens in its own window once this tick is over; the questions close after it.
+                if (f is FaqForm)
+                    f.BeginInvoke(new Action(() => { ((Button)f.AcceptButton!).PerformClick(); f.DialogResult = DialogResult.OK; }));
+                else f.DialogResult = f is ChoiceDialog or InputDialog or HotkeyCaptureDialog ? DialogResult.OK : DialogResult.Yes;
+            }
+        };
+        timer.Start();
+    }
+
+    public void Dispose() => timer.Dispose();
 }
