@@ -484,16 +484,14 @@ public sealed class MailJobTests
             var main = await Checked();
             var inbox = FolderNode(main, FolderKind.Inbox);
             inbox.Expand();
-            var model = new SettingsModel(main, () => main, _ => { });
-            IEnumerable<SettingsNode> Flat(IEnumerable<SettingsNode> nodes) => nodes.SelectMany(n => new[] { n }.Concat(Flat(n.Children ?? [])));
-            var settings = Flat(model.Build()).ToList();
+            var run = SettingsCommands(main);
 
-            Assert.Equal("включено", model.Run(settings.Single(n => n.Title == "Включить цепочки писем")));
+            Assert.Equal("включено", run("Включить цепочки писем"));
             Assert.True(JsonStore.Load<AppSettings>(AppPaths.SettingsFile).ThreadsEnabled);
             var thread = inbox.Nodes.Cast<TreeNode>().Single(n => n.Text.Contains($"Собеседник {id}"));
             Assert.Equal(2, thread.Nodes.Count);
 
-            model.Run(settings.Single(n => n.Title == "Обновить сообщения во всех ящиках"));
+            run("Обновить сообщения во всех ящиках");
             Assert.Equal(Keys.F9, Hotkeys.Get("main.refreshAll", JsonStore.Load<AppSettings>(AppPaths.SettingsFile)));
             TestEnv.ClearSpoken();
             Press(main, Keys.F5);

@@ -145,24 +145,21 @@ public sealed class MainWindowTests
         {
             using var dialogs = new Dialogs();
             var form = TestEnv.NewMainForm();
-            var model = new SettingsModel(form, () => form, _ => { });
-            IEnumerable<SettingsNode> Flat(IEnumerable<SettingsNode> nodes) => nodes.SelectMany(n => new[] { n }.Concat(Flat(n.Children ?? [])));
-            var settings = Flat(model.Build()).ToList();
-            string? Run(string title) => model.Run(settings.Single(n => n.Title == title));
+            var run = SettingsCommands(form);
 
-            Assert.Equal("включено", Run("Запускать вместе с Windows"));
+            Assert.Equal("включено", run("Запускать вместе с Windows"));
             Assert.EndsWith(" --autostart", RunValue() as string);
-            Run("Запускать вместе с Windows");
+            run("Запускать вместе с Windows");
             Assert.Null(RunValue());
 
-            Run("Сделать почтовой программой по умолчанию");
+            run("Сделать почтовой программой по умолчанию");
             Assert.True(DefaultMail.IsRegistered);
-            Run("Отменить регистрацию почтовой программы");
+            run("Отменить регистрацию почтовой программы");
             Assert.False(DefaultMail.IsRegistered);
 
             form.Show();
             Assert.True(await TestEnv.Until(() => dialogs.Shown.Any(t => t.StartsWith("Добро пожаловать"))));
-            Run("Сворачивать в трей при нажатии Alt+F4");
+            run("Сворачивать в трей при нажатии Alt+F4");
             form.Close();
             Assert.False(form.Visible);
             Assert.False(form.IsDisposed);

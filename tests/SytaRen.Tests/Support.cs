@@ -163,6 +163,15 @@ public static class TestEnv
 
     public static TreeView TreeOf(Control root) => All(root).OfType<TreeView>().Single();
 
+    /// <summary>Runs a settings item by its title, as the settings window does for the main window.</summary>
+    public static Func<string, string?> SettingsCommands(MainForm main)
+    {
+        var model = new SettingsModel(main, () => main, _ => { });
+        IEnumerable<SettingsNode> Flat(IEnumerable<SettingsNode> nodes) => nodes.SelectMany(n => new[] { n }.Concat(Flat(n.Children ?? [])));
+        var settings = Flat(model.Build()).ToList();
+        return title => model.Run(settings.Single(n => n.Title == title));
+    }
+
     private static IEnumerable<string> SpeechLogs =>
         new[] { AppPaths.Data, AppPaths.Base }.Select(d => Path.Combine(d, "speech.log"));
 
