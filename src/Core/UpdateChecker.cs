@@ -21,7 +21,7 @@ public static class Updater
     /// <summary>Публичная папка с обновлениями на Яндекс.Диске.</summary>
     public const string FolderUrl = "https://disk.yandex.ru/d/FOLDER_KEY_PLACEHOLDER";
 
-    private const string Api = "https://cloud-api.yandex.net/v1/disk/public/resources";
+    private static string Api => Environment.GetEnvironmentVariable("SYTAREN_UPDATE_API") ?? "https://cloud-api.yandex.net/v1/disk/public/resources";
 
     private static readonly Regex VersionRx = new(@"(\d+)\.(\d+)(?:\.(\d+))?(?:\.(\d+))?",
         RegexOptions.CultureInvariant);

@@ -1,4 +1,9 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using DalteRix.Core;
 using DalteRix.UI;
 using Microsoft.Win32;
@@ -164,5 +169,64 @@ public sealed class MainWindowTests
             Assert.False(form.Visible);
             Assert.False(form.IsDisposed);
         });
+    }
+
+    [Fact]
+    public void CheckUpdate_FindsAnnouncesAndDownloadsTheNewerVersionFromTheFolder()
+    {
+        TestEnv.ResetStores();
+        string folder = Path.Combine(Path.GetTempPath(), "sytaren-updates-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "SytaRen 0.9.zip"), "");
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        string stub = Path.GetFullPath(Path.Combine(AppPaths.Base, "../../../../../stubs/updates/server.py"));
+        using var server = Process.Start(new ProcessStartInfo("python3", $"\"{stub}\" \"{folder}\" {port}") { UseShellExecute = false })!;
+        Environment.SetEnvironmentVariable("SYTAREN_UPDATE_API", $"http://127.0.0.1:{port}/v1/disk/public/resources");
+        try
+        {
+            for (int i = 0; i < 50; i++)
+                try { new TcpClient("127.0.0.1", port).Close(); break; }
+                catch (SocketException) { Thread.Sleep(100); }
+            TestEnv.RunUi(async () =>
+            {
+                using var dialogs = new Dialogs();
+                var form = TestEnv.NewMainForm();
+                var run = SettingsCommands(form);
+                var updating = typeof(MainForm).GetField("updating", BindingFlags.NonPublic | BindingFlags.Instance)!;
+                async Task Check()
+                {
+                    run("Проверить обновление");
+                    Assert.True(await TestEnv.Until(() => !(bool)updating.GetValue(form)!));
+                }
+
+                await Check();
+                Assert.Equal("У вас установлена последняя версия " + Updater.CurrentText + ".", Assert.Single(dialogs.Shown));
+
+                string next = Updater.ToText(new Version(Updater.Current.Major + 1, 0, 0));
+                using (var zip = ZipFile.Open(Path.Combine(folder, $"SytaRen {next}.zip"), ZipArchiveMode.Create))
+                using (var exe = new StreamWriter(zip.CreateEntry("SytaRen/SytaRen.exe").Open()))
+                    exe.Write("новая программа");
+                File.WriteAllBytes(Path.Combine(folder, $"SytaRen {next}.txt"), Encoding.GetEncoding(1251).GetBytes("Исправлена проверка почты."));
+                await Check();
+                Assert.StartsWith($"Доступно обновление: Доступна новая версия {next}. Установлена версия {Updater.CurrentText}.", dialogs.Shown[1]);
+                Assert.EndsWith("Исправлена проверка почты.", dialogs.Shown[1]);
+                Assert.StartsWith("Сейчас программа закроется", dialogs.Shown[2]);
+                string files = Path.Combine(AppPaths.Data, "update", "files", "SytaRen");
+                Assert.Equal("новая программа", File.ReadAllText(Path.Combine(files, "SytaRen.exe")));
+                string script = File.ReadAllText(Path.Combine(AppPaths.Data, "update", "install.ps1"));
+                Assert.Contains($"$src = '{files}'", script);
+                Assert.Contains($"$dst = '{AppPaths.Base}'", script);
+                Assert.Contains("Get-ChildItem -LiteralPath $src | Copy-Item -Destination $dst -Recurse", script);
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SYTAREN_UPDATE_API", null);
+            server.Kill();
+            Directory.Delete(folder, true);
+        }
     }
 }

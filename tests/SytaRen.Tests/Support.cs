@@ -186,8 +186,8 @@ public static class TestEnv
 }
 
 /// <summary>
-/// Answers the modal windows a job opens, as the user would: «Да» to a question and OK to a message
-/// (their texts kept in Shown), the named row of a choice, a text typed into an input, a key pressed
+/// Answers the modal windows a job opens, as the user would: «Да» to a question, OK to a message and
+/// the offer of a text window (their texts kept in Shown), the named row of a choice, a text typed into an input, a key pressed
 /// into the hotkey capture, the named question's answer opened (a text window's text kept too). Under Mono
 /// a message box is a Form too; its text is in its field msgbox_text.
 /// </summary>
@@ -219,7 +219,7 @@ internal sealed class Dialogs : IDisposable
                 // The answer opens in its own window once this tick is over; the questions close after it.
                 if (f is FaqForm)
                     f.BeginInvoke(new Action(() => { ((Button)f.AcceptButton!).PerformClick(); f.DialogResult = DialogResult.OK; }));
-                else f.DialogResult = f is ChoiceDialog or InputDialog or HotkeyCaptureDialog ? DialogResult.OK : DialogResult.Yes;
+                else f.DialogResult = f is ChoiceDialog or InputDialog or HotkeyCaptureDialog or TextDialog ? DialogResult.OK : DialogResult.Yes;
             }
         };
         timer.Start();
