@@ -105,7 +105,7 @@ CONF
     dovecot -c "$DIR/dovecot.conf"
     smtpd -f "$DIR/smtpd.conf"
     for _ in $(seq 1 25); do
-        pid=$(pgrep -n -f "smtpd -f $DIR/smtpd.conf" || true)
+        pid=$(pgrep -o -f "smtpd -f $DIR/smtpd.conf" || true)
         [ -n "$pid" ] && break
         sleep 0.2
     done
