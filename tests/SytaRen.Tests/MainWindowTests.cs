@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -178,10 +177,7 @@ public sealed class MainWindowTests
         string folder = Path.Combine(Path.GetTempPath(), "sytaren-updates-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "SytaRen 0.9.zip"), "");
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = FreePort();
         string stub = Path.GetFullPath(Path.Combine(AppPaths.Base, "../../../../../stubs/updates/server.py"));
         using var server = Process.Start(new ProcessStartInfo("python3", $"\"{stub}\" \"{folder}\" {port}") { UseShellExecute = false })!;
         Environment.SetEnvironmentVariable("SYTAREN_UPDATE_API", $"http://127.0.0.1:{port}/v1/disk/public/resources");

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using DalteRix.Core;
@@ -20,10 +19,7 @@ public sealed class RssTests
 
         public FeedServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            Url = $"http://127.0.0.1:{FreePort()}/";
             http.Prefixes.Add(Url);
             http.Start();
             new Thread(() =>

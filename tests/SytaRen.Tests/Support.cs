@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using DalteRix.Core;
 using DalteRix.UI;
@@ -170,6 +172,16 @@ public static class TestEnv
         IEnumerable<SettingsNode> Flat(IEnumerable<SettingsNode> nodes) => nodes.SelectMany(n => new[] { n }.Concat(Flat(n.Children ?? [])));
         var settings = Flat(model.Build()).ToList();
         return title => model.Run(settings.Single(n => n.Title == title));
+    }
+
+    /// <summary>A port on 127.0.0.1 that nothing listens on now, for a test's own server.</summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     private static IEnumerable<string> SpeechLogs =>
