@@ -868,15 +868,15 @@ public sealed class SettingsModel
     {
         var captured = HotkeyCaptureDialog.Ask(Owner, def.Title, Hotkeys.Get(def.Id));
         if (captured is null) return;
+        HotkeyDef? owner = null;
         if (captured != Keys.None)
         {
-            var owner = Hotkeys.All.FirstOrDefault(h =>
+            owner = Hotkeys.All.FirstOrDefault(h =>
                 h.Scope == def.Scope && h.Id != def.Id && Hotkeys.Get(h.Id) == captured);
             if (owner is not null &&
                 !Ui.Confirm(Owner, "Сочетание " + Hotkeys.ToText(captured.Value) + " уже назначено действию «" +
                                    owner.Title + "». Переназначить?"))
                 return;
-            if (owner is not null) S.Hotkeys[owner.Id] = (int)Keys.None;
         }
         // Переходы к ящикам живут в собственной таблице, и без проверки здесь
         // сочетание могло дважды что-то исполнять.
@@ -891,6 +891,8 @@ public sealed class SettingsModel
                 AccountStore.Save();
             }
         }
+        // Прежнее действие теряет сочетание, только когда согласие дано на оба вопроса.
+        if (owner is not null) S.Hotkeys[owner.Id] = (int)Keys.None;
         S.Hotkeys[def.Id] = (int)captured;
     }
 
@@ -935,7 +937,6 @@ public sealed class SettingsModel
             {
                 if (!Ui.Confirm(Owner, "Сочетание " + Hotkeys.ToText(captured.Value) + " уже назначено для перехода к ящику " +
                                        owner + ". Переназначить?")) return;
-                owner.JumpKey = 0;
             }
             var other = Hotkeys.All.FirstOrDefault(h =>
                 h.Scope == HotkeyScope.Main && Hotkeys.Get(h.Id) == captured);
@@ -945,6 +946,7 @@ public sealed class SettingsModel
                                        other.Title + "». Переназначить?")) return;
                 S.Hotkeys[other.Id] = (int)Keys.None;
             }
+            if (owner is not null && owner != account) owner.JumpKey = 0;
         }
         // Ящикам без своего сочетания записывается их текущее сочетание по умолчанию.
         foreach (var held in AccountStore.Accounts)

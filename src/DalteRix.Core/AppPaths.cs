@@ -55,6 +55,15 @@ public static class AppPaths
         return result.Length == 0 ? "без имени" : result;
     }
 
+    /// <summary>Путь нового файла в папке: если имя уже занято, к нему добавляется номер, чтобы не затереть другой файл.</summary>
+    public static string FreePath(string dir, string fileName)
+    {
+        var path = Path.Combine(dir, fileName);
+        for (var n = 2; File.Exists(path); n++)
+            path = Path.Combine(dir, $"{Path.GetFileNameWithoutExtension(fileName)} ({n}){Path.GetExtension(fileName)}");
+        return path;
+    }
+
     /// <summary>Ключ для имени файла из полного имени папки IMAP: читаемая часть и хэш, чтобы разные имена не совпали.</summary>
     public static string SafeKey(string text) =>
         SafeFileName(text.Replace('/', '_').Replace('\\', '_')) + "_" + StableHash(text).ToString("x8");

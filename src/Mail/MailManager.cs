@@ -52,7 +52,8 @@ public sealed class MailManager : IDisposable
             foreach (string k in new[] { accountId, accountId + "|read" })
                 if (sessions.Remove(k, out var s)) dropped.Add(s);
         if (dropped.Count > 0)
-            Task.Run(() => { foreach (var s in dropped) s.Dispose(); });
+            // Идущая по соединению работа сначала заканчивается: закрывать его можно только под его замком.
+            Task.Run(async () => { foreach (var s in dropped) { await s.Lock.WaitAsync(); s.Dispose(); s.Lock.Release(); } });
     }
     public void Dispose()
     {
@@ -513,7 +514,7 @@ public sealed class MailManager : IDisposable
         string fileName, string dir)
     {
         Directory.CreateDirectory(dir);
-        string path = Path.Combine(dir, AppPaths.SafeFileName(fileName));
+        string path = AppPaths.FreePath(dir, AppPaths.SafeFileName(fileName));
         var entity = await folder.GetBodyPartAsync(id, part);
         using var stream = File.Create(path);
         if (entity is MimePart mime)
@@ -812,6 +813,7 @@ public sealed class MailManager : IDisposable
                 var old = new List<UniqueId> { new(m.DraftUid.Value) };
                 await folder.AddFlagsAsync(old, MessageFlags.Deleted, true);
                 if (c.Capabilities.HasFlag(ImapCapabilities.UidPlus)) await folder.ExpungeAsync(old);
+                else await folder.ExpungeAsync();
                 await folder.CloseAsync();
             }
             catch (Exception ex) { Log.Error("Удаление старого черновика", ex); }
@@ -836,7 +838,7 @@ public sealed class MailManager : IDisposable
         {
             if (entity is not MimePart mime) continue;
             Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, AppPaths.SafeFileName(mime.FileName ?? "вложение"));
+            string path = AppPaths.FreePath(dir, AppPaths.SafeFileName(mime.FileName ?? "вложение"));
             using var stream = File.Create(path);
             await mime.Content.DecodeToAsync(stream);
             draft.Attachments.Add(path);

@@ -364,7 +364,7 @@ public sealed partial class MainForm
         var row = tree.SelectedNode;
         while (row != null && row.Parent != fnode) row = row.Parent;
         var next = fnode.Nodes.Cast<TreeNode>().Skip(row == null ? 0 : row.Index + 1).FirstOrDefault(n =>
-            n.Tag is MessageTag { R.Message.Seen: false } || n.Tag is ThreadTag t && t.Messages.Any(m => !m.Seen));
+            n.Tag is MessageTag mt && !Resolve(mt.R).Seen || n.Tag is ThreadTag t && t.Messages.Any(m => !Resolve(new MessageRef(t.S, t.F, m)).Seen));
         if (next == null) { Say("Больше непрочитанных писем нет"); return; }
         tree.SelectedNode = next;
     }

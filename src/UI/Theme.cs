@@ -5,14 +5,17 @@ namespace DalteRix.UI;
 public static class Theme
 {
     private static Font? font;
+    private static string? fontName;
 
     public static Font CurrentFont
     {
         get
         {
             var s = AppSettings.Current;
-            if (font == null || font.Name != s.FontName || Math.Abs(font.Size - s.FontSize) > 0.01)
+            if (font == null || fontName != s.FontName || Math.Abs(font.Size - s.FontSize) > 0.01)
             {
+                // Шрифт, которого нет в системе, заменяется другим: сверяется заданное имя, а не имя замены.
+                fontName = s.FontName;
                 try
                 {
                     font = new Font(s.FontName, s.FontSize);

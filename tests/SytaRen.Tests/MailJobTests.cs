@@ -135,9 +135,12 @@ public sealed class MailJobTests
             var file = Path.Combine(AppPaths.Temp, "Отчёт за май.txt");
             File.WriteAllText(file, "вложенный текст");
 
-            async Task Send(string subj)
+            var other = Path.Combine(Directory.CreateDirectory(Path.Combine(AppPaths.Temp, "другая")).FullName, "Отчёт за май.txt");
+            File.WriteAllText(other, "другой текст");
+
+            async Task Send(string subj, params string[] files)
             {
-                var compose = new ComposeForm(main, new OutgoingMessage { AccountId = a.Id, Attachments = [file] });
+                var compose = new ComposeForm(main, new OutgoingMessage { AccountId = a.Id, Attachments = [.. files] });
                 compose.Show();
                 Field<TextBox>(compose, "Кому").Text = TestEnv.Email;
                 Field<TextBox>(compose, "Тема").Text = subj;
@@ -146,7 +149,7 @@ public sealed class MailJobTests
                 Assert.True(await TestEnv.Until(() => compose.IsDisposed));
             }
 
-            await Send(subject);
+            await Send(subject, file);
             Assert.True(await OnServer(main, FolderKind.Inbox, subject, m => m?.AttachmentCount == 1));
             await main.RefreshAllAsync(false);
             var content = await main.GetContentAsync(Ref(main, FolderKind.Inbox, subject));
@@ -156,8 +159,10 @@ public sealed class MailJobTests
 
             // The server is out of reach: the message waits in the Outbox with its error, and goes at the next check.
             a.SmtpPort = 1;
-            await Send(failed);
+            // Two files of one name from different folders both wait beside it.
+            await Send(failed, file, other);
             var waiting = Assert.Single(Outbox.Load(a.Id));
+            Assert.Equal(["вложенный текст", "другой текст"], waiting.Attachments.Select(File.ReadAllText));
             Assert.Equal(failed, waiting.Subject);
             Assert.StartsWith("Не удалось подключиться к серверу.", waiting.LastError);
             Assert.Contains(dialogs.Shown, t => t.Contains(waiting.LastError!) && t.Contains("сохранено в папке «Исходящие»"));
@@ -166,7 +171,13 @@ public sealed class MailJobTests
             a.SmtpPort = 1587;
             await main.RefreshAllAsync(false);
             Assert.Empty(Outbox.Load(a.Id));
-            Assert.True(await OnServer(main, FolderKind.Inbox, failed, m => m?.AttachmentCount == 1));
+            Assert.True(await OnServer(main, FolderKind.Inbox, failed, m => m?.AttachmentCount == 2));
+
+            // A file that can't be copied any more stays in the message by its own path.
+            var gone = new OutgoingMessage { AccountId = a.Id, Attachments = [Path.Combine(AppPaths.Temp, "нет такого.txt")] };
+            Outbox.Save(gone);
+            Assert.Equal([Path.Combine(AppPaths.Temp, "нет такого.txt")], gone.Attachments);
+            Outbox.Delete(a.Id, gone.Id);
         });
     }
 
@@ -234,8 +245,10 @@ public sealed class MailJobTests
             var main = await Checked();
             var file = Path.Combine(AppPaths.Temp, "набросок.txt");
             File.WriteAllText(file, "набросок");
+            var other = Path.Combine(Directory.CreateDirectory(Path.Combine(AppPaths.Temp, "другой")).FullName, "набросок.txt");
+            File.WriteAllText(other, "другой набросок");
             var compose = new ComposeForm(main, new OutgoingMessage
-                { AccountId = a.Id, To = "Друг <friend@example.test>", Subject = subject, Body = "Первый вариант", Attachments = [file] });
+                { AccountId = a.Id, To = "Друг <friend@example.test>", Subject = subject, Body = "Первый вариант", Attachments = [file, other] });
             compose.Show();
             Field<Button>(compose, "Сохранить черновик").PerformClick();
             Assert.True(await OnServer(main, FolderKind.Drafts, subject, m => m != null));
@@ -255,6 +268,7 @@ public sealed class MailJobTests
             Assert.Equal(subject, Field<TextBox>(opened, "Тема").Text);
             Assert.Equal("Второй вариант", Field<TextBox>(opened, "Текст письма").Text.TrimEnd());
             Assert.StartsWith("набросок.txt, ", (string)Field<ListBox>(opened, "Вложения").Items[0]);
+            Assert.StartsWith("набросок (2).txt, ", (string)Field<ListBox>(opened, "Вложения").Items[1]);
         });
     }
 
@@ -358,6 +372,7 @@ public sealed class MailJobTests
     public void Search_FindsTheSubjectInLoadedMailAndTheBodyOnTheServer()
     {
         NewAccount();
+        TestEnv.NewAccount();   // a second mailbox on the same server holds the same letters
         string subject = Unique("Поиск"), word = "слово" + Guid.NewGuid().ToString("N")[..8];
         Append(Letter(subject, text: "В тексте есть " + word));
         TestEnv.RunUi(async () =>
@@ -378,6 +393,14 @@ public sealed class MailJobTests
             Assert.Equal(["Ничего не найдено"], await Find(word));
             All(search).OfType<CheckBox>().Single().Checked = true;
             Assert.Contains(await Find(word), t => t.Contains(subject));
+
+            // A mailbox without a chosen folder: «all its folders» look in it alone.
+            search.Close();
+            SearchForm.Open(main, main.States[0], null);
+            search = Application.OpenForms.OfType<SearchForm>().Single();
+            results = Field<ListBox>(search, "Результаты");
+            Field<ComboBox>(search, "Где искать").SelectedIndex = 1;
+            Assert.Single(await Find(subject.Split(' ')[1]));
         });
     }
 

@@ -80,6 +80,14 @@ public sealed class MainWindowTests
             var folder = Child(account.Nodes, "f:Проекты");
             folder.Expand();
             Assert.Equal(["Вера, Отчёт", "непрочитано, Борис, Re: План, помечено, 2 вложения", "Анна, План, отвечено"], Texts(folder));
+            // Синхронизация заменила письма новыми с теми же UID: следующее непрочитанное ищется по ним.
+            var inForm = form.States[0].Folders.Single(f => f.FullName == "Проекты");
+            var before = inForm.Messages;
+            inForm.Messages = before.Select(m => { var copy = JsonStore.Clone(m); copy.Seen = m.Uid != 3; return copy; }).ToList();
+            TreeOf(form).SelectedNode = folder;
+            typeof(MainForm).GetMethod("NextUnread", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null);
+            Assert.Same(folder.Nodes[0], TreeOf(form).SelectedNode);
+            inForm.Messages = before;
             var sentNode = Child(account.Nodes, "f:Sent");
             sentNode.Expand();
             Assert.Equal(["Галина, Привет"], Texts(sentNode));

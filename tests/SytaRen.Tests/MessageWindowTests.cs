@@ -17,7 +17,11 @@ public sealed class MessageWindowTests
         TestEnv.NewAccount();
         var subject = "Окно письма " + Guid.NewGuid();
         TestEnv.Deliver(subject, "Первая строка письма\nвторая строка", "Отправитель <sender@example.test>",
-            build: b => b.Attachments.Add("данные.bin", Encoding.UTF8.GetBytes("вложение")));
+            build: b =>
+            {
+                b.Attachments.Add("данные.bin", Encoding.UTF8.GetBytes("вложение"));
+                b.Attachments.Add("данные.bin", Encoding.UTF8.GetBytes("второе вложение"));
+            });
 
         TestEnv.RunUi(async () =>
         {
@@ -40,6 +44,11 @@ public sealed class MessageWindowTests
             Assert.StartsWith("данные.bin, ", (string)Field<ListBox>(form, "Вложения").Items[0]);
             // при MarkReadOnOpen письмо отмечается прочитанным
             Assert.True(await TestEnv.Until(() => r.Message.Seen));
+            // Two attachments of one name are two files.
+            var c = await main.GetContentAsync(r);
+            var paths = new List<string>();
+            foreach (var a in c.Attachments) paths.Add(await main.DownloadAttachmentAsync(r, a, c));
+            Assert.Equal(["вложение", "второе вложение"], paths.Select(File.ReadAllText));
         });
     }
 

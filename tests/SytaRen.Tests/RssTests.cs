@@ -144,6 +144,15 @@ public sealed class RssTests
         await RssReader.UpdateAsync(feed);
         Assert.Empty(feed.DeletedIds);
 
+        // Запись старше всех двухсот хранимых не новая ни в этот раз, ни в следующий.
+        var full = new RssFeed { Url = server.Url + "full.xml" };
+        var ids = Enumerable.Range(100, 200).Select(i => i + "9").ToArray();
+        server["full.xml"] = Rss(ids);
+        await RssReader.UpdateAsync(full);
+        server["full.xml"] = Rss(ids.Append("1").ToArray());
+        Assert.Equal((0, 0), (await RssReader.UpdateAsync(full), await RssReader.UpdateAsync(full)));
+        Assert.Equal(200, full.Items.Count);
+
         // На странице сайта лента находится по ссылке <link rel="alternate">, адрес — уже самой ленты.
         server["site/"] = "<html><head><link rel=\"alternate\" type=\"application/rss+xml\" href=\"../feed.xml\"></head></html>";
         var data = await RssReader.DownloadAsync(server.Url + "site/");

@@ -51,6 +51,13 @@ public sealed class RulesTests : IDisposable
         Assert.Equal(new[] { "http://www.example.test/путь", "https://example.test/b" }, links.Select(l => l.Url));
         Assert.Equal(new[] { "www.example.test/путь", "https://example.test/b", "https://example.test/b" },
             spans.Select(s => plain.Substring(s.Start, s.Length)));
+
+        // Before the view has a window, a later message without links replaces the one put off with its links.
+        using var view = new DalteRix.UI.MessageView();
+        view.SetMessage(text, spans);
+        view.SetMessage("Письмо не выбрано", null);
+        _ = view.Handle;
+        Assert.Equal("Письмо не выбрано", view.Text);
     }
 
     [Fact]
@@ -147,7 +154,7 @@ public sealed class RulesTests : IDisposable
     {
         Assert.Equal(("a@example.test, b@example.test", "c@example.test", "d@example.test", "Привет мир 1+1", "строка 1\r\nстрока 2"),
             DefaultMail.Parse("mailto:a%40example.test?to=b@example.test&CC=c@example.test&bcc=d@example.test" +
-                              "&subject=%D0%9F%D1%80%D0%B8%D0%B2%D0%B5%D1%82+мир%201%2B1&body=строка%201%0D%0Aстрока%202&junk&=x"));
+                              "&subject=%D0%9F%D1%80%D0%B8%D0%B2%D0%B5%D1%82%20мир%201+1&body=строка%201%0D%0Aстрока%202&junk&=x"));
         Assert.Equal(("", "", "", "Тема", ""), DefaultMail.Parse("MAILTO:?subject=Тема"));
         Assert.Equal(("x@example.test", "", "", "", ""), DefaultMail.Parse("mailto:x@example.test"));
     }

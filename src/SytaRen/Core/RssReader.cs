@@ -345,7 +345,12 @@ public static class RssReader
                 added++;
             }
 
-            feed.Items = feed.Items.OrderByDescending(i => i.Date).Take(MaxItems).ToList();
+            var kept = feed.Items.OrderByDescending(i => i.Date).Take(MaxItems).ToList();
+            // Не вошедшие в предел запоминаются, как удалённые, иначе каждое обновление приносило бы их снова.
+            var dropped = feed.Items.Except(kept).ToList();
+            feed.DeletedIds.AddRange(dropped.Select(i => i.Id));
+            added -= dropped.Count(data.Items.Contains);
+            feed.Items = kept;
             feed.Updated = DateTime.Now;
             // Первый разбор ленты только наполняет её, иначе перезапуск приложения завалил бы уведомлениями сотни старых записей.
             return first ? 0 : added;

@@ -36,11 +36,16 @@ public static class Outbox
             {
                 if (path.StartsWith(files, StringComparison.OrdinalIgnoreCase)) { attachments.Add(path); continue; }
                 Directory.CreateDirectory(files);
-                var target = Path.Combine(files, Path.GetFileName(path));
+                var target = AppPaths.FreePath(files, Path.GetFileName(path));
                 File.Copy(path, target, overwrite: true);
                 attachments.Add(target);
             }
-            catch (Exception ex) { Log.Error("Копирование вложения в исходящие", ex); }
+            catch (Exception ex)
+            {
+                // Без копии письмо берёт файл с прежнего места, а не уходит без вложения.
+                Log.Error("Копирование вложения в исходящие", ex);
+                attachments.Add(path);
+            }
         }
         m.Attachments = attachments;
 

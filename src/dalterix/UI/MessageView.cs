@@ -52,6 +52,7 @@ namespace DalteRix.UI
         public void SetMessage(string text, IEnumerable<LinkSpan> links)
         {
             spans.Clear();
+            pending = null;
             Text = text;
             // RichTextBox хранит перевод строки одним символом, без '\r' —
             // пересчитать позиции, иначе ссылка встанет не туда

@@ -74,6 +74,7 @@ namespace DalteRix.UI
             var old = bar;
             popups.Clear();
             commands.Clear();
+            nextId = 1000;
             openInstead.Clear();
             titles.Clear();
 

@@ -11,6 +11,7 @@ public sealed class SearchForm : BaseForm, IMessageNavigator
 {
 	private readonly MainForm main;
 	private readonly MessageRef? context;
+	private readonly AccountState? state;
 	private readonly TextBox query = new();
 	private readonly ComboBox scope = new() { DropDownStyle = ComboBoxStyle.DropDownList };
 	private readonly CheckBox server = new() { Text = "Искать также в тексте писем на сервере (&T)", AutoSize = true };
@@ -21,6 +22,7 @@ public sealed class SearchForm : BaseForm, IMessageNavigator
 	private SearchForm(MainForm main, AccountState? state, FolderInfo? folder)
 	{
 		this.main = main;
+		this.state = state;
 		if (state is not null && folder is not null) context = new MessageRef(state, folder, new MessageInfo());
 		Text = "Поиск писем";
 		Size = new Size(760, 600);
@@ -67,7 +69,7 @@ public sealed class SearchForm : BaseForm, IMessageNavigator
 			IEnumerable<(AccountState State, FolderInfo Folder)> scopeFolders = scope.SelectedIndex switch
 			{
 				0 when context is not null => (IEnumerable<(AccountState State, FolderInfo Folder)>)[(context.State, context.Folder)],
-				1 when context is not null => context.State.Folders.Select(f => (context.State, f)),
+				1 when state is not null => state.Folders.Select(f => (state, f)),
 				_ => main.States.SelectMany(s => s.Folders.Select(f => (s, f))),
 			};
 			var local = new List<MessageRef>();
