@@ -469,6 +469,12 @@ public sealed class MailJobTests
             _ = main.SetSeenAsync([At(1)], true, true);   // the rows follow at once; the server's answer is not waited for
             Assert.Equal([Key("INBOX", 1), Key("Junk", 5)], Names());
             Assert.Equal("Умная папка, новых: 1", smart.Text);
+            // A check brings the read one back unread as a new object of the same UID: next unread reads that one.
+            var inboxNow = st.Folders.Single(f => f.FullName == "INBOX");
+            inboxNow.Messages = inboxNow.Messages.Select(m => { var copy = JsonStore.Clone(m); copy.Seen = m.Seen && m.Uid != 1; return copy; }).ToList();
+            TreeOf(main).SelectedNode = smart;
+            typeof(MainForm).GetMethod("SmartNextUnread", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(main, null);
+            Assert.Equal(Key("INBOX", 1), TreeOf(main).SelectedNode.Name);
             return Task.CompletedTask;
         });
     }

@@ -416,7 +416,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         var kids = node.Nodes.Cast<TreeNode>().ToList();
         int from = tree.SelectedNode != null && tree.SelectedNode.Parent == node
             ? tree.SelectedNode.Index : -1;
-        var next = kids.Skip(from + 1).FirstOrDefault(n => n.Tag is MessageTag m && !m.R.Message.Seen);
+        var next = kids.Skip(from + 1).FirstOrDefault(n => n.Tag is MessageTag m && !Resolve(m.R).Seen);
         if (next == null) { Say("Больше непрочитанных писем нет"); return; }
         tree.SelectedNode = next;
     }
