@@ -351,9 +351,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             string baseName = AppPaths.SafeFileName($"{m.Date:yyyy-MM-dd HH-mm} {who} - {m.SubjectText}");
             if (baseName.Length > 120) baseName = baseName[..120].TrimEnd();
             string ext = AppSettings.Current.SaveFormat == "txt" ? ".txt" : ".eml";
-            string path = Path.Combine(dir, baseName + ext);
-            for (int n = 2; File.Exists(path); n++)
-                path = Path.Combine(dir, $"{baseName} ({n}){ext}");
+            string path = AppPaths.FreePath(dir, baseName + ext);
             if (ext == ".txt")
             {
                 MessageContent c = await GetContentAsync(r);
