@@ -1,5 +1,3 @@
-#nullable enable
-
 using DalteRix.Core;
 using DalteRix.Mail;
 
@@ -23,7 +21,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             return 0;
         }
 
-        uint oldMax = (uint)(f.Messages.Count > 0 ? f.Messages.Max(m => m.Uid) : 0);
+        uint oldMax = f.Messages.Count > 0 ? f.Messages.Max(m => m.Uid) : 0;
         bool baseline = f.HasBaseline;
         uint oldValidity = f.UidValidity;
         var settings = AppSettings.Current;
@@ -44,7 +42,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         }
 
         int pageSize = settings.MessagesPerFolder;
-        // Если пользователь открыл «Ещё страницу», догружаем все загруженные письма,
+        // Если пользователь догружал следующие страницы, догружаем все загруженные письма,
         // а не только последние MessagesPerFolder.
         bool pagesLoaded = f.Messages.Count > pageSize;
         var result = await Mail.SyncFolderAsync(st.Account, f.FullName, pageSize, pagesLoaded);
@@ -90,7 +88,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
                 }
                 catch { }
             }
-            list = list.Where(m => keep.Contains((uint)m.Uid)).ToList();
+            list = list.Where(m => keep.Contains(m.Uid)).ToList();
         }
 
         f.Messages = list;
@@ -267,10 +265,10 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         {
             bool wasVisible = tray.Visible;
             tray.Visible = true;
-            tray.ShowBalloonTip(5000, "Почта alvemex", text, ToolTipIcon.Info);
+            tray.ShowBalloonTip(5000, Ui.AppName, text, ToolTipIcon.Info);
             if (wasVisible) return;
             toastTimer?.Dispose();
-            toastTimer = new System.Windows.Forms.Timer { Interval = 10000 };
+            toastTimer = new Timer { Interval = 10000 };
             toastTimer.Tick += (_, _) =>
             {
                 toastTimer?.Stop();
@@ -294,7 +292,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
 
         Ui.Run(this, async () =>
         {
-            await new cp(this, st, name).RunAsync();
+            await new CreateFolderJob(this, st, name).RunAsync();
             Sounds.Play(SoundEvent.FolderCreated);
         });
     }
@@ -306,8 +304,8 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             Ui.Info(this, $"«{f.DisplayName}» — системная папка ящика, её нельзя удалить.");
             return;
         }
-        string count = f.Total > 0 ? $"Папка будет удалена с почтового сервера вместе со всеми письмами в ней ({Format.Letters(f.Total)}). " : "Папка будет удалена с почтового сервера. ";
-        string warning = $"Удалить папку «{f.DisplayName}»?\r\n\r\n{count}Письма не попадут в корзину, и восстановить их будет нельзя.\r\n\r\nЕсли письма нужны, сначала переместите их в другую папку.";
+        string deletionNote = f.Total > 0 ? $"Папка будет удалена с почтового сервера вместе со всеми письмами в ней ({Format.Letters(f.Total)}). " : "Папка будет удалена с почтового сервера. ";
+        string warning = $"Удалить папку «{f.DisplayName}»?\r\n\r\n{deletionNote}Письма не попадут в корзину, и восстановить их будет нельзя.\r\n\r\nЕсли письма нужны, сначала переместите их в другую папку.";
         if (MessageBox.Show(this, warning, "Удаление папки", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
         Ui.Run(this, async () =>
         {

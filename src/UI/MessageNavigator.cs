@@ -1,9 +1,5 @@
-using System.Drawing.Drawing2D;
-using System.Text.Json;
 using DalteRix.Core;
 using DalteRix.Mail;
-using MailKit;
-using WinFormsClipboard = System.Windows.Forms.Clipboard;
 
 namespace DalteRix.UI;
 
@@ -26,35 +22,18 @@ public sealed class SmartNavigator(MainForm main) : IMessageNavigator
 
 public sealed partial class MainForm : BaseForm, IMessageNavigator
 {
-    private sealed partial class cp(MainForm aob, AccountState st, string name)
+    private sealed class CreateFolderJob(MainForm main, AccountState st, string name)
     {
         internal async Task RunAsync()
         {
-            string fullName = await aob.Mail.CreateFolderAsync(st.Account, name);
-            await aob.RefreshAccountCoreAsync(st);
-            TreeNode? rs = aob.FindAccountNode(st);
-            rs?.Expand();
-            TreeNode? n = rs?.Nodes.Find("f:" + fullName, false).FirstOrDefault();
-            if (n != null) aob.tree.SelectedNode = n;
-            aob.Say("Папка «" + name + "» создана");
+            string fullName = await main.Mail.CreateFolderAsync(st.Account, name);
+            await main.RefreshAccountCoreAsync(st);
+            TreeNode? accountNode = main.FindAccountNode(st);
+            accountNode?.Expand();
+            TreeNode? n = accountNode?.Nodes.Find("f:" + fullName, false).FirstOrDefault();
+            if (n != null) main.tree.SelectedNode = n;
+            main.Say("Папка «" + name + "» создана");
         }
-    }
-
-    private sealed class UidSelection
-    {
-        public HashSet<uint> uids;
-
-        internal bool CoversNode(TreeNode n)
-        {
-            if (n.Tag is MessageTag m) return uids.Contains(m.R.Message.Uid);
-            if (n.Tag is PartTag p) return uids.Contains(p.R.Message.Uid);
-            if (n.Tag is ThreadTag ts) return ts.Messages.All(m => uids.Contains(m.Uid));
-            return false;
-        }
-
-        internal bool IsUnreadSelected(MessageInfo m) => uids.Contains(m.Uid) && !m.Seen;
-
-        internal bool IsSelected(MessageInfo m) => uids.Contains(m.Uid);
     }
 
     internal async Task<bool> SendOutgoingAsync(OutgoingMessage m, Account acc, IWin32Window owner)
@@ -140,20 +119,5 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         }
 
         return true;
-    }
-
-    private sealed class ActivationTimer
-    {
-        public Timer t;
-        public MainForm form;
-
-        internal void OnTick(object a, EventArgs b)
-        {
-            t.Stop();
-            t.Dispose();
-            if (GetForegroundWindow() != form.Handle) form.ForceForeground();
-            if (form.Visible && form.WindowState != FormWindowState.Minimized) form.tray.Visible = false;
-            form.tree.Focus();
-        }
     }
 }
