@@ -79,8 +79,8 @@ public static class CertificateValidator
                     | X509ChainStatusFlags.OfflineRevocation)) == 0))
             return true;
 
-        var roots = ExtraCertificates;
-        if(roots.Count == 0) return false;
+        var certs = ExtraCertificates;
+        if(certs.Count == 0) return false;
         try
         {
             using var ch = new X509Chain();
@@ -88,7 +88,7 @@ public static class CertificateValidator
             var trusted = new X509Certificate2Collection();
             ch.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
             ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-            foreach(X509Certificate2 c in roots)
+            foreach(X509Certificate2 c in certs)
                 if(c.SubjectName.RawData.AsSpan().SequenceEqual(c.IssuerName.RawData))
                     { trusted.Add(c); ch.ChainPolicy.ExtraStore.Add(c); }      // самоподписанный корень
                 else

@@ -74,7 +74,7 @@ public sealed class MailManager : IDisposable
     /// обрывают простаивающие соединения, и проверять работоспособность нужно перед работой, а не после неё.</summary>
     private static readonly TimeSpan IdleReconnect = TimeSpan.FromMinutes(5);
 
-    private static SecureSocketOptions Socket(SecurityMode m) => m switch
+    private static SecureSocketOptions SocketOptions(SecurityMode m) => m switch
     {
         SecurityMode.SslTls => SecureSocketOptions.SslOnConnect,
         SecurityMode.StartTls => SecureSocketOptions.StartTls,
@@ -88,7 +88,7 @@ public sealed class MailManager : IDisposable
         client.ServerCertificateValidationCallback = CertificateValidator.Validate;
         try
         {
-            await client.ConnectAsync(a.ImapHost, a.ImapPort, Socket(a.ImapSecurity));
+            await client.ConnectAsync(a.ImapHost, a.ImapPort, SocketOptions(a.ImapSecurity));
             await client.AuthenticateAsync(a.LoginName, a.Password);
             return client;
         }
@@ -105,7 +105,7 @@ public sealed class MailManager : IDisposable
         smtp.ServerCertificateValidationCallback = CertificateValidator.Validate;
         try
         {
-            await smtp.ConnectAsync(a.SmtpHost, a.SmtpPort, Socket(a.SmtpSecurity));
+            await smtp.ConnectAsync(a.SmtpHost, a.SmtpPort, SocketOptions(a.SmtpSecurity));
             await smtp.AuthenticateAsync(a.LoginName, a.Password);
             return smtp;
         }
@@ -197,8 +197,8 @@ public sealed class MailManager : IDisposable
         // один раз; лишние папки с той же ролью остаются обычными.
         var taken = new HashSet<FolderKind>();
         // Одна и та же папка может прийти несколько раз — берём один раз.
-        var distinct = all.Where(at => (at.Attributes & (FolderAttributes.NonExistent | FolderAttributes.NoSelect)) == 0)
-            .GroupBy(by => by.FullName).Select(g => g.First()).ToList();
+        var distinct = all.Where(f => (f.Attributes & (FolderAttributes.NonExistent | FolderAttributes.NoSelect)) == 0)
+            .GroupBy(f => f.FullName).Select(g => g.First()).ToList();
         var kinds = new Dictionary<IMailFolder, FolderKind>();
         foreach (var f in distinct)
         {
@@ -296,7 +296,7 @@ public sealed class MailManager : IDisposable
 
     /// <summary>Новая папка на сервере — в первом личном пространстве имён (или внутри INBOX,
     /// если сервер их не сообщил). Возвращает полный путь созданной папки.</summary>
-    public Task<string> CreateFolderAsync(DalteRix.Core.Account a, string name) => RunAsync(a, async c =>
+    public Task<string> CreateFolderAsync(Account a, string name) => RunAsync(a, async c =>
     {
         var parent = c.PersonalNamespaces.Count > 0 ? c.GetFolder(c.PersonalNamespaces[0]) : c.Inbox;
         if (parent.DirectorySeparator != '\0' && name.Contains(parent.DirectorySeparator))
@@ -307,7 +307,7 @@ public sealed class MailManager : IDisposable
     });
 
     /// <summary>Удаляет папку вместе с письмами на сервере.</summary>
-    public Task DeleteFolderAsync(DalteRix.Core.Account a, string folderName) => RunAsync(a, async c =>
+    public Task DeleteFolderAsync(Account a, string folderName) => RunAsync(a, async c =>
     {
         var folder = await c.GetFolderAsync(folderName);
         if (folder.IsOpen) await folder.CloseAsync();
@@ -319,7 +319,7 @@ public sealed class MailManager : IDisposable
         bool wantAllUids = false)
     {
         // Сначала список UID и счётчики, затем метаданные последних писем — кусками.
-        var flags = await RunAsync(a, c => InFolderAsync(c, folderName, FolderAccess.ReadOnly, async folder =>
+        var status = await RunAsync(a, c => InFolderAsync(c, folderName, FolderAccess.ReadOnly, async folder =>
         {
             var all = (await folder.SearchAsync(SearchQuery.All)).ToList();
             // Непрочитанных — отдельным поиском; → -1 если сервер его не примет.
@@ -328,17 +328,17 @@ public sealed class MailManager : IDisposable
             catch { unreadCount = -1; }
             return (all, validity: folder.UidValidity, count: folder.Count, unreadCount);
         }));
-        var uids = flags.all;
-        uint validity = flags.validity;
-        int total = flags.count;
-        int unread = flags.unreadCount;
+        var uids = status.all;
+        uint validity = status.validity;
+        int total = status.count;
+        int unread = status.unreadCount;
         var wanted = uids.OrderBy(u => u.Id).Skip(Math.Max(0, uids.Count - limit)).ToList();
         var list = await FetchSummariesAsync(a, folderName, wanted);
         if (unread < 0)
             unread = list.Count(m => !m.Seen);   // резерв — по числу скачанных
         // Все UID папки — для проверки удалённых на сервере.
-        var all2 = wantAllUids ? uids.Select(u => u.Id).ToHashSet() : null;
-        return new FolderSyncResult(list, validity, total, unread, all2);
+        var allUids = wantAllUids ? uids.Select(u => u.Id).ToHashSet() : null;
+        return new FolderSyncResult(list, validity, total, unread, allUids);
     }
 
     private async Task<List<MessageInfo>> FetchSummariesAsync(Account a, string folderName, List<UniqueId> uids)
@@ -436,7 +436,7 @@ public sealed class MailManager : IDisposable
     private static string Names(InternetAddressList? list) => list == null ? "" :
         string.Join(", ", list.Mailboxes.Select(m => string.IsNullOrWhiteSpace(m.Name) ? m.Address : m.Name));
 
-    private static string Full(InternetAddressList? list) => list == null ? "" :
+    private static string FullAddresses(InternetAddressList? list) => list == null ? "" :
         string.Join(", ", list.Mailboxes.Select(m =>
             string.IsNullOrWhiteSpace(m.Name) ? m.Address : $"{m.Name} <{m.Address}>"));
 
@@ -450,10 +450,10 @@ public sealed class MailManager : IDisposable
         var from = summary.Envelope?.From?.Mailboxes.FirstOrDefault();
         var content = new MessageContent
         {
-            Uid = uid, From = Full(summary.Envelope?.From),
-            FromAddress = from?.Address ?? "", ReplyTo = Full(summary.Envelope?.ReplyTo),
-            Sender = Full(summary.Envelope?.Sender),
-            To = Full(summary.Envelope?.To), Cc = Full(summary.Envelope?.Cc),
+            Uid = uid, From = FullAddresses(summary.Envelope?.From),
+            FromAddress = from?.Address ?? "", ReplyTo = FullAddresses(summary.Envelope?.ReplyTo),
+            Sender = FullAddresses(summary.Envelope?.Sender),
+            To = FullAddresses(summary.Envelope?.To), Cc = FullAddresses(summary.Envelope?.Cc),
             Subject = summary.Envelope?.Subject ?? "",
             Date = (summary.Envelope?.Date ?? summary.InternalDate ?? DateTimeOffset.Now).LocalDateTime,
             MessageId = summary.Envelope?.MessageId,
@@ -530,9 +530,9 @@ public sealed class MailManager : IDisposable
         RunAsync(a, c => InFolderAsync(c, folderName, FolderAccess.ReadOnly, async folder =>
         {
             var id = new UniqueId(uid);
-            var message = (await folder.FetchAsync(new[] { id }, MessageSummaryItems.UniqueId | MessageSummaryItems.BodyStructure)).FirstOrDefault()
+            var summary = (await folder.FetchAsync(new[] { id }, MessageSummaryItems.UniqueId | MessageSummaryItems.BodyStructure)).FirstOrDefault()
                 ?? throw new InvalidOperationException("Письмо не найдено на сервере.");
-            var part = message.Attachments.FirstOrDefault(p => p.PartSpecifier == att.PartSpecifier)
+            var part = summary.Attachments.FirstOrDefault(p => p.PartSpecifier == att.PartSpecifier)
                 ?? throw new InvalidOperationException("Вложение не найдено в письме.");
             return await DownloadPartAsync(folder, id, part, att.FileName, dir);
         }), reader: true);
@@ -667,7 +667,7 @@ public sealed class MailManager : IDisposable
         foreach (string raw in AddressBook.SplitAddresses(list))
         {
             string one = raw.Trim();
-            if (MimeKit.InternetAddressList.TryParse(one, out var parsed) && parsed.Mailboxes.Any() &&
+            if (InternetAddressList.TryParse(one, out var parsed) && parsed.Mailboxes.Any() &&
                 !parsed.Mailboxes.Any(m => !m.Address.Contains('@')))
                 continue;
             return $"Неверный адрес: {one}";
@@ -677,12 +677,12 @@ public sealed class MailManager : IDisposable
 
     /// <summary>Добавляет адреса из строки. При lenient неразборчивые записи пропускаются,
     /// иначе — FormatException.</summary>
-    private static void AddAddresses(MimeKit.InternetAddressList target, string? list, bool lenient)
+    private static void AddAddresses(InternetAddressList target, string? list, bool lenient)
     {
         foreach (string raw in AddressBook.SplitAddresses(list))
         {
             string one = raw.Trim();
-            if (MimeKit.InternetAddressList.TryParse(one, out var parsed))
+            if (InternetAddressList.TryParse(one, out var parsed))
                 target.AddRange(parsed.Mailboxes);
             else if (!lenient)
                 throw new FormatException($"Неверный адрес: {one}");
@@ -724,10 +724,10 @@ public sealed class MailManager : IDisposable
         return message;
     }
 
-    private static MimeKit.FormatOptions SendOptions()
+    private static FormatOptions SendOptions()
     {
-        var options = MimeKit.FormatOptions.Default.Clone();
-        options.ParameterEncodingMethod = MimeKit.ParameterEncodingMethod.Rfc2047;
+        var options = FormatOptions.Default.Clone();
+        options.ParameterEncodingMethod = ParameterEncodingMethod.Rfc2047;
         return options;
     }
 
@@ -828,7 +828,7 @@ public sealed class MailManager : IDisposable
         var message = await folder.GetMessageAsync(new UniqueId(uid));
         var draft = new OutgoingMessage
         {
-            AccountId = a.Id, To = Full(message.To), Cc = Full(message.Cc), Bcc = Full(message.Bcc),
+            AccountId = a.Id, To = FullAddresses(message.To), Cc = FullAddresses(message.Cc), Bcc = FullAddresses(message.Bcc),
             Subject = message.Subject ?? "", Body = Format.WindowsText(message.TextBody ?? (message.HtmlBody != null ? HtmlToText.Convert(message.HtmlBody) : "")),
             InReplyTo = message.InReplyTo, References = message.References.ToList(),
             DraftUid = uid

@@ -19,10 +19,10 @@ int nvdaController_speakText(const uint16_t *text)
     Dl_info info;
     if (!dladdr((void *)nvdaController_speakText, &info)) return 1;
     const char *slash = strrchr(info.dli_fname, '/');
-    size_t dir = slash ? (size_t)(slash - info.dli_fname + 1) : 0;
-    char *path = malloc(dir + sizeof "speech.log");
-    memcpy(path, info.dli_fname, dir);
-    strcpy(path + dir, "speech.log");
+    size_t dir_len = slash ? (size_t)(slash - info.dli_fname + 1) : 0;
+    char *path = malloc(dir_len + sizeof "speech.log");
+    memcpy(path, info.dli_fname, dir_len);
+    strcpy(path + dir_len, "speech.log");
 
     size_t n;
     char *line = utf16_to_utf8(text, 1, &n); /* one line per text */

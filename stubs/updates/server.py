@@ -34,9 +34,9 @@ class Handler(BaseHTTPRequestHandler):
         else:
             self.answer(404, b"not found", "text/plain")
 
-    def answer(self, status, body, kind):
+    def answer(self, status, body, content_type):
         self.send_response(status)
-        self.send_header("Content-Type", kind)
+        self.send_header("Content-Type", content_type)
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
         self.wfile.write(body)
