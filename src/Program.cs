@@ -34,7 +34,7 @@ static class Program {
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
         Application.ThreadException += (_, e) => {
             Log.Error("Необработанная ошибка", e.Exception);
-            MessageBox.Show("Произошла ошибка: " + e.Exception.Message, "Почта alvemex", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show("Произошла ошибка: " + e.Exception.Message, Ui.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         };
         AppDomain.CurrentDomain.UnhandledException += (_, e) => {
             if (e.ExceptionObject is Exception ex) {

@@ -20,13 +20,13 @@ public static class AddressImport
         var ext = Path.GetExtension(path).ToLowerInvariant();
         var found = ext switch
         {
-            ".vcf" or ".vcard" => ReadVCard(Text(path)),
-            ".csv" => ReadCsv(Text(path)),
-            ".ldif" or ".ldi" => ReadLdif(Text(path)),
+            ".vcf" or ".vcard" => ReadVCard(ReadText(path)),
+            ".csv" => ReadCsv(ReadText(path)),
+            ".ldif" or ".ldi" => ReadLdif(ReadText(path)),
             ".contact" => ReadContact(path),
             _ => throw new InvalidOperationException("Неизвестный формат файла: " + Path.GetFileName(path)),
         };
-        return found.Select(x => (x.name.Trim(), x.email.Trim())).Where(x => x.Item2.Contains('@')).ToList();
+        return found.Select(x => (name: x.name.Trim(), email: x.email.Trim())).Where(x => x.email.Contains('@')).ToList();
     }
 
     /// <summary>Все адреса из файлов .contact папки «Контакты» Windows.</summary>
@@ -80,7 +80,7 @@ public static class AddressImport
     // ------------------------------------------------------------------ форматы
 
     /// <summary>Текст файла: UTF-8 или Windows-1251.</summary>
-    private static string Text(string path) => Updater.DecodeText(File.ReadAllBytes(path));
+    private static string ReadText(string path) => Updater.DecodeText(File.ReadAllBytes(path));
 
     /// <summary>Строки vCard и LDIF: перенесённые строки (начинаются с пробела) склеиваются.</summary>
     private static IEnumerable<string> Lines(string text) =>
@@ -141,23 +141,23 @@ public static class AddressImport
         var rows = CsvRows(text, firstLine.Count(c => c == ';') > firstLine.Count(c => c == ',') ? ';' : ',');
         var head = rows[0].Select(h => h.Trim().ToLowerInvariant()).ToList();
         // Столбцы адресов: «E-mail Address», «Primary Email», «Адрес эл. почты»…, но не «E-mail Display Name» и «E-mail Type».
-        var mails = Enumerable.Range(0, head.Count).Where(i =>
+        var emailColumns = Enumerable.Range(0, head.Count).Where(i =>
             (head[i].Contains("mail") || head[i].Contains("почт")) &&
             !new[] { "name", "имя", "type", "тип" }.Any(head[i].Contains)).ToList();
-        if (mails.Count == 0)
+        if (emailColumns.Count == 0)
             throw new InvalidOperationException("В файле CSV нет столбца с адресом электронной почты.");
-        int Col(params string[] names) => head.FindIndex(names.Contains);
-        int full = Col("name", "display name", "full name", "отображаемое имя", "полное имя", "фио");
-        int[] parts = [Col("first name", "given name", "имя"), Col("middle name", "additional name", "отчество"),
-                       Col("last name", "family name", "фамилия")];
+        int FindColumn(params string[] names) => head.FindIndex(names.Contains);
+        int fullNameColumn = FindColumn("name", "display name", "full name", "отображаемое имя", "полное имя", "фио");
+        int[] namePartColumns = [FindColumn("first name", "given name", "имя"), FindColumn("middle name", "additional name", "отчество"),
+                       FindColumn("last name", "family name", "фамилия")];
 
         var found = new List<(string name, string email)>();
         foreach (var row in rows.Skip(1))
         {
             string Cell(int i) => i >= 0 && i < row.Count ? row[i].Trim() : "";
-            var name = Cell(full);
-            if (name.Length == 0) name = string.Join(" ", parts.Select(Cell).Where(p => p.Length > 0));
-            found.AddRange(mails.Select(i => (name, Cell(i))));
+            var name = Cell(fullNameColumn);
+            if (name.Length == 0) name = string.Join(" ", namePartColumns.Select(Cell).Where(p => p.Length > 0));
+            found.AddRange(emailColumns.Select(i => (name, Cell(i))));
         }
         return found;
     }

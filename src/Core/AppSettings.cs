@@ -67,7 +67,7 @@ public sealed class AppSettings
     public Dictionary<string, string> Sounds { get; set; } = new();
     public Dictionary<string, string> AccountSounds { get; set; } = new();
     public Dictionary<string, string> RssSounds { get; set; } = new();
-    public string ViewPart { get; set; } = "TextAndHtml";
+    public string ViewPart { get; set; } = ViewParts.TextAndHtml;
     public bool ReplyHtmlAsText { get; set; } = true;
     public bool AutoDocuments { get; set; } = true;
     public bool AutoImages { get; set; } = true;
@@ -215,9 +215,9 @@ public static class ThemePresets
         }
     }
 
-    private static void Set(AppSettings s, string wb, string wf, string ib, string inf)
+    private static void Set(AppSettings s, string windowBack, string windowFore, string inputBack, string inputFore)
     {
-        s.WindowBack = wb; s.WindowFore = wf; s.InputBack = ib; s.InputFore = inf;
+        s.WindowBack = windowBack; s.WindowFore = windowFore; s.InputBack = inputBack; s.InputFore = inputFore;
     }
 }
 

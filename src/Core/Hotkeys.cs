@@ -146,7 +146,7 @@ public static class Hotkeys
 		_ => key.ToString(),
 	};
 
-	/// <summary>Текст окна справки — свой для каждого окна.</summary>
+	/// <summary>Текст справки: вкладки главного окна, горячие клавиши всех окон, шаблоны и ящики.</summary>
 	public static string HelpText(IReadOnlyList<string> tabs)
 	{
 		StringBuilder sb = new();
@@ -162,7 +162,7 @@ public static class Hotkeys
 				sb.AppendLine($"  {h.Title} — {Text(h.Id)}");
 			sb.AppendLine();
 		}
-		List<int> templates = Enumerable.Range(0, 5).Where(i => Templates.All[i].Key != 0 && !Templates.All[i].IsEmpty).ToList();
+		List<int> templates = Enumerable.Range(0, Templates.Count).Where(i => Templates.All[i].Key != 0 && !Templates.All[i].IsEmpty).ToList();
 		if (templates.Count > 0)
 		{
 			sb.AppendLine("Шаблоны (в тексте письма):");
@@ -170,7 +170,7 @@ public static class Hotkeys
 				sb.AppendLine($"  {Templates.Name(i)} — {ToText((Keys)Templates.All[i].Key)}");
 			sb.AppendLine();
 		}
-		var accounts = AccountStore.Accounts.Where(a => (int)AccountHotkeys.Get(a) != 0).ToList();
+		var accounts = AccountStore.Accounts.Where(a => AccountHotkeys.Get(a) != Keys.None).ToList();
 		if (accounts.Count > 0)
 		{
 			sb.AppendLine("Переход к ящикам:");

@@ -41,7 +41,7 @@ public static class HtmlToText
 	}
 
 	/// <summary>Тег с атрибутом style.</summary>
-	private static readonly Regex Hidden = new(
+	private static readonly Regex StyledTag = new(
 		@"<(\w+)\b[^>]*?\sstyle\s*=\s*(""[^""]*""|'[^']*')[^>]*>",
 		Opt);
 
@@ -92,7 +92,7 @@ public static class HtmlToText
 		while (true)
 		{
 			Match m = null;
-			for (Match candidate = Hidden.Match(html, pos); candidate.Success; candidate = candidate.NextMatch())
+			for (Match candidate = StyledTag.Match(html, pos); candidate.Success; candidate = candidate.NextMatch())
 			{
 				if (IsHiddenStyle(candidate.Groups[2].Value.Trim('"', '\'')))
 				{

@@ -103,7 +103,7 @@ public sealed class MessageContent
         var rawText = string.IsNullOrEmpty(PlainText) ? "" : CleanPlain(PlainText);
 
         // При показе только текста разметка берется лишь для писем без текстовой части.
-        var useHtml = settings.ViewPart == "TextOnly"
+        var useHtml = settings.ViewPart == ViewParts.TextOnly
             ? rawText.Length == 0 && rawHtml.Length > 0
             : rawHtml.Length > 0;
         var raw = useHtml ? rawHtml : rawText;

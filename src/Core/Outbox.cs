@@ -26,7 +26,7 @@ public static class Outbox
     public static void Save(OutgoingMessage m)
     {
         var dir = Dir(m.AccountId);
-        var files = Path.Combine(dir, m.Id);
+        var filesDir = Path.Combine(dir, m.Id);
 
         // Вложения копируются рядом с письмом, чтобы не зависеть от исходного файла.
         var attachments = new List<string>();
@@ -34,9 +34,9 @@ public static class Outbox
         {
             try
             {
-                if (path.StartsWith(files, StringComparison.OrdinalIgnoreCase)) { attachments.Add(path); continue; }
-                Directory.CreateDirectory(files);
-                var target = AppPaths.FreePath(files, Path.GetFileName(path));
+                if (path.StartsWith(filesDir, StringComparison.OrdinalIgnoreCase)) { attachments.Add(path); continue; }
+                Directory.CreateDirectory(filesDir);
+                var target = AppPaths.FreePath(filesDir, Path.GetFileName(path));
                 File.Copy(path, target, overwrite: true);
                 attachments.Add(target);
             }
@@ -57,8 +57,8 @@ public static class Outbox
         try { File.Delete(Path.Combine(Dir(accountId), id + ".json")); } catch { }
         try
         {
-            var files = Path.Combine(Dir(accountId), id);
-            if (Directory.Exists(files)) Directory.Delete(files, true);
+            var filesDir = Path.Combine(Dir(accountId), id);
+            if (Directory.Exists(filesDir)) Directory.Delete(filesDir, true);
         }
         catch { }
     }

@@ -251,11 +251,11 @@ public static class RssReader
                 }
 
                 // Многие сайты держат ленту по одному из привычных адресов.
-                if (allowDiscovery && Uri.TryCreate(url, UriKind.Absolute, out var at))
+                if (allowDiscovery && Uri.TryCreate(url, UriKind.Absolute, out var baseUri))
                 {
                     foreach (var guess in new[] { "/feed", "/rss", "/rss.xml", "/feed.xml", "/atom.xml", "/index.xml", "/rss/" })
                     {
-                        var candidate = new Uri(at, guess).ToString();
+                        var candidate = new Uri(baseUri, guess).ToString();
                         if (candidate.Equals(url, StringComparison.OrdinalIgnoreCase))
                         {
                             continue;

@@ -110,7 +110,7 @@ public static class Sounds
         {
             lock (SequenceLock)
                 foreach (var f in list)
-                    PlayOnAlias("ab42seq", Path.Combine(AppPaths.Sounds, f), vol, wait: true);
+                    PlayFile(Path.Combine(AppPaths.Sounds, f), vol, wait: true);
         }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
@@ -154,11 +154,6 @@ public static class Sounds
             return true;
         }
         catch (Exception e) { Log.Error("Звук", e); return false; }
-    }
-
-    static bool PlayOnAlias(string alias, string path, int volume, bool wait)
-    {
-        return PlayFile(path, volume, wait);
     }
 
     /// <summary>Не даёт последовательностям звуков звучать одновременно.</summary>

@@ -98,7 +98,7 @@ public static class Updater
     }
 
     /// <summary>
-    /// Разбор заметок к обновлению: в файле может быть Windows-1251 или UTF-8 с меткой BOM.
+    /// Текст из байтов файла: в нём может быть Windows-1251 или UTF-8 с меткой BOM.
     /// Сначала строгий UTF-8, дальше Windows-1251 с учетом кодовых страниц.
     /// </summary>
     internal static string DecodeText(byte[] bytes)
@@ -204,8 +204,8 @@ public static class Updater
         body.AppendLine($"$waitId = {Environment.ProcessId}");
         body.AppendLine("for ($i = 0; $i -lt 600; $i++) { if (-not (Get-Process -Id $waitId -ErrorAction SilentlyContinue)) { break }; Start-Sleep -Milliseconds 200 }");
         body.AppendLine("Start-Sleep -Milliseconds 700");
-        body.AppendLine($"$src = {Ps(source)}");
-        body.AppendLine($"$dst = {Ps(target)}");
+        body.AppendLine($"$src = {PsQuote(source)}");
+        body.AppendLine($"$dst = {PsQuote(target)}");
         body.AppendLine("for ($i = 0; $i -lt 30; $i++) {");
         body.AppendLine("  try { Get-ChildItem -LiteralPath $src | Copy-Item -Destination $dst -Recurse -Force -ErrorAction Stop; break }");
         body.AppendLine("  catch { Start-Sleep -Milliseconds 500 }");
@@ -213,10 +213,10 @@ public static class Updater
         // Старый exe под другим именем остался бы рядом: убираю его, чтобы в папке ничего лишнего не было.
         string? oldExe = Environment.ProcessPath;
         if (!string.IsNullOrEmpty(oldExe) && !Path.GetFileName(oldExe).Equals(Path.GetFileName(exe), StringComparison.OrdinalIgnoreCase))
-            body.AppendLine($"Remove-Item -LiteralPath {Ps(oldExe)} -Force");
-        body.AppendLine($"Start-Process -FilePath {Ps(Path.Combine(target, Path.GetFileName(exe)))} -WorkingDirectory $dst");
+            body.AppendLine($"Remove-Item -LiteralPath {PsQuote(oldExe)} -Force");
+        body.AppendLine($"Start-Process -FilePath {PsQuote(Path.Combine(target, Path.GetFileName(exe)))} -WorkingDirectory $dst");
         body.AppendLine("Start-Sleep -Seconds 2");
-        body.AppendLine($"Remove-Item -LiteralPath {Ps(dir)} -Recurse -Force");
+        body.AppendLine($"Remove-Item -LiteralPath {PsQuote(dir)} -Recurse -Force");
         File.WriteAllText(script, body.ToString(), new UTF8Encoding(true));
 
         Process.Start(new ProcessStartInfo
@@ -230,5 +230,5 @@ public static class Updater
     }
 
     /// <summary>Имя пути для сценария: одинарные кавычки, знак ' внутри удваивается.</summary>
-    internal static string Ps(string s) => "'" + s.Replace("'", "''") + "'";
+    internal static string PsQuote(string s) => "'" + s.Replace("'", "''") + "'";
 }
