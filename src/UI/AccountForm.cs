@@ -45,12 +45,12 @@ public sealed class AccountForm : BaseForm {
         smtpSecurity = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         saveSent = new CheckBox { Text = "Сохранять копию отправленных писем в папке «Отправленные» (&K)", AutoSize = true };
         signature = Ui.MultilineBox();
-        provider.Items.Add("Определить по адресу");
+        provider.Items.Add(ProviderPresets.Auto);
         foreach (var item in ProviderPresets.All) {
             provider.Items.Add(item.Name);
         }
 
-        provider.Items.Add("Другой (ввести вручную)");
+        provider.Items.Add(ProviderPresets.Manual);
         foreach (var mode in Enum.GetValues<SecurityMode>()) {
             imapSecurity.Items.Add(ProviderPresets.SecurityTitle(mode));
             smtpSecurity.Items.Add(ProviderPresets.SecurityTitle(mode));
@@ -132,11 +132,11 @@ public sealed class AccountForm : BaseForm {
     private void ApplyProvider() {
         var name = provider.SelectedItem as string ?? "";
         var preset = name switch {
-            "Определить по адресу" => ProviderPresets.Detect(email.Text),
-            "Другой (ввести вручную)" => null,
+            ProviderPresets.Auto => ProviderPresets.Detect(email.Text),
+            ProviderPresets.Manual => null,
             _ => ProviderPresets.ByName(name)
         };
-        if (name == "Определить по адресу" && preset == null && email.Text.Contains('@') && imapHost.Text.Length == 0) {
+        if (name == ProviderPresets.Auto && preset == null && email.Text.Contains('@') && imapHost.Text.Length == 0) {
             // неизвестный домен: подставляем угаданные адреса серверов
             preset = ProviderPresets.Guess(email.Text);
         }
@@ -184,7 +184,7 @@ public sealed class AccountForm : BaseForm {
         target.UserName = userName.Text.Trim();
         var detected = ProviderPresets.Detect(target.Email);
         target.Provider =
-            provider.SelectedIndex != 0 ? provider.SelectedItem as string ?? "" : detected?.Name ?? "Другой (ввести вручную)";
+            provider.SelectedIndex != 0 ? provider.SelectedItem as string ?? "" : detected?.Name ?? ProviderPresets.Manual;
         target.ImapHost = imapHost.Text.Trim();
         target.ImapPort = (int)imapPort.Value;
         target.ImapSecurity = (SecurityMode)Math.Max(0, imapSecurity.SelectedIndex);
@@ -199,7 +199,7 @@ public sealed class AccountForm : BaseForm {
     /// <summary>Открывает страницу сервиса, где выпускается пароль приложения для этого почтового сервиса.</summary>
     private void OpenPasswordPage() {
         var name = provider.SelectedItem as string ?? "";
-        if (name == "Определить по адресу") {
+        if (name == ProviderPresets.Auto) {
             name = ProviderPresets.Detect(email.Text)?.Name ?? "";
         }
 

@@ -39,10 +39,10 @@ public static class AddressCandidates
         {
             if (content.FromAddress.Length > 0)
                 Add(info.FromName, content.FromAddress, "отправитель (поле «От»)");
-            foreach (var (Name, Email) in AddressBook.Parse(content.ReplyTo))
-                Add(Name, Email, "адрес для ответа");
-            foreach (var (Name, Email) in AddressBook.Parse(content.Sender))
-                Add(Name, Email, "фактический отправитель");
+            foreach (var (name, email) in AddressBook.Parse(content.ReplyTo))
+                Add(name, email, "адрес для ответа");
+            foreach (var (name, email) in AddressBook.Parse(content.Sender))
+                Add(name, email, "фактический отправитель");
             var text = content.PlainText ?? content.Text ?? "";
             int extra = 0;
             foreach (System.Text.RegularExpressions.Match m in EmailRx.Matches(text))

@@ -49,7 +49,7 @@ public static class Announcer
             if (form is null || form.IsDisposed || !form.IsHandleCreated) return;
             // Уведомление поднимаем от скрытой подписи формы, если она есть, иначе — от самой формы.
             var label = form.Controls.ContainsKey(LabelName) ? form.Controls[LabelName] as Label : null;
-            Notify(label?.IsHandleCreated == true ? (Control)label : form, text);
+            Notify(label?.IsHandleCreated == true ? label : form, text);
         }
         catch (Exception ex) { Log.Error("Озвучивание", ex); }
     }

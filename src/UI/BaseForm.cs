@@ -83,5 +83,5 @@ public class BaseForm : Form
 
     protected virtual bool HandleEscape(Control active) => false;
 
-    protected void Say(string text) => Announcer.Say(text, DeepActive() ?? (Control)this);
+    protected void Say(string text) => Announcer.Say(text, DeepActive() ?? this);
 }

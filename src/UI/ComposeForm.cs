@@ -144,7 +144,7 @@ public sealed class ComposeForm : BaseForm
 
     private void UpdateTitle()
     {
-        Text = (subject.Text.Trim().Length == 0 ? "Новое письмо" : subject.Text.Trim()) + " — Почта alvemex";
+        Text = (subject.Text.Trim().Length == 0 ? "Новое письмо" : subject.Text.Trim()) + " — " + Ui.AppName;
     }
 
     private ContextMenuStrip BuildContextMenu()
@@ -403,7 +403,7 @@ public sealed class ComposeForm : BaseForm
     {
         base.OnFormClosing(e);
         if (e.Cancel || done || !dirty || sending || e.CloseReason != CloseReason.UserClosing) return;
-        var answer = MessageBox.Show(this, "Сохранить письмо в черновики?", "Почта alvemex",
+        var answer = MessageBox.Show(this, "Сохранить письмо в черновики?", Ui.AppName,
             MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
         if (answer == DialogResult.Cancel) e.Cancel = true;
         else if (answer == DialogResult.Yes) { e.Cancel = true; SaveDraft(true); }

@@ -143,7 +143,7 @@ public sealed class HotkeyCaptureDialog : BaseForm
         field.PreviewKeyDown += (_, e) => { if (e.KeyCode != Keys.Tab) e.IsInputKey = true; };
         field.KeyDown += Field_KeyDown;
         var ok = Ui.Button("ОК", (_, _) => DialogResult = DialogResult.OK);
-        var clear = Ui.Button("Очистить (&C)", (_, _) => { Result = 0; field.Text = Hotkeys.ToText(0); Say("Сочетание очищено"); });
+        var clear = Ui.Button("Очистить (&C)", (_, _) => { Result = Keys.None; field.Text = Hotkeys.ToText(Keys.None); Say("Сочетание очищено"); });
         var cancel = Ui.Button("Отмена", (_, _) => DialogResult = DialogResult.Cancel);
         g.AddWide(Ui.ButtonRow(ok, clear, cancel), false);
         Controls.Add(g);

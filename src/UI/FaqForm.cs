@@ -13,7 +13,7 @@ public sealed class FaqForm : BaseForm {
         MinimizeBox = MaximizeBox = false;
         var grid = new FieldGrid();
         grid.Add("Вопросы (&Q)", list, true);
-        list.Items.AddRange(Faq.All.Select(f => (object)f.Question).ToArray());
+        list.Items.AddRange(Faq.All.Select(f => f.Question).ToArray());
         if (list.Items.Count > 0) {
             list.SelectedIndex = 0;
         }

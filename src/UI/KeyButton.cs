@@ -165,16 +165,16 @@ public static class TreeEventFilter
         }
     }
 
-    static bool Replace(nint building, IntPtr hookPtr, long names, long addresses)
+    static bool Replace(nint moduleBase, IntPtr hookPtr, long names, long addresses)
     {
         for (int i = 0; ; i++)
         {
-            long rva = Marshal.ReadInt64(building + (int)names, i * 8);
+            long rva = Marshal.ReadInt64(moduleBase + (int)names, i * 8);
             if (rva == 0)
                 return false;
-            if (rva < 0 || ReadName(building + (int)(rva & 0x7fffffffL) + 2) != "NotifyWinEvent")
+            if (rva < 0 || ReadName(moduleBase + (int)(rva & 0x7fffffffL) + 2) != "NotifyWinEvent")
                 continue;
-            var entry = building + (int)addresses + i * 8;
+            var entry = moduleBase + (int)addresses + i * 8;
             if (!VirtualProtect(entry, (nuint)8, 0x04, out uint old))
                 return false;
             Marshal.WriteIntPtr(entry, hookPtr);
@@ -186,10 +186,10 @@ public static class TreeEventFilter
     static string ReadName(nint p) => Marshal.PtrToStringAnsi(p) ?? "";
 
     /// <summary>Подменяет NotifyWinEvent в таблицах импорта и отложенного импорта модуля PE32+.</summary>
-    static int Patch(nint building, IntPtr hookPtr)
+    static int Patch(nint moduleBase, IntPtr hookPtr)
     {
-        int pe = Marshal.ReadInt32(building, 0x3c);
-        nint optional = building + pe + 24;
+        int pe = Marshal.ReadInt32(moduleBase, 0x3c);
+        nint optional = moduleBase + pe + 24;
         if (Marshal.ReadInt16(optional) != 0x20b) // PE32+
             return 0;
         nint dataDirs = optional + 112;
@@ -198,12 +198,12 @@ public static class TreeEventFilter
         int importVa = Marshal.ReadInt32(dataDirs, 8);
         if (importVa != 0)
         {
-            nint descriptor = building + importVa;
+            nint descriptor = moduleBase + importVa;
             while (Marshal.ReadInt32(descriptor, 12) != 0)
             {
                 int lookup = Marshal.ReadInt32(descriptor, 0);
                 int firstThunk = Marshal.ReadInt32(descriptor, 16);
-                if (Replace(building, hookPtr, lookup != 0 ? lookup : firstThunk, firstThunk))
+                if (Replace(moduleBase, hookPtr, lookup != 0 ? lookup : firstThunk, firstThunk))
                     patched++;
                 descriptor += 20;
             }
@@ -212,12 +212,12 @@ public static class TreeEventFilter
         int delayVa = Marshal.ReadInt32(dataDirs, 104);
         if (delayVa != 0)
         {
-            nint descriptor = building + delayVa;
+            nint descriptor = moduleBase + delayVa;
             while (Marshal.ReadInt32(descriptor, 4) != 0)
             {
                 int address = Marshal.ReadInt32(descriptor, 12);
                 int lookup = Marshal.ReadInt32(descriptor, 16);
-                if (Replace(building, hookPtr, lookup, address))
+                if (Replace(moduleBase, hookPtr, lookup, address))
                     patched++;
                 descriptor += 32;
             }
@@ -243,14 +243,14 @@ public static class TreeEventFilter
         }
     }
 
-    sealed class Scope2 : IDisposable
+    sealed class EmptyScope : IDisposable
     {
         public void Dispose()
         {
         }
     }
 
-    static readonly IDisposable Nothing = new Scope2();
+    static readonly IDisposable Nothing = new EmptyScope();
 
     [DllImport("kernel32.dll")]
     static extern bool VirtualProtect(IntPtr address, UIntPtr size, uint newProtect, out uint oldProtect);

@@ -1,7 +1,5 @@
 using DalteRix.Core;
 using DalteRix.Mail;
-using MimeKit;
-using System.Runtime.InteropServices;
 using System.Text;
 
 namespace DalteRix.UI;
@@ -10,7 +8,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
 {
    #region Новые сообщения
 
-   async Task <int>ApplySenderFoldersAsync(AccountState st, FolderInfo inbox, IReadOnlyCollection<MessageInfo> arrived)
+   async Task<int> ApplySenderFoldersAsync(AccountState st, FolderInfo inbox, IReadOnlyCollection<MessageInfo> arrived)
    {
       if (arrived.Count == 0 || SenderFolders.All.Count == 0) return 0;
 
@@ -32,11 +30,11 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
          catch (Exception ex) { Log.Error("Перемещение писем в папку отправителя", ex); continue; }
 
          var uids = msgs.Select(m => m.Uid).ToHashSet();
-         int gone = msgs.Count(m => !m.Seen);
+         int unreadMoved = msgs.Count(m => !m.Seen);
          inbox.Messages = inbox.Messages.Where(m => !uids.Contains(m.Uid)).ToList();
          inbox.Total = Math.Max(0, inbox.Total - msgs.Count);
-         inbox.Unread = Math.Max(0, inbox.Unread - gone);
-         delta -= gone;
+         inbox.Unread = Math.Max(0, inbox.Unread - unreadMoved);
+         delta -= unreadMoved;
 
          target.Dirty = true;
          if (target.HasBaseline)
@@ -46,7 +44,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
          else
          {
             target.Total += msgs.Count;
-            if (target.CountsAsNewMail) delta += gone;
+            if (target.CountsAsNewMail) delta += unreadMoved;
             RefreshFolderTexts(st, target);
          }
       }
@@ -82,7 +80,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
       {
          if (f.IsLocal)
          {
-            // The whole outbox lives in this folder, so there is nothing to compare against.
+            // This folder is the outbox itself: every queued message is deleted.
             foreach (var o in Outbox.Load(st.Account.Id)) Outbox.Delete(st.Account.Id, o.Id);
             RefreshOutboxModel(st);
          }
@@ -101,7 +99,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
 
             if (protect)
             {
-               // In a deleted folder (or the bin) the protected mail carries on staying there.
+               // Flagged messages stay in the folder (in the trash too); the others leave the cache.
                foreach (var m in f.Messages.Where(m => !m.Flagged))
                   MessageCache.DeleteContent(st.Account.Id, f.FullName, m.Uid);
                f.Messages = f.Messages.Where(m => m.Flagged).ToList();
@@ -150,7 +148,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
    public void NewMessage(string to = "", Account? account = null, string subject = "",
               string? text = null, string cc = "", string bcc = "")
    {
-      account ??= CurrentContext().Item1?.Account ?? AccountStore.Accounts.FirstOrDefault();
+      account ??= CurrentContext().st?.Account ?? AccountStore.Accounts.FirstOrDefault();
       if (account == null)
       {
          Ui.Error(this, "Сначала добавьте почтовый ящик в меню «Настройки».");
@@ -290,8 +288,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
       {
          // The previous copy of the same draft is replaced by the new one.
          var oldUid = m.DraftUid;
-         uint? uid = await Mail.SaveDraftAsync(acc, drafts.FullName, m);
-         m.DraftUid = uid;
+         m.DraftUid = await Mail.SaveDraftAsync(acc, drafts.FullName, m);
          if (oldUid != null) drafts.Messages.RemoveAll(x => x.Uid == oldUid.Value);
          drafts.Dirty = true;
 
@@ -414,7 +411,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
          }
 
          // Close all open windows first so nothing keeps the data files busy,
-         // then follow with a close.
+         // then exit the program.
          foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != this).ToList())
          {
             try { f.Close(); } catch { }

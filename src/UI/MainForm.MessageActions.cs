@@ -73,13 +73,13 @@ namespace DalteRix.UI
             string? focusName = null;
             var node = FindFolderNode(st, f);
             var sel = tree.SelectedNode;
-            bool selInside(TreeNode x) => LooksMessage(x) && x.Name is string n && uids.Contains(U(n));
-            if (node != null && sel != null && IsUnder(sel, node) && selInside(sel))
+            bool IsRemoved(TreeNode x) => IsMessageNode(x) && x.Name is string n && uids.Contains(UidOf(n));
+            if (node != null && sel != null && IsUnder(sel, node) && IsRemoved(sel))
             {
                 var nx = sel.NextNode;
-                while (nx != null && selInside(nx)) nx = nx.NextNode;
-                if (nx == null) { nx = sel.PrevNode; while (nx != null && selInside(nx)) nx = nx.PrevNode; }
-                if (nx == null && sel.Parent != null && sel.Parent != node && !selInside(sel.Parent)) nx = sel.Parent;
+                while (nx != null && IsRemoved(nx)) nx = nx.NextNode;
+                if (nx == null) { nx = sel.PrevNode; while (nx != null && IsRemoved(nx)) nx = nx.PrevNode; }
+                if (nx == null && sel.Parent != null && sel.Parent != node && !IsRemoved(sel.Parent)) nx = sel.Parent;
                 focusName = nx?.Name ?? node.Name;
             }
             var unread = f.Messages.Count(m => uids.Contains(m.Uid) && !m.Seen);
@@ -106,10 +106,10 @@ namespace DalteRix.UI
             var all = refs.Where(r => !r.Folder.IsLocal).ToList();
             if (AppSettings.Current.ProtectFlagged)
             {
-                var pl = all.Count(r => Resolve(r).Flagged);
+                var flaggedCount = all.Count(r => Resolve(r).Flagged);
                 all = all.Where(r => !Resolve(r).Flagged).ToList();
                 if (all.Count == 0) { Sounds.Play(SoundEvent.Error); Say("Для удаления снимите метку с сообщения"); return false; }
-                if (pl > 0) Say("Помеченные письма не будут удалены");
+                if (flaggedCount > 0) Say("Помеченные письма не будут удалены");
             }
             if (all.Count == 0) return false;
             var perm = all.Any(r => r.Folder.Kind == FolderKind.Trash || r.State.Folder(FolderKind.Trash) == null);
@@ -140,10 +140,10 @@ namespace DalteRix.UI
             }
             if (AppSettings.Current.ProtectFlagged)
             {
-                var pl = refs.Where(x => Resolve(x).Flagged).ToList();
-                if (pl.Count > 0)
+                var flagged = refs.Where(x => Resolve(x).Flagged).ToList();
+                if (flagged.Count > 0)
                 {
-                    if (pl.Count == refs.Count) { Sounds.Play(SoundEvent.Error); Say("Для удаления снимите метку с сообщения"); return false; }
+                    if (flagged.Count == refs.Count) { Sounds.Play(SoundEvent.Error); Say("Для удаления снимите метку с сообщения"); return false; }
                     refs = refs.Where(x => !Resolve(x).Flagged).ToList();
                     Say("Помеченные письма не будут удалены"); subj = refs[0].Message.SubjectText;
                 }

@@ -523,8 +523,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
                 break;
             case ThreadTag tt:
                 {
-                    var (st, f, list) = (tt.S, tt.F, tt.Messages);
-                    OpenItem(new MessageRef(st, f, list[^1]), null);
+                    OpenItem(new MessageRef(tt.S, tt.F, tt.Messages[^1]), null);
                     break;
                 }
             case AccountTag or FolderTag or RssRootTag or RssFeedTag or RssTrashTag or RssGroupTag:

@@ -12,8 +12,8 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         bool protect = AppSettings.Current.ProtectFlagged;
 
         var jobs = states.Where(st => st.Account.EmptyTrashOnExit && st.Account.Enabled
-            && st.Folder(FolderKind.Trash) is { } fi)
-            .Select(st => (Acc: st, folder: st.Folder(FolderKind.Trash)!)).ToList();
+            && st.Folder(FolderKind.Trash) != null)
+            .Select(st => (State: st, Trash: st.Folder(FolderKind.Trash)!)).ToList();
         if (jobs.Count == 0) return;
 
         // Сначала IMAP — копия корзины в кэше ещё нужна; читаем список сразу из папки.
@@ -21,24 +21,24 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         {
             Task.Run(() => Task.WhenAll(jobs.Select(async j =>
             {
-                try { await Mail.DeletePermanentlyAsync(j.Acc.Account, j.folder.FullName, null, protect); }
-                catch (Exception ex) { Log.Error("Очистка корзины при выходе " + j.Acc.Account.Email, ex); }
+                try { await Mail.DeletePermanentlyAsync(j.State.Account, j.Trash.FullName, null, protect); }
+                catch (Exception ex) { Log.Error("Очистка корзины при выходе " + j.State.Account.Email, ex); }
             }))).Wait(15000);
         }
         catch (Exception ex) { Log.Error("Очистка корзины при выходе", ex); }
 
         // Затем кэш и память: письма уже на сервере помечены к удалению.
-        foreach (var (st, tr) in jobs)
+        foreach (var (st, trash) in jobs)
         {
             try
             {
-                var dead = tr.Messages.Where(m => !protect || !m.Flagged).ToList();
-                foreach (var m in dead) MessageCache.DeleteContent(st.Account.Id, tr.FullName, m.Uid);
+                var dead = trash.Messages.Where(m => !protect || !m.Flagged).ToList();
+                foreach (var m in dead) MessageCache.DeleteContent(st.Account.Id, trash.FullName, m.Uid);
 
-                tr.Messages = tr.Messages.Where(m => protect && m.Flagged).ToList();
-                tr.Total = tr.Messages.Count;
-                tr.Unread = tr.Messages.Count(m => !m.Seen);
-                MessageCache.SaveMessages(st.Account.Id, tr);
+                trash.Messages = trash.Messages.Where(m => protect && m.Flagged).ToList();
+                trash.Total = trash.Messages.Count;
+                trash.Unread = trash.Messages.Count(m => !m.Seen);
+                MessageCache.SaveMessages(st.Account.Id, trash);
                 MessageCache.SaveFolders(st.Account.Id, st.Folders);
             }
             catch (Exception ex) { Log.Error("Очистка корзины при выходе", ex); }
@@ -54,7 +54,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         tree.Focus();
         // При старте из трея форс мог не сработать — дожимаем и прячем иконку, только когда окно
         // видно и не свёрнуто.
-        var retry = new System.Windows.Forms.Timer { Interval = 600 };
+        var retry = new Timer { Interval = 600 };
         retry.Tick += (_, _) =>
         {
             retry.Stop();

@@ -1,13 +1,10 @@
-using System.Windows.Forms;
-using MailKit;
-using MailKit.Search;
 using DalteRix.Core;
 
 namespace DalteRix.UI;
 
 public sealed partial class MainForm : BaseForm, IMessageNavigator
 {
-    private void FillSmartMenu(Func<string, string, Action, ToolStripMenuItem> add)
+    private void FillSmartMenu(Func<string, string?, Action, ToolStripMenuItem> add)
     {
         var sf = SF;
         add("Обновить почту", "main.refreshAll", () => _ = RefreshAllAsync(true));
@@ -67,14 +64,14 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
                 var account = state.Account;
                 boxesItem.DropDownItems.Add(new ToolStripMenuItem(account.ToString(), null, (_, _) =>
                 {
-                    var included = SF.ExcludedAccounts.Contains(account.Id);
+                    var wasExcluded = SF.ExcludedAccounts.Contains(account.Id);
                     SF.ExcludedAccounts.Remove(account.Id);
-                    if (!included)
+                    if (!wasExcluded)
                     {
                         SF.ExcludedAccounts.Add(account.Id);
                     }
 
-                    SmartChanged("Ящик " + ShortAccountName(account) + ": " + (included ? "включён" : "выключен"));
+                    SmartChanged("Ящик " + ShortAccountName(account) + ": " + (wasExcluded ? "включён" : "выключен"));
                 })
                 {
                     Checked = !sf.ExcludedAccounts.Contains(account.Id)
@@ -125,13 +122,12 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     private static readonly HashSet<string> marks = new();
 
     private static readonly SemaphoreSlim attachmentLock = new(1, 1);
-    internal static string qy(string id) => Hotkeys.ShortcutText(id);
-    private ToolStripMenuItem sp(string text, string? action, Action click)
+    private ToolStripMenuItem AddContextItem(string text, string? hotkeyId, Action click)
     {
         var item = new ToolStripMenuItem(text, null, (_, _) => click());
-        if (action != null)
+        if (hotkeyId != null)
         {
-            var keys = Hotkeys.Get(action);
+            var keys = Hotkeys.Get(hotkeyId);
             if (keys != Keys.None)
             {
                 item.ShortcutKeyDisplayString = Hotkeys.ToText(keys);

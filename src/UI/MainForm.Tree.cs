@@ -227,12 +227,12 @@ public sealed partial class MainForm
     /// и то, загружена ли папка.</summary>
     private string Signature(FolderInfo f) => f.HasBaseline + "|" + string.Join(",", f.Messages.Select(m => KeyOf(m) + m.OutboxId));
 
-    /// <summary>Имя строки письма в папке; U возвращает из него UID.</summary>
+    /// <summary>Имя строки письма в папке; UidOf возвращает из него UID.</summary>
     private static string KeyOf(MessageInfo m) => "m:" + m.Uid;
 
-    private static uint U(string name) => uint.Parse(name[2..]);
+    private static uint UidOf(string name) => uint.Parse(name[2..]);
 
-    private static bool LooksMessage(TreeNode n) => n.Name.StartsWith("m:", StringComparison.Ordinal);
+    private static bool IsMessageNode(TreeNode n) => n.Name.StartsWith("m:", StringComparison.Ordinal);
 
     /// <summary>Область выделения писем — одна папка одного ящика.</summary>
     private static string FolderKey(AccountState st, FolderInfo f) => st.Account.Id + "|" + f.FullName;
@@ -376,30 +376,30 @@ public sealed partial class MainForm
         switch (node?.Tag)
         {
             case SmartTag:
-                FillSmartMenu(sp);
+                FillSmartMenu(AddContextItem);
                 break;
             case RssRootTag or RssFeedTag or RssGroupTag or RssItemTag or RssTrashTag:
-                FillRssMenu(node, sp);
+                FillRssMenu(node, AddContextItem);
                 break;
             case AccountTag a:
-                sp("Проверить этот ящик", null, () => _ = RefreshAccountAsync(a.S, true));
-                sp("Создать папку…", null, () => CreateFolder(a.S));
+                AddContextItem("Проверить этот ящик", null, () => _ = RefreshAccountAsync(a.S, true));
+                AddContextItem("Создать папку…", null, () => CreateFolder(a.S));
                 context.Items.Add(new ToolStripSeparator());
-                sp("Добавить почтовый ящик…", null, AddAccount);
-                sp("Настройки ящика…", null, () => { if (AccountForm.Edit(this, a.S.Account)) OnAccountsChanged(); });
+                AddContextItem("Добавить почтовый ящик…", null, AddAccount);
+                AddContextItem("Настройки ящика…", null, () => { if (AccountForm.Edit(this, a.S.Account)) OnAccountsChanged(); });
                 break;
             case FolderTag ft when ft.F.IsLocal:
-                if (ft.F.Messages.Count > 0) sp("Отправить сейчас", null, () => Ui.Run(this, () => SendOutboxAsync(ft.S)));
-                sp("Удалить все сообщения в папке…", null, () => DeleteAllInFolder(ft.S, ft.F));
+                if (ft.F.Messages.Count > 0) AddContextItem("Отправить сейчас", null, () => Ui.Run(this, () => SendOutboxAsync(ft.S)));
+                AddContextItem("Удалить все сообщения в папке…", null, () => DeleteAllInFolder(ft.S, ft.F));
                 break;
             case FolderTag ft:
-                sp("Обновить папку", "main.refreshFolder", RefreshCurrentFolder);
-                sp("Отметить все письма прочитанными", "main.markFolderRead", MarkFolderRead);
-                sp("Удалить все сообщения в папке…", null, () => DeleteAllInFolder(ft.S, ft.F));
+                AddContextItem("Обновить папку", "main.refreshFolder", RefreshCurrentFolder);
+                AddContextItem("Отметить все письма прочитанными", "main.markFolderRead", MarkFolderRead);
+                AddContextItem("Удалить все сообщения в папке…", null, () => DeleteAllInFolder(ft.S, ft.F));
                 context.Items.Add(new ToolStripSeparator());
-                sp("Создать папку…", null, () => CreateFolder(ft.S));
-                if (ft.F.Kind == FolderKind.Other) sp("Удалить папку…", null, () => DeleteFolder(ft.S, ft.F));
-                sp(ft.S.Account.SyncDisabled(ft.F.FullName) ? "Включить синхронизацию папки" : "Отключить синхронизацию папки",
+                AddContextItem("Создать папку…", null, () => CreateFolder(ft.S));
+                if (ft.F.Kind == FolderKind.Other) AddContextItem("Удалить папку…", null, () => DeleteFolder(ft.S, ft.F));
+                AddContextItem(ft.S.Account.SyncDisabled(ft.F.FullName) ? "Включить синхронизацию папки" : "Отключить синхронизацию папки",
                     null, () => ToggleFolderSync(ft.S, ft.F));
                 break;
             case MessageTag or ThreadTag or PartTag:
@@ -413,31 +413,31 @@ public sealed partial class MainForm
         var refs = SelectedRefs();
         var r = SelectedSingle();
         if (r == null) return;
-        sp("Открыть", null, () => ActivateNode(node));
+        AddContextItem("Открыть", null, () => ActivateNode(node));
         if (!r.Folder.IsLocal)
         {
-            sp("Ответить", "main.reply", () => ReplyFromList(false));
-            sp("Ответить с цитатой", "main.replyQuote", () => ReplyFromList(false, true));
-            sp("Ответить всем", "main.replyAll", () => ReplyFromList(true));
-            sp("Переслать", "main.forward", ForwardFromList);
+            AddContextItem("Ответить", "main.reply", () => ReplyFromList(false));
+            AddContextItem("Ответить с цитатой", "main.replyQuote", () => ReplyFromList(false, true));
+            AddContextItem("Ответить всем", "main.replyAll", () => ReplyFromList(true));
+            AddContextItem("Переслать", "main.forward", ForwardFromList);
             context.Items.Add(new ToolStripSeparator());
-            sp(refs.Any(x => !Resolve(x).Seen) ? "Отметить прочитанным" : "Отметить непрочитанным", "main.toggleRead", ToggleRead);
-            sp(refs.Any(x => Resolve(x).Flagged) ? "Снять пометку" : "Пометить", "main.toggleFlag", ToggleFlag);
-            sp("Переместить в папку…", "main.move", () => WithSelected(x => MoveAsync(x, this)));
-            sp(r.Folder.Kind == FolderKind.Junk ? "Вернуть из спама" : "Это спам", "main.spam", () => WithSelected(x => SpamAsync(x, this)));
+            AddContextItem(refs.Any(x => !Resolve(x).Seen) ? "Отметить прочитанным" : "Отметить непрочитанным", "main.toggleRead", ToggleRead);
+            AddContextItem(refs.Any(x => Resolve(x).Flagged) ? "Снять пометку" : "Пометить", "main.toggleFlag", ToggleFlag);
+            AddContextItem("Переместить в папку…", "main.move", () => WithSelected(x => MoveAsync(x, this)));
+            AddContextItem(r.Folder.Kind == FolderKind.Junk ? "Вернуть из спама" : "Это спам", "main.spam", () => WithSelected(x => SpamAsync(x, this)));
         }
-        sp("Удалить", "main.delete", DeleteSelected);
+        AddContextItem("Удалить", "main.delete", DeleteSelected);
         if (r.Folder.IsLocal) return;
-        sp("Сохранить письмо", "main.saveMessage", () => WithSelected(SaveMessagesAsync));
-        sp("Добавить отправителя в адресную книгу…", null, () => Ui.Run(this, async () =>
+        AddContextItem("Сохранить письмо", "main.saveMessage", () => WithSelected(SaveMessagesAsync));
+        AddContextItem("Добавить отправителя в адресную книгу…", null, () => Ui.Run(this, async () =>
         {
             var c = await GetContentAsync(r);
             var added = AddressPickDialog.AddToBook(this, AddressCandidates.From(r.Message, c));
             if (added != null) Say("Добавлено в адресную книгу: " + added);
         }));
         context.Items.Add(new ToolStripSeparator());
-        sp("Выделить все письма", null, MarkAll);
-        if (marks.Count > 0) sp("Снять выделение", null, () => ClearMarks(true));
+        AddContextItem("Выделить все письма", null, MarkAll);
+        if (marks.Count > 0) AddContextItem("Снять выделение", null, () => ClearMarks(true));
     }
 
     private void OpenSearch()

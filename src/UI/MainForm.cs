@@ -1,9 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Timers;
 using DalteRix.Core;
 using DalteRix.Mail;
-using static DalteRix.UI.Ui;
 
 namespace DalteRix.UI;
 
@@ -23,7 +21,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     private readonly ToolStripStatusLabel statusLabel = new() { Spring = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
     private readonly ContextMenuStrip context = new();
     private readonly TrayIcon tray = new();
-    private readonly System.Windows.Forms.Timer timer = new();
+    private readonly Timer timer = new();
     private readonly List<(Account account, MessageInfo message)> arrived = [];
     private readonly HashSet<string> smartSticky = [];
     private string smartConfig = "";
@@ -31,11 +29,11 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     private bool refreshing, exiting, updating;
     private readonly bool startHidden;
     private DateTime? lastCheck;
-    private System.Windows.Forms.Timer? tabTimer;
+    private Timer? tabTimer;
     private bool rssUpdating;
-    private System.Windows.Forms.Timer? positionTimer;
+    private Timer? positionTimer;
     private bool pageLoading;
-    private System.Windows.Forms.Timer? toastTimer;
+    private Timer? toastTimer;
     private bool refocusOnActivate;
     private bool smartBusy;
     private SmartNavigator? smartNav;
@@ -73,10 +71,10 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     {
         this.startHidden = startHidden;
         Scope = HotkeyScope.Main;
-        Text = "Почта alvemex";
+        Text = Ui.AppName;
         ShowInTaskbar = true;
         StartPosition = FormStartPosition.CenterScreen;
-        Size = new System.Drawing.Size(960, 680);
+        Size = new Size(960, 680);
 
         menuBar = new NativeMenuBar(this);
         BuildMenu();
@@ -124,7 +122,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         // Фокус сразу в меню.
         context.Opened += (_, _) => BeginInvoke(FocusFirstMenuItem);
 
-        tray.Text = "Почта alvemex";
+        tray.Text = Ui.AppName;
         tray.Icon = System.Drawing.SystemIcons.Application;
         tray.Activated += (_, _) => RestoreFromTray();
         var trayMenu = new ContextMenuStrip();
@@ -212,7 +210,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         tabTimer?.Dispose();
         // Вкладка открывается, когда отпущена клавиша Alt, но не позже чем через 3 секунды.
         int waited = 0;
-        tabTimer = new System.Windows.Forms.Timer { Interval = 30 };
+        tabTimer = new Timer { Interval = 30 };
         tabTimer.Tick += (_, _) =>
         {
             if (waited < 3000 && (Control.ModifierKeys & Keys.Alt) != 0)
@@ -403,10 +401,10 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     public string DiagnosticSummary()
     {
         StringBuilder sb = new();
-        foreach (var acc in states)
+        foreach (var st in states)
         {
-            sb.AppendLine($"{acc.Account.Email}: {(acc.Error != null ? "ошибка — " + acc.Error : "без ошибок")}");
-            foreach (var f in Ordered(acc))
+            sb.AppendLine($"{st.Account.Email}: {(st.Error != null ? "ошибка — " + st.Error : "без ошибок")}");
+            foreach (var f in Ordered(st))
             {
                 sb.AppendLine($"  {f.DisplayName} [{f.FullName}, {f.Kind}]: всего {f.Total}, непрочитанных {f.Unread}, загружено {f.Messages.Count}");
             }
@@ -414,13 +412,13 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         if (lastCheck != null) sb.AppendLine($"Последняя проверка: {lastCheck:HH:mm:ss}");
         var smart = AppSettings.Current.SmartFolder;
         sb.AppendLine($"Умная папка: {(smart.Enabled ? "включена" : "выключена")}, место {smart.Position}, {smart.ModeTitle}, {smart.PeriodTitle}, папки: {smart.KindsTitle}, исключено ящиков: {smart.ExcludedAccounts.Count}");
-        foreach (var acc in states.Where(x => x.Account.NoSyncFolders?.Count > 0))
+        foreach (var st in states.Where(x => x.Account.NoSyncFolders?.Count > 0))
         {
-            sb.AppendLine($"{acc.Account.Email}: без синхронизации — {string.Join(", ", acc.Account.NoSyncFolders!)}");
+            sb.AppendLine($"{st.Account.Email}: без синхронизации — {string.Join(", ", st.Account.NoSyncFolders!)}");
         }
-        foreach (var acc in states.Where(x => x.Account.EmptyTrashOnExit))
+        foreach (var st in states.Where(x => x.Account.EmptyTrashOnExit))
         {
-            sb.AppendLine($"{acc.Account.Email}: очистка корзины при выходе");
+            sb.AppendLine($"{st.Account.Email}: очистка корзины при выходе");
         }
         return sb.ToString();
     }

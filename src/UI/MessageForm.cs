@@ -83,7 +83,7 @@ public sealed class MessageForm : BaseForm
     {
         var cur = r;
         content = null;
-        Text = cur.Message.SubjectText + " — Почта alvemex";
+        Text = cur.Message.SubjectText + " — " + Ui.AppName;
         var c = await main.GetContentAsync(cur);
         if (cur != r || IsDisposed) return;   // за время загрузки перешли к другому письму
         content = c;

@@ -12,7 +12,7 @@ namespace DalteRix.UI
     /// Многострочное поле только для чтения для текста сообщения и записей в лентах.
     /// Ссылки в тексте помечаются и открываются кликом или клавишей Enter, когда
     /// курсор или выделение стоит на ссылке.
-    /// Позиции ссылок берутся из дайджеста, который написал HtmlToText.
+    /// Позиции ссылок берутся из текста, который написал HtmlToText.
     /// </summary>
     public sealed class MessageView : RichTextBox
     {
@@ -47,7 +47,7 @@ namespace DalteRix.UI
             };
         }
 
-        /// <summary>Текст дайджеста и его ссылки; позиции ссылок — в символах дайджеста,
+        /// <summary>Текст и его ссылки; позиции ссылок — в символах текста,
         /// без разметки.</summary>
         public void SetMessage(string text, IEnumerable<LinkSpan> links)
         {
@@ -58,7 +58,7 @@ namespace DalteRix.UI
             // пересчитать позиции, иначе ссылка встанет не туда
             if (links != null && IsHandleCreated)
             {
-                var pos = new int[text.Length + 1];                // дайджест → RichTextBox
+                var pos = new int[text.Length + 1];                // текст → RichTextBox
                 for (int i = 0, at = 0; i <= text.Length; i++)
                 { pos[i] = at; if (i < text.Length && text[i] == '\r') at++; }
                 foreach (var l in links)

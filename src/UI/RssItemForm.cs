@@ -30,7 +30,7 @@ namespace DalteRix.UI
             ShowInTaskbar = true;
             StartPosition = FormStartPosition.CenterScreen;
 
-            Size = new System.Drawing.Size(820, 640);
+            Size = new Size(820, 640);
 
             var fg = new FieldGrid();
             fg.Add("Сведения о записи", info, false, 90);
@@ -54,7 +54,7 @@ namespace DalteRix.UI
 
         void ShowItem()
         {
-            Text = item.Title + " — Почта alvemex";
+            Text = item.Title + " — " + Ui.AppName;
             info.Items.Clear();
             info.Items.Add("Заголовок: " + item.Title);
             info.Items.Add("Дата: " + Format.LongDate(item.Date));
@@ -63,10 +63,10 @@ namespace DalteRix.UI
 
             // текст записи вместе с позициями ссылок
             string t;
-            var links = new System.Collections.Generic.List<LinkSpan>();
+            var links = new List<LinkSpan>();
             if (!string.IsNullOrWhiteSpace(item.Summary))
             {
-                var infos = new System.Collections.Generic.List<LinkInfo>();
+                var infos = new List<LinkInfo>();
                 t = HtmlToText.ExtractLinks(Format.WindowsText(HtmlToText.Convert(item.Summary, infos)), infos, links);
             }
             else t = "";

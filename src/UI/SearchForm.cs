@@ -73,9 +73,9 @@ public sealed class SearchForm : BaseForm, IMessageNavigator
 				_ => main.States.SelectMany(s => s.Folders.Select(f => (s, f))),
 			};
 			var local = new List<MessageRef>();
-			foreach (var net in scopeFolders)
-				foreach (var msg in net.Folder.Messages)
-					if (Match(msg, text)) local.Add(new MessageRef(net.State, net.Folder, msg));
+			foreach (var source in scopeFolders)
+				foreach (var msg in source.Folder.Messages)
+					if (Match(msg, text)) local.Add(new MessageRef(source.State, source.Folder, msg));
 			// Сервер проверяется только если отдельно включена проверка текста на сервере.
 			if (server.Checked && scope.SelectedIndex == 0 && context is not null && !context.Folder.IsLocal)
 			{
@@ -116,7 +116,7 @@ public sealed class SearchForm : BaseForm, IMessageNavigator
 
 	public MessageRef? Neighbor(MessageRef current, int direction)
 	{
-		var position = found.FindIndex(r => (object)r.Message == current.Message);
+		var position = found.FindIndex(r => r.Message == current.Message);
 		var index = position + direction;
 		if (position < 0 || index < 0 || index >= found.Count) return null;
 		if (!IsDisposed && index < results.Items.Count) results.SelectedIndex = index;
@@ -125,7 +125,7 @@ public sealed class SearchForm : BaseForm, IMessageNavigator
 
 	public void Select(MessageRef r)
 	{
-		var index = found.FindIndex(x => (object)x.Message == r.Message);
+		var index = found.FindIndex(x => x.Message == r.Message);
 		if (!IsDisposed && index >= 0 && index < results.Items.Count) results.SelectedIndex = index;
 	}
 

@@ -98,7 +98,7 @@ public sealed class SettingsModel
         Choice(viewing, "Простой текстовый просмотр",
             () => S.ViewerSmileys ? "со смайликами" : "быстрый, без смайликов", ChooseViewerSmileys);
         Choice(viewing, "Показывать в письме",
-            () => S.ViewPart == "TextOnly" ? "только простой текст" : "текст и HTML", ChooseViewPart);
+            () => S.ViewPart == ViewParts.TextOnly ? "только простой текст" : "текст и HTML", ChooseViewPart);
         Toggle(viewing, "Отвечать на HTML-письма в формате простого текста",
             () => S.ReplyHtmlAsText, v => S.ReplyHtmlAsText = v);
 
@@ -250,9 +250,9 @@ public sealed class SettingsModel
                 RssStore.Feeds.Select(f => (f.Id, f.Name)), false);
             if (keys is null) return;
             var selected = RssStore.Feeds.Where(f => keys.Contains(f.Id)).ToList();
-            var title = InputDialog.Ask(Owner, "Новая папка лент",
+            var answer = InputDialog.Ask(Owner, "Новая папка лент",
                 ("Название папки (&N)", RssStore.Site(selected[0]), false));
-            var name = (title?[0].Trim()) ?? "";
+            var name = answer?[0].Trim() ?? "";
             if (name.Length == 0 || name == "-") return;
             foreach (var feed in selected) feed.Group = name;
             RssStore.Save();
@@ -292,10 +292,10 @@ public sealed class SettingsModel
                     }
                     else if (pick.Value == items.Count - 1)
                     {
-                        var name = InputDialog.Ask(Owner, "Новая папка лент",
+                        var answer = InputDialog.Ask(Owner, "Новая папка лент",
                             ("Название папки (&N)", RssStore.Site(feed), false));
-                        if (string.IsNullOrWhiteSpace(name?[0]) || name[0].Trim() == "-") return;
-                        feed.Group = name[0].Trim();
+                        if (string.IsNullOrWhiteSpace(answer?[0]) || answer[0].Trim() == "-") return;
+                        feed.Group = answer[0].Trim();
                     }
                     else feed.Group = groups[pick.Value - 1];
                     RssStore.Save();
@@ -310,7 +310,7 @@ public sealed class SettingsModel
         }
 
         var tpl = Heading(tree, "Шаблоны");
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < Templates.Count; i++)
         {
             var idx = i;
             var item = new SettingsNode { Title = "Шаблон " + (i + 1), Text = () =>
@@ -617,7 +617,7 @@ public sealed class SettingsModel
             hex = Theme.ToHex(dialog.Color);
         }
         set(hex);
-        S.Theme = "Своя";
+        S.Theme = ThemePresets.Custom;
     }
 
     private void ChooseFont()
@@ -812,8 +812,8 @@ public sealed class SettingsModel
     {
         var items = new List<string> { "Текст и HTML", "Только простой текст" };
         var pick = ChoiceDialog.Choose(Owner, "Показывать в письме", "Показывать", items,
-            S.ViewPart == "TextOnly" ? 1 : 0);
-        if (pick is not null) S.ViewPart = pick.Value == 1 ? "TextOnly" : "TextAndHtml";
+            S.ViewPart == ViewParts.TextOnly ? 1 : 0);
+        if (pick is not null) S.ViewPart = pick.Value == 1 ? ViewParts.TextOnly : ViewParts.TextAndHtml;
     }
 
     private void ChooseOfflineLimit()
@@ -868,14 +868,14 @@ public sealed class SettingsModel
     {
         var captured = HotkeyCaptureDialog.Ask(Owner, def.Title, Hotkeys.Get(def.Id));
         if (captured is null) return;
-        HotkeyDef? owner = null;
+        HotkeyDef? holder = null;
         if (captured != Keys.None)
         {
-            owner = Hotkeys.All.FirstOrDefault(h =>
+            holder = Hotkeys.All.FirstOrDefault(h =>
                 h.Scope == def.Scope && h.Id != def.Id && Hotkeys.Get(h.Id) == captured);
-            if (owner is not null &&
+            if (holder is not null &&
                 !Ui.Confirm(Owner, "Сочетание " + Hotkeys.ToText(captured.Value) + " уже назначено действию «" +
-                                   owner.Title + "». Переназначить?"))
+                                   holder.Title + "». Переназначить?"))
                 return;
         }
         // Переходы к ящикам живут в собственной таблице, и без проверки здесь
@@ -892,7 +892,7 @@ public sealed class SettingsModel
             }
         }
         // Прежнее действие теряет сочетание, только когда согласие дано на оба вопроса.
-        if (owner is not null) S.Hotkeys[owner.Id] = (int)Keys.None;
+        if (holder is not null) S.Hotkeys[holder.Id] = (int)Keys.None;
         S.Hotkeys[def.Id] = (int)captured;
     }
 
@@ -914,7 +914,7 @@ public sealed class SettingsModel
                 S.Hotkeys[compose.Id] = (int)Keys.None;
             }
             // Один набор горячих клавиш может быть только у одного шаблона.
-            for (var u = 0; u < 5; u++)
+            for (var u = 0; u < Templates.Count; u++)
             {
                 if (u == i || Templates.All[u].Key != (int)captured) continue;
                 if (!Ui.Confirm(Owner, "Сочетание " + Hotkeys.ToText(captured.Value) + " уже назначено шаблону «" +
@@ -932,11 +932,11 @@ public sealed class SettingsModel
         if (captured is null) return;
         if (captured != Keys.None)
         {
-            var owner = AccountHotkeys.Find(captured.Value);
-            if (owner is not null && owner != account)
+            var holder = AccountHotkeys.Find(captured.Value);
+            if (holder is not null && holder != account)
             {
                 if (!Ui.Confirm(Owner, "Сочетание " + Hotkeys.ToText(captured.Value) + " уже назначено для перехода к ящику " +
-                                       owner + ". Переназначить?")) return;
+                                       holder + ". Переназначить?")) return;
             }
             var other = Hotkeys.All.FirstOrDefault(h =>
                 h.Scope == HotkeyScope.Main && Hotkeys.Get(h.Id) == captured);
@@ -946,7 +946,7 @@ public sealed class SettingsModel
                                        other.Title + "». Переназначить?")) return;
                 S.Hotkeys[other.Id] = (int)Keys.None;
             }
-            if (owner is not null && owner != account) owner.JumpKey = 0;
+            if (holder is not null && holder != account) holder.JumpKey = 0;
         }
         // Ящикам без своего сочетания записывается их текущее сочетание по умолчанию.
         foreach (var held in AccountStore.Accounts)

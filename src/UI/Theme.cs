@@ -50,7 +50,7 @@ public static class Theme
         root.Font = CurrentFont;
 
         var s = AppSettings.Current;
-        if (s.Theme == "Системная")
+        if (s.Theme == ThemePresets.System)
             return;
 
         var window = Parse(s.WindowBack, SystemColors.Control);
@@ -61,52 +61,52 @@ public static class Theme
         ApplyColors(root, window, windowFore, input, inputFore);
     }
 
-    private static void ApplyColors(Control c, Color wb, Color wf, Color ib, Color inf)
+    private static void ApplyColors(Control c, Color windowBack, Color windowFore, Color inputBack, Color inputFore)
     {
         // Поля ввода получают цвет ввода, всё остальное — цвет окна.
         if (c is TextBoxBase or ListBox or TreeView or ComboBox)
         {
-            c.BackColor = ib;
-            c.ForeColor = inf;
+            c.BackColor = inputBack;
+            c.ForeColor = inputFore;
         }
         else if (c is Button b)
         {
             b.UseVisualStyleBackColor = false;
-            b.BackColor = wb;
-            b.ForeColor = wf;
+            b.BackColor = windowBack;
+            b.ForeColor = windowFore;
             b.FlatStyle = FlatStyle.Flat;
-            b.FlatAppearance.BorderColor = wf;
+            b.FlatAppearance.BorderColor = windowFore;
         }
         else if (c is ToolStrip ts)
         {
-            ts.BackColor = wb;
-            ts.ForeColor = wf;
+            ts.BackColor = windowBack;
+            ts.ForeColor = windowFore;
             foreach (ToolStripItem item in ts.Items)
-                ApplyItem(item, wb, wf);
+                ApplyItem(item, windowBack, windowFore);
         }
         else
         {
-            c.BackColor = wb;
-            c.ForeColor = wf;
+            c.BackColor = windowBack;
+            c.ForeColor = windowFore;
         }
 
         if (c.ContextMenuStrip != null)
-            ApplyColors(c.ContextMenuStrip, wb, wf, ib, inf);
+            ApplyColors(c.ContextMenuStrip, windowBack, windowFore, inputBack, inputFore);
 
         foreach (Control child in c.Controls)
-            ApplyColors(child, wb, wf, ib, inf);
+            ApplyColors(child, windowBack, windowFore, inputBack, inputFore);
     }
 
-    private static void ApplyItem(ToolStripItem item, Color wb, Color wf)
+    private static void ApplyItem(ToolStripItem item, Color windowBack, Color windowFore)
     {
-        item.BackColor = wb;
-        item.ForeColor = wf;
+        item.BackColor = windowBack;
+        item.ForeColor = windowFore;
         if (item is ToolStripDropDownItem dd)
         {
-            dd.DropDown.BackColor = wb;
-            dd.DropDown.ForeColor = wf;
+            dd.DropDown.BackColor = windowBack;
+            dd.DropDown.ForeColor = windowFore;
             foreach (ToolStripItem child in dd.DropDownItems)
-                ApplyItem(child, wb, wf);
+                ApplyItem(child, windowBack, windowFore);
         }
     }
 }

@@ -69,7 +69,7 @@ public sealed class TrayIcon : IDisposable
 
     NOTIFYICONDATA Data(int flags)
     {
-        var d = new NOTIFYICONDATA
+        return new NOTIFYICONDATA
         {
             cbSize = Marshal.SizeOf<NOTIFYICONDATA>(),
             hWnd = window.Handle,
@@ -81,7 +81,6 @@ public sealed class TrayIcon : IDisposable
             szInfo = "",
             szInfoTitle = ""
         };
-        return d;
     }
 
     void Add()
@@ -151,7 +150,7 @@ public sealed class TrayIcon : IDisposable
                     return true;
                 lastActivate = DateTime.Now;
                 // Отложенная активация: не открываем окно прямо из обработчика кликов трея.
-                var defer = new System.Windows.Forms.Timer { Interval = 150 };
+                var defer = new Timer { Interval = 150 };
                 defer.Tick += (_, _) => { defer.Stop(); defer.Dispose(); Activated?.Invoke(this, EventArgs.Empty); };
                 defer.Start();
                 return true;
@@ -174,7 +173,7 @@ public sealed class TrayIcon : IDisposable
             // x и y — знаковые 16-битные: на мониторах левее или выше основного
             // они отрицательные
             long v = (long)anchor;
-            pt = new System.Drawing.Point((short)(v & 0xFFFF), (short)((v >> 16) & 0xFFFF));
+            pt = new Point((short)(v & 0xFFFF), (short)((v >> 16) & 0xFFFF));
         }
 
         SetForegroundWindow(window.Handle);
