@@ -18,7 +18,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     private static TreeNode MessageNode(AccountState st, FolderInfo f, MessageInfo m)
         => new(MessageNodeText(st, f, m))
         {
-            Tag = new MessageTag { R = new MessageRef(st, f, m) },
+            Tag = new MessageTag { Ref = new MessageRef(st, f, m) },
             Name = KeyOf(m)
         };
 
@@ -54,12 +54,12 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             {
                 foreach (TreeNode node in fnode.Nodes)
                     if (node.Tag is MessageTag mt)
-                        SetText(node, MessageNodeText(st, f, mt.R.Message));
+                        SetText(node, MessageNodeText(st, f, mt.Ref.Message));
                     else if (node.Tag is ThreadTag tt)
                     {
                         SetText(node, ThreadNodeText(st, f, tt.Messages));
                         foreach (TreeNode child in node.Nodes)
-                            if (child.Tag is MessageTag cmt) SetText(child, MessageNodeText(st, f, cmt.R.Message));
+                            if (child.Tag is MessageTag cmt) SetText(child, MessageNodeText(st, f, cmt.Ref.Message));
                     }
                 fnTag.Signature = Signature(f);
             }
@@ -103,21 +103,21 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         if (node is null) return;
         if (node.Tag is AccountTag ac)
         {
-            if (ac.S.Folders.All(x => x.IsLocal) && !ac.S.Loading)
-                RefreshAccountAsync(ac.S, true);
+            if (ac.State.Folders.All(x => x.IsLocal) && !ac.State.Loading)
+                RefreshAccountAsync(ac.State, true);
             return;
         }
         if (node.Tag is FolderTag ftag)
         {
             if (!ftag.Populated)
             {
-                EnsureLoaded(ftag.S, ftag.F);
+                EnsureLoaded(ftag.State, ftag.Folder);
                 PopulateFolderNode(node, null);
-                if (!ftag.F.Synced && !ftag.F.IsLocal)
-                    SyncFolderSafeAsync(ftag.S, ftag.F);
+                if (!ftag.Folder.Synced && !ftag.Folder.IsLocal)
+                    SyncFolderSafeAsync(ftag.State, ftag.Folder);
             }
-            else if (ftag.F.Dirty && !ftag.F.IsLocal)
-                SyncFolderSafeAsync(ftag.S, ftag.F);
+            else if (ftag.Folder.Dirty && !ftag.Folder.IsLocal)
+                SyncFolderSafeAsync(ftag.State, ftag.Folder);
             return;
         }
         if (node.Tag is SmartTag) OpenSmart(node);
@@ -171,7 +171,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
                          && (AppSettings.Current.NewestFirst ? target > last : target < 0))
                 {
                     // сверх загруженного - подгрузить следующую страницу
-                    LoadNextPage(folder.S, folder.F, selected.Parent);
+                    LoadNextPage(folder.State, folder.Folder, selected.Parent);
                 }
                 return;
             }
@@ -188,12 +188,12 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             if (node is not null && node.Tag is not (MessageTag or PartTag or RssItemTag or InfoTag))
             {
                 e.SuppressKeyPress = e.Handled = true;
-                if (node.Tag is FolderTag fToggle && !fToggle.Populated)
+                if (node.Tag is FolderTag folderTag && !folderTag.Populated)
                 {
-                    EnsureLoaded(fToggle.S, fToggle.F);
+                    EnsureLoaded(folderTag.State, folderTag.Folder);
                     PopulateFolderNode(node, null);
-                    if (!fToggle.F.Synced && !fToggle.F.IsLocal)
-                        SyncFolderSafeAsync(fToggle.S, fToggle.F);
+                    if (!folderTag.Folder.Synced && !folderTag.Folder.IsLocal)
+                        SyncFolderSafeAsync(folderTag.State, folderTag.Folder);
                 }
                 if (node.Tag is SmartTag && !node.IsExpanded)
                     OpenSmart(node);
@@ -232,11 +232,11 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         if (e.KeyCode == Keys.Right && e.Modifiers == Keys.None)
         {
             TreeNode node = tree.SelectedNode;
-            if (node is not null && node.Tag is MessageTag mt1 && node.Nodes.Count == 0
-                && mt1.R.Folder.Kind != FolderKind.Outbox)
+            if (node is not null && node.Tag is MessageTag mt && node.Nodes.Count == 0
+                && mt.Ref.Folder.Kind != FolderKind.Outbox)
             {
                 e.SuppressKeyPress = e.Handled = true;
-                ExpandMessage(node, mt1);
+                ExpandMessage(node, mt);
             }
         }
     }
@@ -253,8 +253,8 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         // Письма без веток при новых сверху: общее число писем в папке
         if (node.Tag is MessageTag && node.Parent?.Tag is FolderTag ft
             && !AppSettings.Current.ThreadsEnabled && AppSettings.Current.NewestFirst
-            && ft.F.Total > count)
-            count = ft.F.Total;
+            && ft.Folder.Total > count)
+            count = ft.Folder.Total;
         string tail = $"{pos} из {count}";
 
         if (positionTimer is null)
@@ -279,14 +279,14 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         mt.Loading = true;
         try
         {
-            MessageRef r = mt.R;
+            MessageRef r = mt.Ref;
             MessageContent c = await GetContentAsync(r);
             if (node.TreeView is null || node.Nodes.Count > 0) return;
             int added = 0;
             void add(string s)
             {
                 if (added < 3000) added++; else return;
-                node.Nodes.Add(new TreeNode(s) { Tag = new PartTag { R = r } });
+                node.Nodes.Add(new TreeNode(s) { Tag = new PartTag { Ref = r } });
             }
             tree.BeginUpdate();
             add("От: " + c.From);
@@ -429,11 +429,11 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         }
         if (r.Folder.Kind == FolderKind.Outbox)
         {
-            OutgoingMessage ob = r.Message.OutboxId is null
+            OutgoingMessage outgoing = r.Message.OutboxId is null
                 ? null : Outbox.Get(r.State.Account.Id, r.Message.OutboxId);
             previewRef = r;
-            preview.SetMessage(ob is null ? ""
-                : Format.WindowsText($"Кому: {ob.To}\nТема: {ob.Subject}\n\n{ob.Body}"), null);
+            preview.SetMessage(outgoing is null ? ""
+                : Format.WindowsText($"Кому: {outgoing.To}\nТема: {outgoing.Subject}\n\n{outgoing.Body}"), null);
             FocusPreview();
             return;
         }
@@ -510,10 +510,10 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         switch (node?.Tag)
         {
             case MessageTag mt:
-                OpenItem(mt.R, InSmart(node) ? SmartNav : null);
+                OpenItem(mt.Ref, InSmart(node) ? SmartNav : null);
                 break;
             case PartTag pt:
-                OpenItem(pt.R, InSmart(node) ? SmartNav : null);
+                OpenItem(pt.Ref, InSmart(node) ? SmartNav : null);
                 break;
             case SmartTag:
                 if (node.IsExpanded)
@@ -523,7 +523,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
                 break;
             case ThreadTag tt:
                 {
-                    OpenItem(new MessageRef(tt.S, tt.F, tt.Messages[^1]), null);
+                    OpenItem(new MessageRef(tt.State, tt.Folder, tt.Messages[^1]), null);
                     break;
                 }
             case AccountTag or FolderTag or RssRootTag or RssFeedTag or RssTrashTag or RssGroupTag:

@@ -20,11 +20,11 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     {
         switch (tree.SelectedNode?.Tag)
         {
-            case MessageTag m: return (m.R.State, m.R.Folder);
-            case PartTag p: return (p.R.State, p.R.Folder);
-            case ThreadTag t: return (t.S, t.F);
-            case FolderTag f: return (f.S, f.F);
-            case AccountTag a: return (a.S, a.S.Folder(FolderKind.Inbox));
+            case MessageTag m: return (m.Ref.State, m.Ref.Folder);
+            case PartTag p: return (p.Ref.State, p.Ref.Folder);
+            case ThreadTag t: return (t.State, t.Folder);
+            case FolderTag f: return (f.State, f.Folder);
+            case AccountTag a: return (a.State, a.State.Folder(FolderKind.Inbox));
             default:
                 var first = states.FirstOrDefault();
                 return (first!, first?.Folder(FolderKind.Inbox)!);
@@ -36,9 +36,9 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         if (OnMarked()) return MarkedRefs();
         switch (tree.SelectedNode?.Tag)
         {
-            case MessageTag m: return [m.R];
-            case PartTag p: return [p.R];
-            case ThreadTag t: return [.. t.Messages.Select(m => new MessageRef(t.S, t.F, m))];
+            case MessageTag m: return [m.Ref];
+            case PartTag p: return [p.Ref];
+            case ThreadTag t: return [.. t.Messages.Select(m => new MessageRef(t.State, t.Folder, m))];
             default: return [];
         }
     }
@@ -47,9 +47,9 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     {
         switch (tree.SelectedNode?.Tag)
         {
-            case MessageTag m: return (m.R.State, m.R.Folder, [m.R.Message]);
-            case PartTag p: return (p.R.State, p.R.Folder, [p.R.Message]);
-            case ThreadTag t: return (t.S, t.F, t.Messages);
+            case MessageTag m: return (m.Ref.State, m.Ref.Folder, [m.Ref.Message]);
+            case PartTag p: return (p.Ref.State, p.Ref.Folder, [p.Ref.Message]);
+            case ThreadTag t: return (t.State, t.Folder, t.Messages);
             default: return null;
         }
     }
@@ -143,9 +143,9 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
 
     private MessageRef? SelectedSingle() => tree.SelectedNode?.Tag switch
     {
-        MessageTag m => m.R,
-        PartTag p => p.R,
-        ThreadTag t => new MessageRef(t.S, t.F, t.Messages[^1]),
+        MessageTag m => m.Ref,
+        PartTag p => p.Ref,
+        ThreadTag t => new MessageRef(t.State, t.Folder, t.Messages[^1]),
         _ => null,
     };
 
@@ -157,7 +157,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             var list = new List<MessageInfo>();
             foreach (TreeNode n in fn.Nodes)
             {
-                if (n.Tag is MessageTag mt) list.Add(mt.R.Message);
+                if (n.Tag is MessageTag mt) list.Add(mt.Ref.Message);
                 else if (n.Tag is ThreadTag th) list.AddRange(th.Messages);
             }
             return list;

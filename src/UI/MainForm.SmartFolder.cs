@@ -131,7 +131,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
 
     // ------------- Умная папка -------------
 
-    static SmartFolderSettings SF => AppSettings.Current.SmartFolder;
+    static SmartFolderSettings SmartSettings => AppSettings.Current.SmartFolder;
     TreeNode SmartNode => tree.Nodes.Find("smart", false).FirstOrDefault();
     SmartNavigator SmartNav => smartNav ??= new SmartNavigator(this);
     static string ItemKey(AccountState st, FolderInfo f, MessageInfo m) =>
@@ -140,10 +140,10 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     bool InSmart(TreeNode n) => n != null && SmartNode is { } s && (n == s || IsUnder(n, s));
 
     bool SmartIncludes(AccountState st, FolderInfo f) =>
-        SF.Enabled && !f.IsLocal && SF.Includes(f.Kind) && !SF.ExcludedAccounts.Contains(st.Account.Id);
+        SmartSettings.Enabled && !f.IsLocal && SmartSettings.Includes(f.Kind) && !SmartSettings.ExcludedAccounts.Contains(st.Account.Id);
 
     static bool SmartMatches(MessageInfo m, DateTime since, HashSet<string>? book) =>
-        (SF.Mode switch
+        (SmartSettings.Mode switch
         {
             "all" => true,
             "flagged" => m.Flagged,
@@ -151,13 +151,13 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             _ => !m.Seen,
         })
         && m.Date >= since
-        && (!SF.AttachmentsOnly || m.AttachmentCount > 0)
+        && (!SmartSettings.AttachmentsOnly || m.AttachmentCount > 0)
         && (book == null || book.Contains(m.FromAddress.Trim().ToLowerInvariant()));
 
     List<MessageRef> SmartItems()
     {
         var list = new List<MessageRef>();
-        var sf = SF;
+        var sf = SmartSettings;
         if (!sf.Enabled) return list;
         var since = sf.Days > 0 ? DateTime.Today.AddDays(1 - sf.Days) : DateTime.MinValue;
         var book = sf.FromAddressBookOnly
@@ -184,8 +184,8 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             : list.OrderBy(r => r.Message.Date)).Take(1000).ToList();
     }
 
-    static string SmartTitle => string.IsNullOrWhiteSpace(SF.Title) ? "Умная папка"
-        : SF.Title.Trim();
+    static string SmartTitle => string.IsNullOrWhiteSpace(SmartSettings.Title) ? "Умная папка"
+        : SmartSettings.Title.Trim();
 
     string SmartText(List<MessageRef> items)
     {
@@ -210,9 +210,9 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     string SmartMessageText(MessageRef r)
     {
         string text = MessageNodeText(r.State, r.Folder, r.Message);
-        if (!SF.ShowLocation) return text;
+        if (!SmartSettings.ShowLocation) return text;
         if (states.Count > 1) text += ", ящик " + ShortAccountName(r.State.Account);
-        if (SF.Kinds.Count > 1 || r.Folder.Kind != FolderKind.Inbox) text += ", папка " + r.Folder.DisplayName;
+        if (SmartSettings.Kinds.Count > 1 || r.Folder.Kind != FolderKind.Inbox) text += ", папка " + r.Folder.DisplayName;
         return text;
     }
 
@@ -224,12 +224,12 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         Nodes = { Info("Загрузка писем…") },
     };
 
-    int SmartIndex => Math.Min(Math.Max(0, SF.Position), states.Count);
+    int SmartIndex => Math.Min(Math.Max(0, SmartSettings.Position), states.Count);
 
     void PlaceSmart()
     {
         var node = SmartNode;
-        bool should = SF.Enabled && states.Count > 0;
+        bool should = SmartSettings.Enabled && states.Count > 0;
         bool wasSelected = tree.SelectedNode != null && node is { } && InSmart(tree.SelectedNode);
         if (!should)
         {
@@ -276,12 +276,12 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         {
             node.Nodes.Clear();
             if (items.Count == 0)
-                node.Nodes.Add(Info(SF.Kinds.Count == 0
+                node.Nodes.Add(Info(SmartSettings.Kinds.Count == 0
                     ? "Не выбраны папки для умной папки" : "Подходящих писем нет"));
             foreach (var r in items)
                 node.Nodes.Add(new TreeNode(SmartMessageText(r))
                 {
-                    Tag = new MessageTag { R = r },
+                    Tag = new MessageTag { Ref = r },
                     Name = "s:" + ItemKey(r.State, r.Folder, r.Message),
                 });
             smartSticky.Clear();
@@ -311,7 +311,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
 
     /// <summary>Сигнатура того, ОТ ЧЕГО зависит список: критерии и настройки. Если она та же —
     /// входит ровно тот же набор писем, и его не наполняем заново.</summary>
-    static string SmartConfig() => SF.Signature() + "|" + AppSettings.Current.NewestFirst
+    static string SmartConfig() => SmartSettings.Signature() + "|" + AppSettings.Current.NewestFirst
         + AppSettings.Current.BriefSpeech + AppSettings.Current.SenderFirst
         + AppSettings.Current.ShowDateInList;
 
@@ -339,7 +339,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
                 {
                     SetText(node, SmartText(items));
                     foreach (TreeNode ch in node.Nodes)
-                        if (ch.Tag is MessageTag m) SetText(ch, SmartMessageText(m.R));
+                        if (ch.Tag is MessageTag m) SetText(ch, SmartMessageText(m.Ref));
                 }
             }
         }
@@ -370,7 +370,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
     {
         var node = SmartNode;
         if (node?.Tag is SmartTag tag && tag.Populated)
-            return node.Nodes.Cast<TreeNode>().Select(n => n.Tag).OfType<MessageTag>().Select(m => m.R).ToList();
+            return node.Nodes.Cast<TreeNode>().Select(n => n.Tag).OfType<MessageTag>().Select(m => m.Ref).ToList();
         return SmartItems();
     }
 
@@ -416,7 +416,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         var kids = node.Nodes.Cast<TreeNode>().ToList();
         int from = tree.SelectedNode != null && tree.SelectedNode.Parent == node
             ? tree.SelectedNode.Index : -1;
-        var next = kids.Skip(from + 1).FirstOrDefault(n => n.Tag is MessageTag m && !Resolve(m.R).Seen);
+        var next = kids.Skip(from + 1).FirstOrDefault(n => n.Tag is MessageTag m && !Resolve(m.Ref).Seen);
         if (next == null) { Say("Больше непрочитанных писем нет"); return; }
         tree.SelectedNode = next;
     }
@@ -444,7 +444,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         int index = SmartIndex + delta;
         if (index < 0) { Say("Умная папка уже первая"); return; }
         if (index > states.Count) { Say("Умная папка уже последняя"); return; }
-        SF.Position = index;
+        SmartSettings.Position = index;
         AppSettings.Current.Save();
         PlaceSmart();
         var node = SmartNode;

@@ -6,7 +6,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
 {
     private void FillSmartMenu(Func<string, string?, Action, ToolStripMenuItem> add)
     {
-        var sf = SF;
+        var sf = SmartSettings;
         add("Обновить почту", "main.refreshAll", () => _ = RefreshAllAsync(true));
         add("Отметить все письма прочитанными", "main.markFolderRead", SmartMarkAllRead);
         context.Items.Add(new ToolStripSeparator());
@@ -17,7 +17,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             var t = title;
             modeItem.DropDownItems.Add(new ToolStripMenuItem(t, null, (_, _) =>
             {
-                SF.Mode = k;
+                SmartSettings.Mode = k;
                 SmartChanged("Показываются: " + t.ToLowerInvariant());
             })
             {
@@ -32,7 +32,7 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             var t = title;
             periodItem.DropDownItems.Add(new ToolStripMenuItem(t, null, (_, _) =>
             {
-                SF.Days = d;
+                SmartSettings.Days = d;
                 SmartChanged(t);
             })
             {
@@ -47,8 +47,8 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
             var t = title;
             kindsItem.DropDownItems.Add(new ToolStripMenuItem(t, null, (_, _) =>
             {
-                var on = !SF.Includes(k);
-                SF.SetKind(k, on);
+                var on = !SmartSettings.Includes(k);
+                SmartSettings.SetKind(k, on);
                 SmartChanged(t + ": " + (on ? "включено" : "выключено"));
             })
             {
@@ -64,11 +64,11 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
                 var account = state.Account;
                 boxesItem.DropDownItems.Add(new ToolStripMenuItem(account.ToString(), null, (_, _) =>
                 {
-                    var wasExcluded = SF.ExcludedAccounts.Contains(account.Id);
-                    SF.ExcludedAccounts.Remove(account.Id);
+                    var wasExcluded = SmartSettings.ExcludedAccounts.Contains(account.Id);
+                    SmartSettings.ExcludedAccounts.Remove(account.Id);
                     if (!wasExcluded)
                     {
-                        SF.ExcludedAccounts.Add(account.Id);
+                        SmartSettings.ExcludedAccounts.Add(account.Id);
                     }
 
                     SmartChanged("Ящик " + ShortAccountName(account) + ": " + (wasExcluded ? "включён" : "выключен"));
@@ -81,16 +81,16 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
 
         add(sf.AttachmentsOnly ? "Показывать письма без вложений" : "Только письма с вложениями", null, () =>
         {
-            SF.AttachmentsOnly = !SF.AttachmentsOnly;
-            SmartChanged(SF.AttachmentsOnly
+            SmartSettings.AttachmentsOnly = !SmartSettings.AttachmentsOnly;
+            SmartChanged(SmartSettings.AttachmentsOnly
                 ? "Только письма с вложениями"
                 : "Показываются и письма без вложений");
         });
         add(sf.FromAddressBookOnly ? "Письма от всех отправителей" : "Только от отправителей из адресной книги",
             null, () =>
             {
-                SF.FromAddressBookOnly = !SF.FromAddressBookOnly;
-                SmartChanged(SF.FromAddressBookOnly
+                SmartSettings.FromAddressBookOnly = !SmartSettings.FromAddressBookOnly;
+                SmartChanged(SmartSettings.FromAddressBookOnly
                     ? "Только письма от отправителей из адресной книги"
                     : "Письма от всех отправителей");
             });
@@ -106,14 +106,14 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
                 return;
             }
 
-            SF.Title = values[0].Trim().Length > 0 ? values[0].Trim() : "Умная папка";
+            SmartSettings.Title = values[0].Trim().Length > 0 ? values[0].Trim() : "Умная папка";
             SmartChanged("Умная папка переименована");
         });
         add("Настройки умной папки…", null,
             () => SettingsForm.Open(this, SettingsSection.SmartFolder));
         add("Скрыть умную папку", null, () =>
         {
-            SF.Enabled = false;
+            SmartSettings.Enabled = false;
             SmartChanged("Умная папка скрыта. Включить её снова можно в настройках, раздел «Умная папка»");
         });
     }
@@ -138,29 +138,29 @@ public sealed partial class MainForm : BaseForm, IMessageNavigator
         return item;
     }
 
-    private sealed class AccountTag { public AccountState S = null!; }
+    private sealed class AccountTag { public AccountState State = null!; }
     private sealed class FolderTag
     {
-        public AccountState S = null!;
-        public FolderInfo F = null!;
+        public AccountState State = null!;
+        public FolderInfo Folder = null!;
         public bool Populated;
         public string Signature = "";
     }
     private sealed class MessageTag
     {
-        public MessageRef R = null!;
+        public MessageRef Ref = null!;
         public bool Loading;
     }
     private sealed class ThreadTag
     {
-        public AccountState S = null!;
-        public FolderInfo F = null!;
+        public AccountState State = null!;
+        public FolderInfo Folder = null!;
         public List<MessageInfo> Messages = new();
     }
     private sealed class InfoTag { }
     private sealed class PartTag
     {
-        public MessageRef R = null!;
+        public MessageRef Ref = null!;
     }
     private sealed class RssRootTag { }
     private sealed class RssFeedTag

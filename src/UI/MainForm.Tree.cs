@@ -15,7 +15,7 @@ public sealed partial class MainForm
         tree.BeginUpdate();
         try
         {
-            foreach (var gone in tree.Nodes.Cast<TreeNode>().Where(n => n.Tag is AccountTag a && !states.Contains(a.S)).ToList())
+            foreach (var gone in tree.Nodes.Cast<TreeNode>().Where(n => n.Tag is AccountTag a && !states.Contains(a.State)).ToList())
                 gone.Remove();
             TreeNode? prev = null;
             foreach (var st in states)
@@ -23,7 +23,7 @@ public sealed partial class MainForm
                 var anode = FindAccountNode(st);
                 if (anode == null)
                 {
-                    anode = new TreeNode(AccountText(st)) { Name = "a:" + st.Account.Id, Tag = new AccountTag { S = st } };
+                    anode = new TreeNode(AccountText(st)) { Name = "a:" + st.Account.Id, Tag = new AccountTag { State = st } };
                     tree.Nodes.Insert(prev == null ? 0 : prev.Index + 1, anode);
                 }
                 else if (prev != null && anode.Index < prev.Index)
@@ -49,19 +49,19 @@ public sealed partial class MainForm
     private void FillAccountNode(AccountState st, TreeNode anode)
     {
         var folders = Ordered(st);
-        foreach (var gone in anode.Nodes.Cast<TreeNode>().Where(n => n.Tag is not FolderTag t || !folders.Contains(t.F)).ToList())
+        foreach (var gone in anode.Nodes.Cast<TreeNode>().Where(n => n.Tag is not FolderTag t || !folders.Contains(t.Folder)).ToList())
             gone.Remove();
         for (int i = 0; i < folders.Count; i++)
         {
             var f = folders[i];
-            var node = anode.Nodes.Find("f:" + f.FullName, false).FirstOrDefault(n => n.Tag is FolderTag t && t.F == f);
+            var node = anode.Nodes.Find("f:" + f.FullName, false).FirstOrDefault(n => n.Tag is FolderTag t && t.Folder == f);
             if (node == null)
             {
                 // Заглушка, чтобы + появился до первого раскрытия.
                 anode.Nodes.Insert(i, new TreeNode(FolderText(st, f))
                 {
                     Name = "f:" + f.FullName,
-                    Tag = new FolderTag { S = st, F = f },
+                    Tag = new FolderTag { State = st, Folder = f },
                     Nodes = { Info("Загрузка писем…") },
                 });
             }
@@ -157,7 +157,7 @@ public sealed partial class MainForm
     private void PopulateFolderNode(TreeNode folderNode, string? selectKey = null)
     {
         if (folderNode.Tag is not FolderTag tag) return;
-        var (st, f) = (tag.S, tag.F);
+        var (st, f) = (tag.State, tag.Folder);
         var s = AppSettings.Current;
         var sel = tree.SelectedNode;
         bool keep = sel != null && sel != folderNode && IsUnder(sel, folderNode);
@@ -198,7 +198,7 @@ public sealed partial class MainForm
                         folderNode.Nodes.Add(MessageNode(st, f, g[0]));
                         continue;
                     }
-                    var thread = new TreeNode(ThreadNodeText(st, f, g)) { Name = "t:" + KeyOf(g[0]), Tag = new ThreadTag { S = st, F = f, Messages = g } };
+                    var thread = new TreeNode(ThreadNodeText(st, f, g)) { Name = "t:" + KeyOf(g[0]), Tag = new ThreadTag { State = st, Folder = f, Messages = g } };
                     foreach (var m in g) thread.Nodes.Add(MessageNode(st, f, m));
                     folderNode.Nodes.Add(thread);
                 }
@@ -364,7 +364,7 @@ public sealed partial class MainForm
         var row = tree.SelectedNode;
         while (row != null && row.Parent != fnode) row = row.Parent;
         var next = fnode.Nodes.Cast<TreeNode>().Skip(row == null ? 0 : row.Index + 1).FirstOrDefault(n =>
-            n.Tag is MessageTag mt && !Resolve(mt.R).Seen || n.Tag is ThreadTag t && t.Messages.Any(m => !Resolve(new MessageRef(t.S, t.F, m)).Seen));
+            n.Tag is MessageTag mt && !Resolve(mt.Ref).Seen || n.Tag is ThreadTag t && t.Messages.Any(m => !Resolve(new MessageRef(t.State, t.Folder, m)).Seen));
         if (next == null) { Say("Больше непрочитанных писем нет"); return; }
         tree.SelectedNode = next;
     }
@@ -382,25 +382,25 @@ public sealed partial class MainForm
                 FillRssMenu(node, AddContextItem);
                 break;
             case AccountTag a:
-                AddContextItem("Проверить этот ящик", null, () => _ = RefreshAccountAsync(a.S, true));
-                AddContextItem("Создать папку…", null, () => CreateFolder(a.S));
+                AddContextItem("Проверить этот ящик", null, () => _ = RefreshAccountAsync(a.State, true));
+                AddContextItem("Создать папку…", null, () => CreateFolder(a.State));
                 context.Items.Add(new ToolStripSeparator());
                 AddContextItem("Добавить почтовый ящик…", null, AddAccount);
-                AddContextItem("Настройки ящика…", null, () => { if (AccountForm.Edit(this, a.S.Account)) OnAccountsChanged(); });
+                AddContextItem("Настройки ящика…", null, () => { if (AccountForm.Edit(this, a.State.Account)) OnAccountsChanged(); });
                 break;
-            case FolderTag ft when ft.F.IsLocal:
-                if (ft.F.Messages.Count > 0) AddContextItem("Отправить сейчас", null, () => Ui.Run(this, () => SendOutboxAsync(ft.S)));
-                AddContextItem("Удалить все сообщения в папке…", null, () => DeleteAllInFolder(ft.S, ft.F));
+            case FolderTag ft when ft.Folder.IsLocal:
+                if (ft.Folder.Messages.Count > 0) AddContextItem("Отправить сейчас", null, () => Ui.Run(this, () => SendOutboxAsync(ft.State)));
+                AddContextItem("Удалить все сообщения в папке…", null, () => DeleteAllInFolder(ft.State, ft.Folder));
                 break;
             case FolderTag ft:
                 AddContextItem("Обновить папку", "main.refreshFolder", RefreshCurrentFolder);
                 AddContextItem("Отметить все письма прочитанными", "main.markFolderRead", MarkFolderRead);
-                AddContextItem("Удалить все сообщения в папке…", null, () => DeleteAllInFolder(ft.S, ft.F));
+                AddContextItem("Удалить все сообщения в папке…", null, () => DeleteAllInFolder(ft.State, ft.Folder));
                 context.Items.Add(new ToolStripSeparator());
-                AddContextItem("Создать папку…", null, () => CreateFolder(ft.S));
-                if (ft.F.Kind == FolderKind.Other) AddContextItem("Удалить папку…", null, () => DeleteFolder(ft.S, ft.F));
-                AddContextItem(ft.S.Account.SyncDisabled(ft.F.FullName) ? "Включить синхронизацию папки" : "Отключить синхронизацию папки",
-                    null, () => ToggleFolderSync(ft.S, ft.F));
+                AddContextItem("Создать папку…", null, () => CreateFolder(ft.State));
+                if (ft.Folder.Kind == FolderKind.Other) AddContextItem("Удалить папку…", null, () => DeleteFolder(ft.State, ft.Folder));
+                AddContextItem(ft.State.Account.SyncDisabled(ft.Folder.FullName) ? "Включить синхронизацию папки" : "Отключить синхронизацию папки",
+                    null, () => ToggleFolderSync(ft.State, ft.Folder));
                 break;
             case MessageTag or ThreadTag or PartTag:
                 FillMessageMenu(node);

@@ -460,7 +460,7 @@ public sealed class SettingsModel
 
     // ----------------------------------------------------- умная папка
 
-    private static SmartFolderSettings SF => S.SmartFolder;
+    private static SmartFolderSettings SmartSettings => S.SmartFolder;
 
     /// <summary>
     /// Раздел настроек умной папки: какие письма, из каких папок и ящиков она собирает.
@@ -469,39 +469,39 @@ public sealed class SettingsModel
     {
         Info(smart, "Умная папка собирает в одном списке письма из выбранных папок всех ящиков, " +
                     "например новые письма из «Входящих» и «Спама». Её контекстное меню позволяет быстро менять эти настройки");
-        Toggle(smart, "Показывать умную папку", () => SF.Enabled, v => SF.Enabled = v);
-        Choice(smart, "Название", () => string.IsNullOrWhiteSpace(SF.Title) ? "Умная папка" : SF.Title, () =>
+        Toggle(smart, "Показывать умную папку", () => SmartSettings.Enabled, v => SmartSettings.Enabled = v);
+        Choice(smart, "Название", () => string.IsNullOrWhiteSpace(SmartSettings.Title) ? "Умная папка" : SmartSettings.Title, () =>
         {
-            var t = InputDialog.Ask(Owner, "Название умной папки", ("Название (&N)", SF.Title, false));
-            if (t is not null) SF.Title = t[0].Trim().Length > 0 ? t[0].Trim() : "Умная папка";
+            var t = InputDialog.Ask(Owner, "Название умной папки", ("Название (&N)", SmartSettings.Title, false));
+            if (t is not null) SmartSettings.Title = t[0].Trim().Length > 0 ? t[0].Trim() : "Умная папка";
         });
         Choice(smart, "Место в списке ящиков", SmartPositionText, () =>
         {
             var items = new List<string> { "Первой, перед всеми ящиками" };
             items.AddRange(AccountStore.Accounts.Select(a => "После ящика " + a));
-            var pick = ChoiceDialog.Choose(Owner, "Место умной папки", "Место", items, Math.Min(SF.Position, items.Count - 1));
-            if (pick is not null) SF.Position = pick.Value;
+            var pick = ChoiceDialog.Choose(Owner, "Место умной папки", "Место", items, Math.Min(SmartSettings.Position, items.Count - 1));
+            if (pick is not null) SmartSettings.Position = pick.Value;
         });
-        Choice(smart, "Какие письма показывать", () => SF.ModeTitle.ToLowerInvariant(), () =>
+        Choice(smart, "Какие письма показывать", () => SmartSettings.ModeTitle.ToLowerInvariant(), () =>
         {
             var modes = SmartFolderSettings.Modes;
             var pick = ChoiceDialog.Choose(Owner, "Какие письма показывать", "Письма",
-                modes.Select(m => m.Title).ToList(), Math.Max(0, Array.FindIndex(modes, m => m.Id == SF.Mode)));
-            if (pick is not null) SF.Mode = modes[pick.Value].Id;
+                modes.Select(m => m.Title).ToList(), Math.Max(0, Array.FindIndex(modes, m => m.Id == SmartSettings.Mode)));
+            if (pick is not null) SmartSettings.Mode = modes[pick.Value].Id;
         });
-        Choice(smart, "За какой срок", () => SF.PeriodTitle.ToLowerInvariant(), () =>
+        Choice(smart, "За какой срок", () => SmartSettings.PeriodTitle.ToLowerInvariant(), () =>
         {
             var periods = SmartFolderSettings.Periods;
             var pick = ChoiceDialog.Choose(Owner, "За какой срок", "Срок",
-                periods.Select(p => p.Title).ToList(), Math.Max(0, Array.FindIndex(periods, p => p.Days == SF.Days)));
-            if (pick is not null) SF.Days = periods[pick.Value].Days;
+                periods.Select(p => p.Title).ToList(), Math.Max(0, Array.FindIndex(periods, p => p.Days == SmartSettings.Days)));
+            if (pick is not null) SmartSettings.Days = periods[pick.Value].Days;
         });
 
         var folders = Heading(smart.Children, "Из каких папок");
         foreach (var (kind, title) in SmartFolderSettings.FolderKinds)
         {
             var k = kind;
-            Toggle(folders, title, () => SF.Includes(k), v => SF.SetKind(k, v));
+            Toggle(folders, title, () => SmartSettings.Includes(k), v => SmartSettings.SetKind(k, v));
         }
         var accounts = Heading(smart.Children, "Из каких ящиков");
         if (AccountStore.Accounts.Count == 0)
@@ -509,21 +509,21 @@ public sealed class SettingsModel
         foreach (var account in AccountStore.Accounts)
         {
             var a = account;
-            Toggle(accounts, a.ToString(), () => !SF.ExcludedAccounts.Contains(a.Id), v =>
+            Toggle(accounts, a.ToString(), () => !SmartSettings.ExcludedAccounts.Contains(a.Id), v =>
             {
-                SF.ExcludedAccounts.Remove(a.Id);
-                if (!v) SF.ExcludedAccounts.Add(a.Id);
+                SmartSettings.ExcludedAccounts.Remove(a.Id);
+                if (!v) SmartSettings.ExcludedAccounts.Add(a.Id);
             });
         }
 
-        Toggle(smart, "Только письма с вложениями", () => SF.AttachmentsOnly, v => SF.AttachmentsOnly = v);
-        Toggle(smart, "Только письма от отправителей из адресной книги", () => SF.FromAddressBookOnly, v => SF.FromAddressBookOnly = v);
-        Toggle(smart, "Называть ящик и папку письма", () => SF.ShowLocation, v => SF.ShowLocation = v);
+        Toggle(smart, "Только письма с вложениями", () => SmartSettings.AttachmentsOnly, v => SmartSettings.AttachmentsOnly = v);
+        Toggle(smart, "Только письма от отправителей из адресной книги", () => SmartSettings.FromAddressBookOnly, v => SmartSettings.FromAddressBookOnly = v);
+        Toggle(smart, "Называть ящик и папку письма", () => SmartSettings.ShowLocation, v => SmartSettings.ShowLocation = v);
     }
 
     private static string SmartPositionText()
     {
-        var pos = Math.Min(SF.Position, AccountStore.Accounts.Count);
+        var pos = Math.Min(SmartSettings.Position, AccountStore.Accounts.Count);
         return pos == 0 ? "первой, перед всеми ящиками" : "после ящика " + AccountStore.Accounts[pos - 1];
     }
 
