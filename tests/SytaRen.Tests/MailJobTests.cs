@@ -473,7 +473,7 @@ public sealed class MailJobTests
             var inboxNow = st.Folders.Single(f => f.FullName == "INBOX");
             inboxNow.Messages = inboxNow.Messages.Select(m => { var copy = JsonStore.Clone(m); copy.Seen = m.Seen && m.Uid != 1; return copy; }).ToList();
             TreeOf(main).SelectedNode = smart;
-            typeof(MainForm).GetMethod("SmartNextUnread", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(main, null);
+            Call(main, "SmartNextUnread");
             Assert.Equal(Key("INBOX", 1), TreeOf(main).SelectedNode.Name);
             return Task.CompletedTask;
         });

@@ -85,7 +85,7 @@ public sealed class MainWindowTests
             var before = inForm.Messages;
             inForm.Messages = before.Select(m => { var copy = JsonStore.Clone(m); copy.Seen = m.Uid != 3; return copy; }).ToList();
             TreeOf(form).SelectedNode = folder;
-            typeof(MainForm).GetMethod("NextUnread", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null);
+            Call(form, "NextUnread");
             Assert.Same(folder.Nodes[0], TreeOf(form).SelectedNode);
             inForm.Messages = before;
             var sentNode = Child(account.Nodes, "f:Sent");

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Reflection;
 using System.Text;
 using DalteRix.Core;
 using DalteRix.UI;
@@ -64,9 +63,6 @@ public sealed class RssTests
         string.Concat(ids.Select(id => $"<entry><id>{id}</id><title>Запись {id}</title>" +
             $"<link href=\"http://127.0.0.1/{id}\"/><updated>{Date(id):o}</updated></entry>")) +
         "</feed>";
-
-    private static object? Call(MainForm form, string name, params object[] args) =>
-        typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
 
 
     /// <summary>«Добавить ленту» отвечает на окно адреса так, как ответил бы пользователь.</summary>

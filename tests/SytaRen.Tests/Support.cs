@@ -165,6 +165,10 @@ public static class TestEnv
 
     public static TreeView TreeOf(Control root) => All(root).OfType<TreeView>().Single();
 
+    /// <summary>A private method of the main window, as its own menus and keys call it.</summary>
+    public static object? Call(MainForm form, string name, params object[] args) =>
+        typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
+
     /// <summary>Runs a settings item by its title, as the settings window does for the main window.</summary>
     public static Func<string, string?> SettingsCommands(MainForm main)
     {
